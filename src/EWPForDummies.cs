@@ -79,7 +79,7 @@ namespace UIScriptingForEWP
                 Opacity.Value = 1f;
             }
 
-            // The Harmony id is the plugin Guid, so UnpatchSelf in OnDestroy removes only this
+            // The Harmony id is the plugin Guid, so UnpatchAll(Guid) in OnDestroy removes only this
             // plugin's patches.
             _harmony = new Harmony(Guid);
             _harmony.PatchAll(typeof(Plugin).Assembly);
@@ -100,6 +100,7 @@ namespace UIScriptingForEWP
             if (ZRoutedRpc.instance != null)
             {
                 Net.Rpc.EnsureRegistered();
+                Net.Rpc.TickAdminAsk();
             }
 
             // Trace flushing and peer tracking run only on the server, since only the server
@@ -119,7 +120,7 @@ namespace UIScriptingForEWP
 
 
         private Harmony _harmony;
-        private void OnDestroy() { _harmony?.UnpatchSelf(); }
+        private void OnDestroy() { _harmony?.UnpatchAll(Guid); }
     }
 
     /// <summary>

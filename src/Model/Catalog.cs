@@ -10,6 +10,8 @@ namespace UIScriptingForEWP.Model
         public FieldKind Kind;
         public string[] Options;
         public bool ObjOnly;
+        // shown on every entry of its kind, never offered by "+ Add argument"
+        public bool Required;
         /// <summary>
         /// Default starts empty, and the constructor overwrites it with def, which is also empty
         /// unless given.

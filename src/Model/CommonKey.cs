@@ -1,9 +1,4 @@
 using System;
-using UIScripting.Components;
-using UIScripting.Scripts;
-using UIScripting.Settings;
-using UIScripting.Texts;
-using UIScripting.Utils;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;

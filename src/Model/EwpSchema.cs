@@ -482,6 +482,10 @@ namespace UIScriptingForEWP.Model
             string.Join(", ", (v ?? "").Replace("\r", "").Split(new[] { '\n', ',' })
                 .Select(x => x.Trim()).Where(x => x.Length > 0));
 
+        /// <summary>A key as words for a list: "repeatChance" gives "repeat chance".</summary>
+        public static string Pretty(string key) =>
+            System.Text.RegularExpressions.Regex.Replace(key ?? "", "(?<=[a-z0-9])([A-Z])", " $1").ToLowerInvariant();
+
         /// <summary>Field by key, for the simple-mode drawers.</summary>
         public static FieldDef EntryField(string kind, string key)
         {

@@ -20,6 +20,12 @@ internal sealed class Note
     { Severity = sev; What = what; Fix = fix; ApplyKey = applyKey; ApplyValue = applyValue; }
 }
 
+/// <summary>Note severities: 0 a tip, 1 worth a check, 2 and above a problem.</summary>
+internal static class Sev
+{
+    public const int Warn = 1;
+}
+
 internal sealed class ScriptReport
 {
     /// <summary>

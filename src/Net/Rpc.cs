@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using UIScriptingForEWP.Model;
-using UIScriptingForEWP.Storage;
-using UIScriptingForEWP.UI;
 using UnityEngine;
 
 namespace UIScriptingForEWP.Net

@@ -40,9 +40,9 @@ namespace UIScriptingForEWP.Ui
             // that had a change.
             if (GUI.changed && !readOnly) { _editDirty = true; RecheckEdit(); }
             GUILayout.Space(S(6));
-            // The OK line shows whenever no note has the kind "error"; warnings alone still leave
-            // it shown.
-            if (!_editNotes.Any(n => n.Kind == "error"))
+            // The OK line shows whenever no note is an error (severity 2 and above); warnings alone
+            // still leave it shown.
+            if (!_editNotes.Any(n => n.Severity >= 2))
             {
                 GUILayout.Label("<color=#e3a84e><b>" + Loc.T("datawin.ok_label", "OK:") + "</b></color> " + Loc.T("datawin.no_problems", "No problems found."), UisLook.Ok);
             }

@@ -224,7 +224,7 @@ namespace UIScriptingForEWP.Ui
             // The entry is checked against every other entry; the player's own entry with the same
             // id is left out so it doesn't clash with itself.
             var pop = DataTools.Validate(_data, _dataIndex.Where(x => !x.Mine || x.Id != _data.Id), null);
-            foreach (var n in pop) DrawNote(n);
+            foreach (var n in pop) DrawNote(n, false);
             GUILayout.Label(Loc.T("datawin.preview", "Preview"), UisLook.Sub);
             GUILayout.TextArea(DataTools.BuildBody(_data).TrimEnd(), UisLook.CodeBox);
             UisScroll.End("data/body");

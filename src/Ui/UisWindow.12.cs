@@ -10,48 +10,6 @@ namespace UIScriptingForEWP.Ui
 {
     internal sealed partial class UisWindow : MonoBehaviour
     {
-        ScriptModel _model;
-        bool _dirty, _confirmDelete;
-        const string MyDataFile = "expand_data_EWPForDummies.yaml"; // EWP's own key file only; copied entries keep their source file
-
-        // Data library second screen (inside the window)
-        DataRef _editRef;
-        ScriptModel _edit;
-        bool _editDirty;
-        string _confirmKey;
-        string _confirmValue;
-
-        // Parameter help (guide section 19)
-        const string ParPrefix = "uispar_";
-
-        // field under the mouse: the explainer lights every field that uses it (VIB 91.51)
-        string _parHoverNow;
-        string _parHoverPrev;
-
-        bool _parExplain, _parEditEx, _parUseTrace;
-        string _parExType;
-        int _parExtra;
-        readonly Dictionary<int, string> _parEx = new Dictionary<int, string>();
-        readonly List<Action> _parLater = new List<Action>();     // mouse presses: run next frame
-        Dictionary<string, string> _parStore;                     // the map of the last field the user clicked
-        string _parKey, _parName;
-        int _parCaret, _parSelect;
-        bool _parAtEnd;                                           // caret left at the end: inserts go at the end
-        string _parRefocus;                                       // field to focus again after a click-insert (spec 20.1)
-        int _parRefocusCaret;
-        string _parPopup;
-        const string RichColor = "#9c907e";
-        string[] _traceArgs;                                      // cached per spot: real values once EWP has run the script
-        string _confirmKind = "script";
-        readonly Dictionary<string, GUIStyle> _parChip = new Dictionary<string, GUIStyle>();
-        int _parChipScale = -1;
-        float _traceArgsAt;
-
-        readonly Dictionary<string, string> _keyEdits = new Dictionary<string, string>();
-        Dictionary<string, List<string>> _keyWriters = new Dictionary<string, List<string>>();  // who sets() each key (rebuilt when a file is saved)
-        Dictionary<string, List<string>> _keyReaders = new Dictionary<string, List<string>>();  // who reads each key
-        static float KeyW { get { return S(200f); } }
-
         void KeyUse(string shortKey, bool compact = false)
         {
             List<string> sets; _keyWriters.TryGetValue(shortKey, out sets);

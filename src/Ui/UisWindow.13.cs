@@ -54,15 +54,15 @@ internal sealed partial class UisWindow : MonoBehaviour
     /// Key lookups ignore case, so keys differing only in case share one list of writers and
     /// readers.
     /// </summary>
-    private Dictionary<string, List<string>> _keyWriters = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
-    private Dictionary<string, List<string>> _keyReaders = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, List<string>> _keyWriters = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);  // who sets() each key (rebuilt when a file is saved)
+    private Dictionary<string, List<string>> _keyReaders = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);  // who reads each key
     private List<KeyValuePair<string, ScriptReport>> _allScripts = new List<KeyValuePair<string, ScriptReport>>();
     private readonly Dictionary<ScriptModel, string> _dataFor = new Dictionary<ScriptModel, string>();
     private readonly Dictionary<int, string> _parEx = new Dictionary<int, string>();
     private readonly HashSet<string> _parExplainOpen = new HashSet<string>();
     private readonly HashSet<string> _checkExplain = new HashSet<string>();
     private readonly Dictionary<string, float> _parCaretX = new Dictionary<string, float>();
-    private readonly List<Action> _parLater = new List<Action>();
+    private readonly List<Action> _parLater = new List<Action>();     // mouse presses: run next frame
     private readonly Dictionary<string, GUIStyle> _parChip = new Dictionary<string, GUIStyle>();
     private int _parChipScale = -1;
     private float _traceArgsAt = -10f;
@@ -156,6 +156,7 @@ internal sealed partial class UisWindow : MonoBehaviour
         public string Id;
         public string Name;
         public ScriptModel Model;
+        public string Used;
     }
 
     private sealed class Checked

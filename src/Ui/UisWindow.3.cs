@@ -149,7 +149,7 @@ namespace UIScriptingForEWP.Ui
                         // A trigger with no preset options gets a free-text field. Otherwise a
                         // dropdown of the (possibly filtered) options is shown.
                         m.Rule["@param"] = trig.ParamOptions.Length == 0
-                            ? ParField("param", m.Get("@param"), m.Rule, "@param")
+                            ? ParField("param", m.Get("@param"), m.Rule, "@param", false)
                             : SearchDropdown.Draw("param", m.Get("@param"), states, null, true);
                         RowEnd(trig.ParamLabel + ": " + trig.ParamHint,
                             Loc.F("window.tip_type_parameter", "Written as 'type: {0}, <parameter>'.", trig.Type));
@@ -309,8 +309,8 @@ namespace UIScriptingForEWP.Ui
                 GUILayout.FlexibleSpace();
                 GUILayout.EndHorizontal();
                 UisSkin.MarkHint(Loc.T("window.hint_roll", "chance = this script rolls on its own. weight = all scripts for the same prefab + type share ONE pick, so only one runs."));
-                if (m.Rule.ContainsKey("chance")) FieldRow(EwpSchema.RuleField("chance"), m.Rule);
-                if (m.Rule.ContainsKey("weight")) FieldRow(EwpSchema.RuleField("weight"), m.Rule);
+                if (m.Rule.ContainsKey("chance")) FieldRow(EwpSchema.RuleField("chance"), m.Rule, false);
+                if (m.Rule.ContainsKey("weight")) FieldRow(EwpSchema.RuleField("weight"), m.Rule, false);
 
                 string suggest = siblings ? "weight" : "chance";
                 // The hint shows only while the suggested mode is not already active.
@@ -391,7 +391,7 @@ namespace UIScriptingForEWP.Ui
                     // A true result from CardStart means the card's remove was pressed. The whole
                     // group's keys are then dropped and the vertical group that the card opened is
                     // closed.
-                    if (CardStart(string.Join(" + ", g.RuleKeys.Where(k => m.Rule.ContainsKey(k))), g.Title))
+                    if (CardStart(string.Join(" + ", g.RuleKeys.Where(k => m.Rule.ContainsKey(k))), g.Title, null))
                     {
                         foreach (var k in g.RuleKeys)
                             m.Rule.Remove(k);

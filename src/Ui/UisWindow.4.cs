@@ -314,7 +314,7 @@ namespace UIScriptingForEWP.Ui
             GUILayout.EndHorizontal();
         }
 
-        void DrawEntries(string[] kinds)
+        void DrawEntries(params string[] kinds)
         {
             // The loop runs over a copy, so removing or swapping entries inside the body does not
             // break the enumeration.
@@ -491,6 +491,9 @@ namespace UIScriptingForEWP.Ui
         {
             return "expand_world/" + (data ? MyDataFile : "expand_prefabs_EWPForDummies.yaml");
         }
+
+        // The strip in the page, with its new-file name field, opens once "new file" is picked.
+        bool SaveStripOpen(bool data) => _newMode[data ? 1 : 0];
 
         bool SaveRowData => (_leftMode == 1 || _leftMode == 2) && _edit != null && !EditReadOnly;
 

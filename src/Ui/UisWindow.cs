@@ -17,7 +17,7 @@ namespace UIScriptingForEWP.Ui
         private const int TemplateId = 21987;
         private const int ContextId = 21988;
         private const int TooltipId = 21989;
-        const string MyDataFile = "expand_data_EWPForDummies.yaml";
+        const string MyDataFile = "expand_data_EWPForDummies.yaml"; // EWP's own key file only; copied entries keep their source file
 
         static UisWindow s_inst;
 
@@ -85,6 +85,7 @@ namespace UIScriptingForEWP.Ui
         bool _resizingPop;
         public static bool MouseOverWindow;
         int _leftMode;
+        // Data library second screen (inside the window)
         DataRef _editRef;
         ScriptModel _edit;
         bool _editDirty;
@@ -97,7 +98,9 @@ namespace UIScriptingForEWP.Ui
         const string GroupTag = "  [group]";
         static List<string> s_items;
         static Dictionary<string, string> s_prefabCase;
+        // Parameter help (guide section 19)
         const string ParPrefix = "uispar_";
+        // field under the mouse: the explainer lights every field that uses it (VIB 91.51)
         string _parHoverNow;
         string _parHoverPrev;
         bool _parExplain;
@@ -105,19 +108,19 @@ namespace UIScriptingForEWP.Ui
         bool _parUseTrace;
         string _parExType;
         int _parExtra;
-        Dictionary<string, string> _parStore;
+        Dictionary<string, string> _parStore;                     // the map of the last field the user clicked
         string _parKey;
         string _parName;
         int _parCaret;
         int _parSelect;
-        bool _parAtEnd;
-        string _parRefocus;
+        bool _parAtEnd;                                           // caret left at the end: inserts go at the end
+        string _parRefocus;                                       // field to focus again after a click-insert (spec 20.1)
         int _parRefocusCaret;
         string _parPopup;
         const string FnColor = "#d8c08a";
         const string UnknownColor = "#f28282";
         const string RichColor = "#9c907e";
-        string[] _traceArgs;
+        string[] _traceArgs;                                      // cached per spot: real values once EWP has run the script
         const int PreviewWinId = 21990;
         const int PreviewGhostId = 21991;
         bool _pvDrag;
@@ -388,6 +391,18 @@ namespace UIScriptingForEWP.Ui
             Recheck();
             RecheckEdit();
         }
+
+        static KeyValuePair<string, FileReport> FileReportOf(Checked c) => new KeyValuePair<string, FileReport>(c.File.Name, c.Report);
+        static bool IsGroupRef(DataRef r) => r.Group;
+        static bool HoldsRef(Checked c, DataRef r) => r.File == c.File.Name;
+        // In a prefab field or as <name> in a value: DataTools.Mentions knows both forms.
+        static bool UsesGroup(Checked c, DataRef g) =>
+            c.Report != null && c.Report.Scripts.Any(s => DataTools.Mentions(Analyzer.AllText(s.Map), g.Name, true));
+        // The group's own entry names itself, so it is left out.
+        static bool MentionsGroup(DataRef r, DataRef g) =>
+            !ReferenceEquals(r, g) && DataTools.Mentions(Analyzer.AllText(r.Map), g.Name, true);
+        // As with script notes, severity 1 and above counts; tips are shown but not counted.
+        static bool IsProblem(KeyValuePair<string, Note> n) => n.Value.Severity >= 1;
 
         static List<Listed> ParseBlocks(string text)
         {

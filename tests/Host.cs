@@ -1,0 +1,57 @@
+using System.Text.RegularExpressions;
+using BepInEx.Logging;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EWPForDummies.Tests;
+
+/// <summary>One stand-in host for the whole run, as the example starts it: the plug-ins loaded by
+/// the chainloader, a world running as host, and the frame loop driven by typed commands.</summary>
+internal static class Host
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "ewpfd-tests-" + Environment.ProcessId);
+    public static string Scripts => Path.Combine(Root, "config", "expand_world");
+    public static readonly List<string> Log = new();
+    static bool s_started;
+
+    sealed class Tap : ILogListener
+    {
+        public void LogEvent(object sender, LogEventArgs e) { lock (Log) Log.Add(e.ToString()); }
+        public void Dispose() { }
+    }
+
+    public static void Start()
+    {
+        if (s_started) return;
+        s_started = true;
+        if (Directory.Exists(Root)) Directory.Delete(Root, true);
+        Directory.CreateDirectory(Path.Combine(Root, "config", "expand_world"));
+        Logger.Listeners.Add(new Tap());
+        BepInEx.Bootstrap.Chainloader.Start(Root, typeof(ExpandWorld.Prefab.EWP).Assembly, typeof(UIScriptingForEWP.Plugin).Assembly);
+        StandIn.World.Start();
+        StandIn.Engine.Frame();
+    }
+
+    public static string Run(params string[] lines) => string.Concat(lines.Select(StandIn.Engine.Command));
+    public static string Screen() => Run("screen");
+
+    /// <summary>The number of the first control on the screen whose text holds the given text.</summary>
+    public static int Find(string text, string screen = null)
+    {
+        foreach (Match m in Regex.Matches(screen ?? Screen(), @"(\d+)-?[\[{]([^\]}]*)[\]}]"))
+            if (m.Groups[2].Value.Contains(text)) return int.Parse(m.Groups[1].Value);
+        throw new Xunit.Sdk.XunitException($"'{text}' is not on the screen:\n{StandIn.Screen.Render()}");
+    }
+    public static void Click(string text) => Run("click " + Find(text));
+    public static void Type(string field, string text) => Run($"type {Find(field)} {text}");
+
+    public static void Open()
+    {
+        Start();
+        if (!UIScriptingForEWP.Ui.UisWindow.IsOpen) Run("key F12 ctrl");
+    }
+    public static void Close()
+    {
+        if (UIScriptingForEWP.Ui.UisWindow.IsOpen) Run("key F12 ctrl");
+    }
+}
