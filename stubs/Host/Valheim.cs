@@ -185,7 +185,7 @@ public class GameCamera : MonoBehaviour
 
 public static class ZInput
 {
-    static readonly Dictionary<string, KeyCode> Buttons = new Dictionary<string, KeyCode> { ["Forward"] = KeyCode.A + 22, ["Jump"] = KeyCode.Space };
+    static readonly Dictionary<string, KeyCode> Buttons = new Dictionary<string, KeyCode> { ["Forward"] = KeyCode.W, ["Jump"] = KeyCode.Space };
     static KeyCode Of(string name) => Buttons.TryGetValue(name, out var k) ? k : KeyCode.None;
     [MethodImpl(MethodImplOptions.NoInlining)] public static bool GetButton(string name) => Input.GetKey(Of(name));
     [MethodImpl(MethodImplOptions.NoInlining)] public static bool GetButtonDown(string name) => Input.GetKeyDown(Of(name));
