@@ -38,7 +38,7 @@ internal static class Host
     /// <summary>The number of the first control on the screen whose text holds the given text.</summary>
     public static int Find(string text, string screen = null)
     {
-        foreach (Match m in Regex.Matches(screen ?? Screen(), @"(\d+)-?[\[{]([^\]}]*)[\]}]"))
+        foreach (Match m in Regex.Matches(screen ?? Screen(), @"(\d+)-?[\[{<]([^\]}>]*)[\]}>]"))
             if (m.Groups[2].Value.Contains(text)) return int.Parse(m.Groups[1].Value);
         throw new Xunit.Sdk.XunitException($"'{text}' is not on the screen:\n{StandIn.Screen.Render()}");
     }

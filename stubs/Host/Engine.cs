@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace StandIn
 {
-    public enum ItemKind { Window, Label, Button, Field, Slider }
+    public enum ItemKind { Window, Label, Button, Field, Slider, Drag }
 
     public static class Engine
     {
@@ -115,7 +115,11 @@ namespace StandIn
                     return "";
                 case "quit": return "";
             }
-            if (p.Length < 2 || !int.TryParse(p[1], out int n) || !Screen.Controls.TryGetValue(n, out var r))
+            Rect r = default;
+            // "@x,y" names a point on the screen instead of a control.
+            var at = p.Length > 1 && p[1].StartsWith("@") ? p[1].Substring(1).Split(',') : null;
+            if (at != null) r = new Rect(float.Parse(at[0], CultureInfo.InvariantCulture), float.Parse(at[1], CultureInfo.InvariantCulture), 0, 0);
+            else if (p.Length < 2 || !int.TryParse(p[1], out int n) || !Screen.Controls.TryGetValue(n, out r))
                 return "no control " + (p.Length > 1 ? p[1] : "") + " on the last screen\n";
             Mouse = r.center;
             switch (p[0])
@@ -207,7 +211,7 @@ namespace StandIn
                     else
                     {
                         Controls[++n] = i.rect;
-                        string body = i.kind == ItemKind.Field ? "{" + t + "}" : i.kind == ItemKind.Slider ? "<slider>" : "[" + (t.Length == 0 ? "_" : t) + "]";
+                        string body = i.kind == ItemKind.Field ? "{" + t + "}" : i.kind == ItemKind.Slider || i.kind == ItemKind.Drag ? "<" + t + ">" : "[" + (t.Length == 0 ? "_" : t) + "]";
                         row.Append(n).Append(i.enabled ? "" : "-").Append(body);
                     }
                     row.Append("  ");

@@ -228,6 +228,7 @@ namespace UnityEngine
         {
             var e = Event.current;
             if (e.type == EventType.MouseDown && MouseIn(r)) { s_dragWin = s_curWin; e.Use(); }
+            if (e.type == EventType.Repaint) StandIn.Screen.Add(StandIn.ItemKind.Drag, "drag", r, 0);
         }
 
         public static bool Button(Rect r, string text, GUIStyle style) => Button(r, new GUIContent(text), style);

@@ -64,7 +64,7 @@ public class ZNet : MonoBehaviour
 {
     public static ZNet instance { get; internal set; }
     internal static long s_uid;
-    internal bool server = true;
+    public bool server = true;
     public readonly List<ZNetPeer> Peers = new List<ZNetPeer>();
     public readonly List<string> Admins = new List<string>();
     public static long GetUID() => s_uid;
@@ -198,9 +198,9 @@ public static class ZInput
 }
 
 public class Terminal : MonoBehaviour { }
-public class Console : Terminal { internal static bool visible; public static bool IsVisible() => visible; }
-public class Chat : Terminal { public static Chat instance { get; internal set; } internal bool focus; public bool HasFocus() => focus; }
-public class TextInput : MonoBehaviour { internal static bool visible; public static bool IsVisible() => visible; }
+public class Console : Terminal { public static bool visible; public static bool IsVisible() => visible; }
+public class Chat : Terminal { public static Chat instance { get; internal set; } public bool focus; public bool HasFocus() => focus; }
+public class TextInput : MonoBehaviour { public static bool visible; public static bool IsVisible() => visible; }
 
 public class UserInfo
 {

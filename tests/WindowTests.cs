@@ -1,0 +1,59 @@
+using UIScriptingForEWP;
+using UIScriptingForEWP.Ui;
+using UnityEngine;
+
+namespace EWPForDummies.Tests;
+
+public class WindowTests
+{
+    [Fact]
+    public void OpenBlocksTheGameAndClosesByXEscOrLeaving()
+    {
+        Host.Open();
+        var me = Player.m_localPlayer;
+        float walked = me.Walked;
+        Host.Run("key W");
+        Assert.Equal(walked, me.Walked);
+        Assert.Equal(CursorLockMode.None, Cursor.lockState);
+        Host.Click("×");
+        Assert.False(UisWindow.IsOpen);
+        Host.Run("key W");
+        Assert.Equal(walked + 1, me.Walked);
+        Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+        Host.Open();
+        Host.Run("key Escape");
+        Assert.False(UisWindow.IsOpen);
+    }
+
+    [Fact]
+    public void OpensOnlyWithAPlayerAndNoChatUp()
+    {
+        Host.Start();
+        Host.Close();
+        Chat.instance.focus = true;
+        Host.Run("key F12 ctrl");
+        Assert.False(UisWindow.IsOpen);
+        Chat.instance.focus = false;
+        Host.Run("key F12 ctrl");
+        Assert.True(UisWindow.IsOpen);
+        Host.Close();
+    }
+
+    [Fact]
+    public void DraggedHeaderAndOpacityAreKeptForTheNextOpen()
+    {
+        Host.Open();
+        float x = Plugin.WinX.Value;
+        Host.Run($"drag {Host.Find("drag")} -40 -20");
+        var slider = StandIn.Screen.Controls[Host.Find("slider")];
+        Host.Run($"drag @{slider.x + 5},{slider.center.y} 0 0");
+        Host.Close();
+        Assert.True(Plugin.Opacity.Value < 1f);
+        float savedX = Plugin.WinX.Value;
+        Assert.NotEqual(x, savedX);
+        Host.Open();
+        Host.Close();
+        Assert.Equal(savedX, Plugin.WinX.Value);
+        Plugin.Opacity.Value = 1f;
+    }
+}
