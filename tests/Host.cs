@@ -36,14 +36,22 @@ internal static class Host
     public static string Screen() => Run("screen");
 
     /// <summary>The number of the first control on the screen whose text holds the given text.</summary>
-    public static int Find(string text, string screen = null)
+    public static int Find(string text, string screen = null, bool exact = false)
     {
         foreach (Match m in Regex.Matches(screen ?? Screen(), @"(\d+)-?[\[{<]([^\]}>]*)[\]}>]"))
-            if (m.Groups[2].Value.Contains(text)) return int.Parse(m.Groups[1].Value);
+            if (exact ? m.Groups[2].Value.Trim() == text : m.Groups[2].Value.Contains(text)) return int.Parse(m.Groups[1].Value);
         throw new Xunit.Sdk.XunitException($"'{text}' is not on the screen:\n{StandIn.Screen.Render()}");
     }
-    public static void Click(string text) => Run("click " + Find(text));
-    public static void Type(string field, string text) => Run($"type {Find(field)} {text}");
+    public static void Click(string text, bool exact = false) => Run("click " + Find(text, null, exact));
+    /// <summary>Types into the first text field after the given text on the screen.</summary>
+    public static void Type(string after, string text)
+    {
+        var screen = Screen();
+        int at = screen.IndexOf(after, StringComparison.Ordinal);
+        if (at < 0) throw new Xunit.Sdk.XunitException($"'{after}' is not on the screen:\n{screen}");
+        var m = Regex.Match(screen.Substring(at + after.Length), @"(\d+)-?\{");
+        Run($"type {m.Groups[1].Value} {text}");
+    }
 
     public static void Open()
     {

@@ -51,7 +51,7 @@ namespace UnityEngine
         public static void Destroy(Object o)
         {
             if (o is null || o.destroyed) return;
-            if (o is GameObject g) { foreach (var c in g.components.ToList()) Destroy(c); StandIn.Engine.OnDestroyObject?.Invoke(g); }
+            if (o is GameObject g) { StandIn.Engine.OnDestroyObject?.Invoke(g); foreach (var c in g.components.ToList()) Destroy(c); }
             if (o is Component comp) { comp.gameObject.components.Remove(comp); StandIn.Engine.Call(comp, "OnDestroy"); }
             o.destroyed = true;
         }

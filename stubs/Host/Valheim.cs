@@ -258,7 +258,7 @@ namespace StandIn
                 var view = copy.GetComponent<ZNetView>();
                 if (view != null) view.zdo = ZDOMan.instance.CreateNewZDO(copy.transform.position, Hash(prefab.name));
             };
-            Engine.OnDestroyObject = go => { var z = go.GetComponent<ZNetView>()?.zdo; if (z != null) ZDOMan.instance.DestroyZDO(z); };
+            Engine.OnDestroyObject = go => { var z = go.GetComponent<ZNetView>()?.zdo; if (z != null && ZDOMan.instance?.GetZDO(z.m_uid) != null) ZDOMan.instance.DestroyZDO(z); };
             Engine.OnFrame = () =>
             {
                 if (Player.m_localPlayer == null) return;

@@ -1,0 +1,25 @@
+namespace EWPForDummies.Tests;
+
+public class CheckTests
+{
+    static string CheckTab(string file, string yaml)
+    {
+        Host.Open();
+        File.WriteAllText(Path.Combine(Host.Scripts, file), yaml);
+        Host.Click("Check scripts");
+        Host.Click("Read files again");
+        Host.Click(Path.GetFileNameWithoutExtension(file).Replace("expand_prefabs_", "") + " ");
+        return Host.Screen();
+    }
+
+    [Fact]
+    public void ListsServerFilesAndReportsAMisspeltKey()
+    {
+        var screen = CheckTab("expand_prefabs_check.yaml", "- prefab: Boar\n  type: create\n  pokee: x\n");
+        Assert.Contains("'pokee' is not a setting Expand World Prefabs knows", screen);
+        Assert.Contains("Rename it to 'poke'", screen);
+        Host.Run("wait 1.5");
+        Host.Click("Read files again");
+        Assert.Contains("expand_prefabs_check.yaml: Property 'pokee' not found", Host.Screen());
+    }
+}
