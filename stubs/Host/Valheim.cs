@@ -227,11 +227,14 @@ namespace StandIn
         static GameObject s_root;
         public static int Hash(string s) { unchecked { int h = 5381; foreach (char c in s) h = h * 33 ^ c; return h; } }
 
-        public static void Start()
+        /// <summary>A world of our own (host), or a join to the server peer with uid 1.</summary>
+        public static void Start(bool host = true)
         {
             ZNet.s_uid = 1001;
             s_root = new GameObject("_NetScene");
             ZNet.instance = s_root.AddComponent<ZNet>();
+            ZNet.instance.server = host;
+            if (!host) ZNet.instance.Peers.Add(new ZNetPeer { m_uid = 1, m_playerName = "Server" });
             ZRoutedRpc.instance = new ZRoutedRpc();
             ZDOMan.instance = new ZDOMan();
             ZNetScene.instance = s_root.AddComponent<ZNetScene>();
