@@ -8,7 +8,7 @@ public class CheckTests
         File.WriteAllText(Path.Combine(Host.Scripts, file), yaml);
         Host.Click("Check scripts");
         Host.Click("Read files again");
-        Host.Click(Path.GetFileNameWithoutExtension(file).Replace("expand_prefabs_", "") + " ");
+        Host.Click(Path.GetFileNameWithoutExtension(file).Replace("expand_prefabs_", "").Replace("expand_data_", "") + " ");
         return Host.Screen();
     }
 
@@ -21,5 +21,17 @@ public class CheckTests
         Host.Run("wait 1.5");
         Host.Click("Read files again");
         Assert.Contains("expand_prefabs_check.yaml: Property 'pokee' not found", Host.Screen());
+    }
+
+    [Fact]
+    public void AGroupNoFileUsesGetsANoteThatIsNoProblem()
+    {
+        Host.Start();
+        File.WriteAllText(Path.Combine(Host.Scripts, "expand_prefabs_usesgroup.yaml"), "- prefab: <usedgroup>\n  type: create\n");
+        var screen = CheckTab("expand_data_groups.yaml",
+            "- valueGroup: usedgroup\n  values:\n  - Boar\n- valueGroup: lonelygroup\n  values:\n  - Wood\n");
+        Assert.Contains("No file we read uses group 'lonelygroup'", screen);
+        Assert.DoesNotContain("uses group 'usedgroup'", screen);
+        Assert.Contains("groups ok", screen);
     }
 }

@@ -85,7 +85,8 @@ namespace UnityEngine
         internal float CharW => Size * 0.5f;
         internal int Size => fontSize > 0 ? fontSize : 14;
         public float lineHeight => Mathf.Round(Size * 1.3f);
-        internal static string Plain(string s, bool rich) => rich ? Regex.Replace(s ?? "", "<[^<>]+>", "") : s ?? "";
+        // Unity's rich text knows a few tags; any other <text> is shown as written.
+        internal static string Plain(string s, bool rich) => rich ? Regex.Replace(s ?? "", "</?(b|i|color|size)(=[^<>]*)?>", "") : s ?? "";
         public Vector2 CalcSize(GUIContent c)
         {
             var lines = Plain(c?.text, richText).Split('\n');
