@@ -11,6 +11,7 @@ public class StartTests
         Host.Run("wait 0.1");
         Assert.Contains(Host.Log, l => l.EndsWith("EWP for Dummies 0.2.0 loaded."));
         Assert.Contains(Host.Log, l => l.EndsWith("RPCs registered."));
+        Assert.Contains(Host.Log, l => l.Contains("Trace ready"));
         Host.Close();
         Host.Open();
         Assert.True(UisWindow.IsOpen);

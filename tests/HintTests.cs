@@ -1,0 +1,18 @@
+using UnityEngine;
+
+namespace EWPForDummies.Tests;
+
+public class HintTests
+{
+    [Fact]
+    public void AHoveredControlShowsItsHintAndAnotherPlaceDoesNot()
+    {
+        Host.Open();
+        Host.Click("Write", true);
+        var newScript = StandIn.Screen.Controls[Host.Find("+ New script")];
+        StandIn.Engine.Mouse = newScript.center;
+        Assert.Contains("A new script is a new yaml file.", Host.Screen());
+        StandIn.Engine.Mouse = new Vector2(newScript.x, newScript.y - 200);
+        Assert.DoesNotContain("A new script is a new yaml file.", Host.Screen());
+    }
+}
