@@ -38,8 +38,11 @@ internal static class Host
     /// <summary>The number of the first control on the screen whose text holds the given text.</summary>
     public static int Find(string text, string screen = null, bool exact = false)
     {
-        foreach (Match m in Regex.Matches(screen ?? Screen(), @"(\d+)-?[\[{<]([^\]}>]*)[\]}>]"))
-            if (exact ? m.Groups[2].Value.Trim() == text : m.Groups[2].Value.Contains(text)) return int.Parse(m.Groups[1].Value);
+        foreach (Match m in Regex.Matches(screen ?? Screen(), @"(\d+)-?(?:\[([^\]]*)\]|\{([^}]*)\}|<([^>]*)>)"))
+        {
+            string t = m.Groups[2].Value + m.Groups[3].Value + m.Groups[4].Value;
+            if (exact ? t.Trim() == text : t.Contains(text)) return int.Parse(m.Groups[1].Value);
+        }
         throw new Xunit.Sdk.XunitException($"'{text}' is not on the screen:\n{StandIn.Screen.Render()}");
     }
     public static void Click(string text, bool exact = false) => Run("click " + Find(text, null, exact));

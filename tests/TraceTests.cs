@@ -14,6 +14,7 @@ public class TraceTests
         Host.Click("Test this section");
         Host.Run("wait 2");
         Assert.Contains("ran: script [Beech1 | create] on Beech1", Host.Screen());
+        Host.Click("Back now");
     }
 
     [Fact]

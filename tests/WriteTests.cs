@@ -22,4 +22,54 @@ public class WriteTests
         Assert.Contains("- prefab: Boar\n  type: create", File.ReadAllText(file));
         Assert.Contains(Host.Log, l => l.Contains("Reloaded") && l.Contains("Expand World Prefabs"));
     }
+
+    [Fact]
+    public void AnExistingSectionIsEditedInPlaceAndANewSectionAdded()
+    {
+        Host.Start();
+        string file = Path.Combine(Host.Scripts, "expand_prefabs_edit.yaml");
+        File.WriteAllText(file, "- prefab: Boar\n  type: create\n  spawn:\n  - prefab: Wood\n");
+        Host.Open();
+        Host.Click("Check scripts");
+        Host.Click("Read files again");
+        Host.Click("edit ");
+        Host.Click("Edit in writer");
+        Host.Click("Switch to chance");
+        Host.Click("Save script");
+        Assert.Equal("# Imported script\n- prefab: Boar\n  type: create\n  chance: 0.5\n  spawn:\n  - prefab: Wood\n", File.ReadAllText(file));
+        Host.Click("+ New section");
+        Host.Click("click to pick...");
+        Host.Type("prefab ", "Wood");
+        Host.Click("Wood", true);
+        Host.Click("click to pick...");
+        Host.Click("destroy   when");
+        Host.Click("Save script");
+        Assert.EndsWith("  - prefab: Wood\n\n# Wood - destroy\n- prefab: Wood\n  type: destroy\n", File.ReadAllText(file));
+    }
+
+    [Fact]
+    public void ATemplateFillsTheEditor()
+    {
+        Host.Open();
+        Host.Click("Write", true);
+        Host.Click("New", true);
+        Host.Click("Replace a prefab");
+        Assert.Contains("- prefab: Boar /   type: create /   swap: /   - prefab: Wolf", Host.Screen());
+    }
+
+    [Fact]
+    public void TheSectionMenuMovesASectionUp()
+    {
+        Host.Start();
+        string file = Path.Combine(Host.Scripts, "expand_prefabs_menu.yaml");
+        File.WriteAllText(file, "# first\n- prefab: Boar\n  type: create\n\n# second\n- prefab: Wood\n  type: create\n");
+        Host.Open();
+        Host.Click("Check scripts");
+        Host.Click("Read files again");
+        Host.Click("menu ");
+        Host.Click("Edit in writer");
+        Host.Run("rclick " + Host.Find("second", null, true));
+        Host.Click("Move up");
+        Assert.Equal("# second\n- prefab: Wood\n  type: create\n\n# first\n- prefab: Boar\n  type: create\n", File.ReadAllText(file));
+    }
 }

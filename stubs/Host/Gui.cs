@@ -240,7 +240,8 @@ namespace UnityEngine
             switch (e.type)
             {
                 case EventType.MouseDown:
-                    if (enabled && MouseIn(r)) { GUIUtility.hotControl = id; e.Use(); }
+                    // A button takes the left mouse button only; a right click is left to the code around it.
+                    if (enabled && e.button == 0 && MouseIn(r)) { GUIUtility.hotControl = id; e.Use(); }
                     break;
                 case EventType.MouseUp:
                     if (GUIUtility.hotControl == id)

@@ -1,0 +1,22 @@
+namespace EWPForDummies.Tests;
+
+public class UpgradeTests
+{
+    [Fact]
+    public void FixItShowsBeforeAndAfterAndReplaceItRewritesTheLine()
+    {
+        Host.Start();
+        string file = Path.Combine(Host.Scripts, "expand_prefabs_old.yaml");
+        File.WriteAllText(file, "- prefab: Boar\n  type: damage\n");
+        Host.Open();
+        Host.Click("Check scripts");
+        Host.Click("Read files again");
+        Host.Click("old ");
+        Host.Click("Fix it");
+        var screen = Host.Screen();
+        Assert.Contains("{- prefab: Boar /   type: damage / }", screen);
+        Assert.Contains("{- prefab: Boar /   type: state, damage / }", screen);
+        Host.Click("Replace it");
+        Assert.Equal("- prefab: Boar\n  type: state, damage\n", File.ReadAllText(file));
+    }
+}
