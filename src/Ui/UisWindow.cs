@@ -392,7 +392,8 @@ namespace UIScriptingForEWP.Ui
             RecheckEdit();
         }
 
-        static KeyValuePair<string, FileReport> FileReportOf(Checked c) => new KeyValuePair<string, FileReport>(c.File.Name, c.Report);
+        // Keyed by the short name, as OpenLink finds a link's file again.
+        static KeyValuePair<string, FileReport> FileReportOf(Checked c) => new KeyValuePair<string, FileReport>(ShortFile(c.File.Name), c.Report);
         static bool IsGroupRef(DataRef r) => r.Group;
         static bool HoldsRef(Checked c, DataRef r) => r.File == c.File.Name;
         // In a prefab field or as <name> in a value: DataTools.Mentions knows both forms.

@@ -1,0 +1,49 @@
+namespace EWPForDummies.Tests;
+
+/// <summary>Work on a server file from its Check card: as text, by its poke links, and copied in.</summary>
+public class ServerFileTests
+{
+    const string Poker = "# poker\n- prefab: Boar\n  type: create\n  poke:\n  - prefab: Wood\n    pars: hello\n\n# poked\n- prefab: Wood\n  type: poke\n  exec:\n  - command: say hi\n";
+
+    static string Show(string name, string yaml)
+    {
+        Host.Start();
+        File.WriteAllText(Path.Combine(Host.Scripts, "expand_prefabs_" + name + ".yaml"), yaml);
+        Host.Open();
+        Host.Click("Check scripts");
+        Host.Click("Read files again");
+        Host.Click(name + " ");
+        return Path.Combine(Host.Scripts, "expand_prefabs_" + name + ".yaml");
+    }
+
+    [Fact]
+    public void AWholeFileEditedAsTextIsSavedInPlace()
+    {
+        string file = Show("astext", Poker);
+        Host.Click("Edit in text");
+        Host.Run($"type {Host.Find("# poker")} {Poker.Replace("hello", "bye").Replace("\n", "\\n")}");
+        Host.Click("Save in place");
+        Assert.Equal(Poker.Replace("hello", "bye"), File.ReadAllText(file));
+    }
+
+    [Fact]
+    public void APokeLinkOpensTheOtherSection()
+    {
+        Show("links", Poker);
+        var screen = Host.Screen();
+        Assert.Contains("Pokes:  ", screen);
+        Assert.Contains("Poked by:  ", screen);
+        Host.Click("links Script 2");
+        Assert.Contains("Editing 'poked' in links.", Host.Screen());
+    }
+
+    [Fact]
+    public void AServerFileIsCopiedIntoMyScripts()
+    {
+        Show("imp", "# one\n- prefab: Boar\n  type: create\n\n# two\n- prefab: Wood\n  type: destroy\n");
+        Host.Click("Copy whole file into my scripts");
+        string mine = File.ReadAllText(Path.Combine(Host.Scripts, "expand_prefabs_EWPForDummies.yaml"));
+        Assert.Matches(@"# UIS:\w+ one\n# UISDATA:\S+\n- prefab: Boar\n  type: create", mine);
+        Assert.Matches(@"# UIS:\w+ two\n# UISDATA:\S+\n- prefab: Wood\n  type: destroy", mine);
+    }
+}
