@@ -47,8 +47,7 @@ public class AdminTests
             var answer = new ZPackage();
             answer.Write(10); answer.Write(false); answer.Write("1.64.0");
             ZRoutedRpc.instance.Receive(1, "EWPFD_File", answer);
-            Host.Open();
-            Host.Click("Write", true);
+            Host.Write("Scripts");
             Host.Click("+ New script");
             var screen = Host.Screen();
             Assert.Contains("You are not an admin on this server", screen);

@@ -7,8 +7,7 @@ public class HintTests
     [Fact]
     public void AHoveredControlShowsItsHintAndAnotherPlaceDoesNot()
     {
-        Host.Open();
-        Host.Click("Write", true);
+        Host.Write("Scripts");
         var newScript = StandIn.Screen.Controls[Host.Find("+ New script")];
         StandIn.Engine.Mouse = newScript.center;
         Assert.Contains("A new script is a new yaml file.", Host.Screen());

@@ -35,17 +35,23 @@ internal static class Host
     public static string Run(params string[] lines) => string.Concat(lines.Select(StandIn.Engine.Command));
     public static string Screen() => Run("screen");
 
-    /// <summary>The number of the first control on the screen whose text holds the given text.</summary>
-    public static int Find(string text, string screen = null, bool exact = false)
+    /// <summary>The number of the first control (a button, a drag region or slider, or else a text field) on the screen whose text holds the given text.</summary>
+    public static int Find(string text, string screen = null, bool exact = false, bool field = false)
     {
-        foreach (Match m in Regex.Matches(screen ?? Screen(), @"(\d+)-?(?:\[([^\]]*)\]|\{([^}]*)\}|<([^>]*)>)"))
+        foreach (Match m in Regex.Matches(screen ?? Screen(), field ? @"(\d+)-?\{([^}]*)\}" : @"(\d+)-?(?:\[([^\]]*)\]|<([^>]*)>)"))
         {
-            string t = m.Groups[2].Value + m.Groups[3].Value + m.Groups[4].Value;
+            string t = m.Groups[2].Value + m.Groups[3].Value;
             if (exact ? t.Trim() == text : t.Contains(text)) return int.Parse(m.Groups[1].Value);
         }
         throw new Xunit.Sdk.XunitException($"'{text}' is not on the screen:\n{StandIn.Screen.Render()}");
     }
     public static void Click(string text, bool exact = false) => Run("click " + Find(text, null, exact));
+    /// <summary>Clicks the last button with that text: the one in a popup drawn over the window.</summary>
+    public static void ClickLast(string text)
+    {
+        var screen = Screen();
+        Run("click " + Regex.Matches(screen, @"(\d+)\[" + Regex.Escape(text) + @"\]").Last().Groups[1].Value);
+    }
     /// <summary>Types into the first text field after the given text on the screen.</summary>
     public static void Type(string after, string text)
     {
@@ -56,10 +62,28 @@ internal static class Host
         Run($"type {m.Groups[1].Value} {text}");
     }
 
+    /// <summary>The Write tab in one of its modes: Scripts, Data, Groups or Keys.</summary>
+    public static void Write(string mode)
+    {
+        Open();
+        Click("Write", true);
+        Click(mode, true);
+    }
+    /// <summary>Opens a folded list row ("&gt;  name") and leaves an open one ("▼  name") as it is.</summary>
+    public static void Expand(string name)
+    {
+        if (Screen().Contains("[>  " + name)) Click(">  " + name);
+    }
+
+    /// <summary>Opens a fresh window: the one a test before left is closed and replaced.</summary>
     public static void Open()
     {
         Start();
-        if (!UIScriptingForEWP.Ui.UisWindow.IsOpen) Run("key F12 ctrl");
+        Close();
+        var go = UIScriptingForEWP.Plugin.Instance.gameObject;
+        UnityEngine.Object.Destroy(go.GetComponent<UIScriptingForEWP.Ui.UisWindow>());
+        go.AddComponent<UIScriptingForEWP.Ui.UisWindow>();
+        Run("key F12 ctrl");
     }
     public static void Close()
     {

@@ -21,7 +21,7 @@ public class ServerFileTests
     {
         string file = Show("astext", Poker);
         Host.Click("Edit in text");
-        Host.Run($"type {Host.Find("# poker")} {Poker.Replace("hello", "bye").Replace("\n", "\\n")}");
+        Host.Run($"type {Host.Find("# poker", field: true)} {Poker.Replace("hello", "bye").Replace("\n", "\\n")}");
         Host.Click("Save in place");
         Assert.Equal(Poker.Replace("hello", "bye"), File.ReadAllText(file));
     }

@@ -51,7 +51,7 @@ public class WindowTests
         Assert.True(Plugin.Opacity.Value < 1f);
         float savedX = Plugin.WinX.Value;
         Assert.NotEqual(x, savedX);
-        Host.Open();
+        Host.Run("key F12 ctrl");
         Host.Close();
         Assert.Equal(savedX, Plugin.WinX.Value);
         Plugin.Opacity.Value = 1f;

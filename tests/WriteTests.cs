@@ -7,8 +7,7 @@ public class WriteTests
     [Fact]
     public void GuidedNewScriptIsSavedIntoAFileEwpReads()
     {
-        Host.Open();
-        Host.Click("Write", true);
+        Host.Write("Scripts");
         Host.Click("+ New script");
         Host.Type("expand_prefabs_", "guided");
         Host.Click("click to pick...");
@@ -28,7 +27,7 @@ public class WriteTests
     {
         Host.Start();
         string file = Path.Combine(Host.Scripts, "expand_prefabs_edit.yaml");
-        File.WriteAllText(file, "- prefab: Boar\n  type: create\n  spawn:\n  - prefab: Wood\n");
+        File.WriteAllText(file, "- prefab: wood_wall\n  type: create\n  spawn:\n  - prefab: Wood\n");
         Host.Open();
         Host.Click("Check scripts");
         Host.Click("Read files again");
@@ -36,7 +35,7 @@ public class WriteTests
         Host.Click("Edit in writer");
         Host.Click("Switch to chance");
         Host.Click("Save script");
-        Assert.Equal("# Imported script\n- prefab: Boar\n  type: create\n  chance: 0.5\n  spawn:\n  - prefab: Wood\n", File.ReadAllText(file));
+        Assert.Equal("# Imported script\n- prefab: wood_wall\n  type: create\n  chance: 0.5\n  spawn:\n  - prefab: Wood\n", File.ReadAllText(file));
         Host.Click("+ New section");
         Host.Click("click to pick...");
         Host.Type("prefab ", "Wood");
@@ -50,8 +49,7 @@ public class WriteTests
     [Fact]
     public void ATemplateFillsTheEditor()
     {
-        Host.Open();
-        Host.Click("Write", true);
+        Host.Write("Scripts");
         Host.Click("New", true);
         Host.Click("Replace a prefab");
         Assert.Contains("- prefab: Boar /   type: create /   swap: /   - prefab: Wolf", Host.Screen());

@@ -188,6 +188,8 @@ namespace UIScriptingForEWP.Ui
             // The script has just been loaded, so there is nothing unsaved yet.
             _dirty = false;
             _tab = 0;
+            // The script pane, even when the Write tab was left on data, groups or keys.
+            _leftMode = 0;
             _scriptFile = c.File.Name;
             _newScript = false;
             Recheck();

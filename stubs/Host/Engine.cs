@@ -108,9 +108,11 @@ namespace StandIn
                     Input.Held.Clear();
                     return "";
                 case "config":
-                    var dot = p[1].LastIndexOf('.');
-                    if (!BepInEx.Configuration.ConfigFile.Set(p[1].Substring(0, dot), p[1].Substring(dot + 1), p.Length > 2 ? p[2] : ""))
-                        return "no setting " + p[1] + "\n";
+                    // "config Section.Key value": a key may hold spaces, the value is the last word.
+                    string rest = line.Trim().Substring(7).Trim();
+                    int dot = rest.IndexOf('.'), sp = rest.LastIndexOf(' ');
+                    if (dot < 0 || sp < dot || !BepInEx.Configuration.ConfigFile.Set(rest.Substring(0, dot), rest.Substring(dot + 1, sp - dot - 1), rest.Substring(sp + 1)))
+                        return "no setting " + rest + "\n";
                     Frame();
                     return "";
                 case "quit": return "";
@@ -121,7 +123,9 @@ namespace StandIn
             if (at != null) r = new Rect(float.Parse(at[0], CultureInfo.InvariantCulture), float.Parse(at[1], CultureInfo.InvariantCulture), 0, 0);
             else if (p.Length < 2 || !int.TryParse(p[1], out int n) || !Screen.Controls.TryGetValue(n, out r))
                 return "no control " + (p.Length > 1 ? p[1] : "") + " on the last screen\n";
+            // The mouse moves there first, and a frame runs, as a hand moves before it clicks.
             Mouse = r.center;
+            Frame();
             switch (p[0])
             {
                 case "click":
@@ -156,19 +160,20 @@ namespace StandIn
     public static class Screen
     {
         sealed class Item { public ItemKind kind; public string text; public Rect rect; public int window; public bool enabled; }
-        static List<Item> s_items = new List<Item>(), s_next = new List<Item>();
-        static readonly Dictionary<int, (string title, Rect rect)> s_windows = new Dictionary<int, (string, Rect)>(), s_nextWin = new Dictionary<int, (string, Rect)>();
+        static List<Item> s_next = new List<Item>();
+        static readonly Dictionary<int, (string title, Rect rect)> s_nextWin = new Dictionary<int, (string, Rect)>();
         static readonly Stack<int> s_win = new Stack<int>();
         /// <summary>The numbered controls of the last screen printed: their visible rects.</summary>
         public static readonly Dictionary<int, Rect> Controls = new Dictionary<int, Rect>();
 
         internal static void Begin()
         {
-            s_items = s_next; s_next = new List<Item>();
-            s_windows.Clear(); foreach (var kv in s_nextWin) s_windows[kv.Key] = kv.Value; s_nextWin.Clear();
+            s_next = new List<Item>();
+            s_nextWin.Clear();
             s_win.Clear();
         }
-        internal static Rect WindowRect(int id) => s_windows.TryGetValue(id, out var w) ? w.rect : (s_nextWin.TryGetValue(id, out w) ? w.rect : default);
+        // Where the window was at the last Repaint.
+        internal static Rect WindowRect(int id) => s_nextWin.TryGetValue(id, out var w) ? w.rect : default;
         internal static bool HasWindow(int id) => s_nextWin.ContainsKey(id);
         internal static void Window(int id, string title, Rect r)
         {
@@ -187,7 +192,7 @@ namespace StandIn
         /// <summary>The screen as text: a header per window (back to front), then rows top to bottom.</summary>
         public static string Render()
         {
-            var items = s_next.Count > 0 ? s_next : s_items;
+            var items = s_next;
             var z = Engine.s_z;
             Controls.Clear();
             var sb = new StringBuilder();
@@ -197,7 +202,7 @@ namespace StandIn
                 var mine = items.Where(i => i.window == w).OrderBy(i => Math.Round(i.rect.y)).ThenBy(i => i.rect.x).ToList();
                 if (w >= 0)
                 {
-                    if (!s_nextWin.TryGetValue(w, out var win) && !s_windows.TryGetValue(w, out win)) continue;
+                    if (!s_nextWin.TryGetValue(w, out var win)) continue;
                     sb.Append("== window ").Append(w).Append(string.IsNullOrEmpty(win.title) ? "" : " " + win.title).Append(" ==\n");
                 }
                 float rowY = float.MinValue;

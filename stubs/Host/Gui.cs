@@ -232,6 +232,7 @@ namespace UnityEngine
             if (e.type == EventType.Repaint) StandIn.Screen.Add(StandIn.ItemKind.Drag, "drag", r, 0);
         }
 
+        static Rect s_hotRect;
         public static bool Button(Rect r, string text, GUIStyle style) => Button(r, new GUIContent(text), style);
         public static bool Button(Rect r, GUIContent c, GUIStyle style)
         {
@@ -241,10 +242,12 @@ namespace UnityEngine
             {
                 case EventType.MouseDown:
                     // A button takes the left mouse button only; a right click is left to the code around it.
-                    if (enabled && e.button == 0 && MouseIn(r)) { GUIUtility.hotControl = id; e.Use(); }
+                    if (enabled && e.button == 0 && MouseIn(r)) { GUIUtility.hotControl = id; s_hotRect = GUIUtility.GUIToScreenRect(r); e.Use(); }
                     break;
                 case EventType.MouseUp:
-                    if (GUIUtility.hotControl == id)
+                    // Known by its place too, as control ids can shift when a press changed what
+                    // is drawn before the button.
+                    if (GUIUtility.hotControl == id || (GUIUtility.hotControl != 0 && GUIUtility.GUIToScreenRect(r) == s_hotRect))
                     {
                         GUIUtility.hotControl = 0; e.Use();
                         if (MouseIn(r)) { changed = true; return true; }
