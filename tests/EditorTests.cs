@@ -1,0 +1,50 @@
+using UIScriptingForEWP;
+
+namespace EWPForDummies.Tests;
+
+/// <summary>The writer's helpers: parameter help, where the preview sits, and the search.</summary>
+public class EditorTests
+{
+    static void Loot()
+    {
+        Host.Write("Scripts");
+        Host.Click("New", true);
+        Host.Click("Drop extra loot");
+    }
+
+    [Fact]
+    public void ParameterHelpExplainsAndListsTheParameters()
+    {
+        Loot();
+        Host.Click("What are parameters?");
+        Assert.Contains("<par0> is the 1st word", Host.Screen());
+        Host.Click("+ par");
+        Assert.Contains("[<par>   empty: this trigger has no parameters]", Host.Screen());
+    }
+
+    [Fact]
+    public void ThePreviewFloatsInAPanelOfItsOwn()
+    {
+        Loot();
+        Assert.Contains("What Save writes, exactly.", Host.Screen().Split("== window 21990")[0]);
+        Host.Run("config Layout.Preview place Floating");
+        var floating = Host.Screen().Split("== window 21990 ==");
+        Assert.Equal(2, floating.Length);
+        Assert.Contains("- prefab: Troll", floating[1]);
+        Plugin.PreviewPlace.Value = "Auto";
+    }
+
+    [Fact]
+    public void TheSearchNarrowsTheLeftList()
+    {
+        Host.Start();
+        File.WriteAllText(Path.Combine(Host.Scripts, "expand_prefabs_findme.yaml"), "- prefab: Boar\n  type: create\n");
+        File.WriteAllText(Path.Combine(Host.Scripts, "expand_prefabs_other.yaml"), "- prefab: Wood\n  type: create\n");
+        Host.Write("Scripts");
+        Assert.Contains("other  (1)", Host.Screen());
+        Host.Type("", "findme");
+        var screen = Host.Screen();
+        Assert.Contains("findme  (1)", screen);
+        Assert.DoesNotContain("other  (1)", screen);
+    }
+}
