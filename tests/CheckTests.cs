@@ -15,6 +15,7 @@ public class CheckTests
     [Fact]
     public void ListsServerFilesAndReportsAMisspeltKey()
     {
+        Host.Start();
         var screen = CheckTab("expand_prefabs_check.yaml", "- prefab: Boar\n  type: create\n  pokee: x\n");
         Assert.Contains("'pokee' is not a setting Expand World Prefabs knows", screen);
         Assert.Contains("Rename it to 'poke'", screen);

@@ -7,6 +7,7 @@ public class DataTests
     [Fact]
     public void ADataEntryIsSavedFromATemplateAndDeletedAfterAConfirm()
     {
+        Host.Start();
         Host.Write("Data");
         Host.Click("Creature level / stars");
         Host.Click("Save *");

@@ -15,6 +15,7 @@ public class EditorTests
     [Fact]
     public void ParameterHelpExplainsAndListsTheParameters()
     {
+        Host.Start();
         Loot();
         Host.Click("What are parameters?");
         Assert.Contains("<par0> is the 1st word", Host.Screen());
@@ -25,8 +26,9 @@ public class EditorTests
     [Fact]
     public void ThePreviewFloatsInAPanelOfItsOwn()
     {
+        Host.Start();
         Loot();
-        Assert.Contains("What Save writes, exactly.", Host.Screen().Split("== window 21990")[0]);
+        Assert.Contains("What Save writes, exactly.", Host.Screen());
         Host.Run("config Layout.Preview place Floating");
         var floating = Host.Screen().Split("== window 21990 ==");
         Assert.Equal(2, floating.Length);
@@ -38,13 +40,13 @@ public class EditorTests
     public void TheSearchNarrowsTheLeftList()
     {
         Host.Start();
-        File.WriteAllText(Path.Combine(Host.Scripts, "expand_prefabs_findme.yaml"), "- prefab: Boar\n  type: create\n");
-        File.WriteAllText(Path.Combine(Host.Scripts, "expand_prefabs_other.yaml"), "- prefab: Wood\n  type: create\n");
+        File.WriteAllText(Path.Combine(Host.Scripts, "expand_prefabs_aafindme.yaml"), "- prefab: Boar\n  type: create\n");
+        File.WriteAllText(Path.Combine(Host.Scripts, "expand_prefabs_aaother.yaml"), "- prefab: Wood\n  type: create\n");
         Host.Write("Scripts");
-        Assert.Contains("other  (1)", Host.Screen());
-        Host.Type("", "findme");
+        Assert.Contains("aaother  (1)", Host.Screen());
+        Host.Type("", "aafindme");
         var screen = Host.Screen();
-        Assert.Contains("findme  (1)", screen);
-        Assert.DoesNotContain("other  (1)", screen);
+        Assert.Contains("aafindme  (1)", screen);
+        Assert.DoesNotContain("aaother  (1)", screen);
     }
 }

@@ -7,6 +7,7 @@ public class HintTests
     [Fact]
     public void AHoveredControlShowsItsHintAndAnotherPlaceDoesNot()
     {
+        Host.Start();
         Host.Write("Scripts");
         var newScript = StandIn.Screen.Controls[Host.Find("+ New script")];
         StandIn.Engine.Mouse = newScript.center;

@@ -20,9 +20,14 @@ internal static class Host
         public void Dispose() { }
     }
 
+    /// <summary>Starts the host once; each later call begins a test with no script files.</summary>
     public static void Start()
     {
-        if (s_started) return;
+        if (s_started)
+        {
+            foreach (var f in Directory.GetFiles(Scripts, "*.yaml", SearchOption.AllDirectories)) File.Delete(f);
+            return;
+        }
         s_started = true;
         if (Directory.Exists(Root)) Directory.Delete(Root, true);
         Directory.CreateDirectory(Path.Combine(Root, "config", "expand_world"));
@@ -78,12 +83,13 @@ internal static class Host
     /// <summary>Opens a fresh window: the one a test before left is closed and replaced.</summary>
     public static void Open()
     {
-        Start();
+        if (!s_started) Start();
         Close();
         var go = UIScriptingForEWP.Plugin.Instance.gameObject;
         UnityEngine.Object.Destroy(go.GetComponent<UIScriptingForEWP.Ui.UisWindow>());
         go.AddComponent<UIScriptingForEWP.Ui.UisWindow>();
         Run("key F12 ctrl");
+        UIScriptingForEWP.Net.Rpc.RequestCheck();
     }
     public static void Close()
     {

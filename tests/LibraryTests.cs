@@ -8,6 +8,7 @@ public class LibraryTests
     [Fact]
     public void AValueGroupIsSavedFromATemplate()
     {
+        Host.Start();
         Host.Write("Groups");
         Host.Click("Ores");
         Host.Click("Save *");

@@ -19,6 +19,7 @@ public class ServerFileTests
     [Fact]
     public void AWholeFileEditedAsTextIsSavedInPlace()
     {
+        Host.Start();
         string file = Show("astext", Poker);
         Host.Click("Edit in text");
         Host.Run($"type {Host.Find("# poker", field: true)} {Poker.Replace("hello", "bye").Replace("\n", "\\n")}");
@@ -29,6 +30,7 @@ public class ServerFileTests
     [Fact]
     public void APokeLinkOpensTheOtherSection()
     {
+        Host.Start();
         Show("links", Poker);
         var screen = Host.Screen();
         Assert.Contains("Pokes:  ", screen);
@@ -40,6 +42,7 @@ public class ServerFileTests
     [Fact]
     public void AServerFileIsCopiedIntoMyScripts()
     {
+        Host.Start();
         Show("imp", "# one\n- prefab: Boar\n  type: create\n\n# two\n- prefab: Wood\n  type: destroy\n");
         Host.Click("Copy whole file into my scripts");
         string mine = File.ReadAllText(Path.Combine(Host.Scripts, "expand_prefabs_EWPForDummies.yaml"));

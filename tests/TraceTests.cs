@@ -5,6 +5,7 @@ public class TraceTests
     [Fact]
     public void TestingASectionSpawnsItsPrefabAndShowsTheTrace()
     {
+        Host.Start();
         Host.Open();
         File.WriteAllText(Path.Combine(Host.Scripts, "expand_prefabs_trace.yaml"), "- prefab: Beech1\n  type: create\n");
         Host.Run("wait 1.5");
@@ -20,6 +21,7 @@ public class TraceTests
     [Fact]
     public void LiveTraceShowsScriptsTheWorldRanUntilCleared()
     {
+        Host.Start();
         Host.Open();
         File.WriteAllText(Path.Combine(Host.Scripts, "expand_prefabs_live.yaml"), "- prefab: Pickable_Mushroom\n  type: destroy\n");
         Host.Run("wait 1.5");

@@ -9,6 +9,7 @@ public class WindowTests
     [Fact]
     public void OpenBlocksTheGameAndClosesByXEscOrLeaving()
     {
+        Host.Start();
         Host.Open();
         var me = Player.m_localPlayer;
         float walked = me.Walked;
@@ -42,6 +43,7 @@ public class WindowTests
     [Fact]
     public void DraggedHeaderAndOpacityAreKeptForTheNextOpen()
     {
+        Host.Start();
         Host.Open();
         float x = Plugin.WinX.Value;
         Host.Run($"drag {Host.Find("drag")} -40 -20");

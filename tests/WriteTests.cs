@@ -7,6 +7,7 @@ public class WriteTests
     [Fact]
     public void GuidedNewScriptIsSavedIntoAFileEwpReads()
     {
+        Host.Start();
         Host.Write("Scripts");
         Host.Click("+ New script");
         Host.Type("expand_prefabs_", "guided");
@@ -49,6 +50,7 @@ public class WriteTests
     [Fact]
     public void ATemplateFillsTheEditor()
     {
+        Host.Start();
         Host.Write("Scripts");
         Host.Click("New", true);
         Host.Click("Replace a prefab");
