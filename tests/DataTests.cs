@@ -19,4 +19,22 @@ public class DataTests
         Host.ClickLast("Delete");
         Assert.DoesNotContain("two_stars", File.ReadAllText(MyData));
     }
+
+    [Fact]
+    public void ANewDataPresetFromADataFieldIsSavedAndFillsTheField()
+    {
+        Host.Start();
+        Host.Write("Scripts");
+        Host.Click("New", true);
+        Host.Click("Change a creature when it spawns");
+        Host.Run($"scroll {Host.Find("true")} 3");
+        Host.Run($"click {Host.Find("int, level, 2")}");
+        Host.Run($"type {Host.Find("int, level, 2", exact: true, field: true)}");
+        Host.Click("New data preset...");
+        Assert.Contains("New data entry", Host.Screen());
+        Host.Click("Save data entry");
+        string saved = System.Text.RegularExpressions.Regex.Match(File.ReadAllText(MyData), @"- name: (my_data_\d+)").Groups[1].Value;
+        Assert.NotEmpty(saved);
+        Assert.Contains("data: " + saved, Host.Screen());
+    }
 }

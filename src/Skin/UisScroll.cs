@@ -29,9 +29,11 @@ namespace UIScriptingForEWP.Skin
             if (Ui.SearchDropdown.AnyOpen && Ui.SearchDropdown.AreaContains(GUIUtility.GUIToScreenPoint(e.mousePosition))) return; // the open dropdown handles its own wheel
             // Only ids prefixed with "window/" take part. The smallest containing rect wins, so an
             // inner view beats its parent. The rects come from the last Repaint, so a view that
-            // has not been drawn yet cannot be picked.
-            foreach (var kv in s_rects)
-                if (kv.Key.StartsWith(window + "/") && kv.Value.Contains(e.mousePosition) && kv.Value.width * kv.Value.height < best)
+            // has not been drawn yet cannot be picked. Screen rects, because each view's own rect
+            // is in the coordinates of the area it sits in, not of this window.
+            Vector2 m = GUIUtility.GUIToScreenPoint(e.mousePosition);
+            foreach (var kv in s_screen)
+                if (kv.Key.StartsWith(window + "/") && kv.Value.Contains(m) && kv.Value.width * kv.Value.height < best)
                 { best = kv.Value.width * kv.Value.height; s_target = kv.Key; }
         }
 
