@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace UIScriptingForEWP.Skin
@@ -13,6 +14,7 @@ namespace UIScriptingForEWP.Skin
         private static readonly Dictionary<string, Rect> s_rects = new Dictionary<string, Rect>();
         private static readonly List<string> s_stack = new List<string>();
         private static readonly Dictionary<string, Rect> s_screen = new Dictionary<string, Rect>();
+        private static readonly HashSet<string> s_seen = new HashSet<string>();
         private static string s_target;
 
         /// <summary>Call at the body start each frame: on a wheel event, resolve the
@@ -22,6 +24,11 @@ namespace UIScriptingForEWP.Skin
             // The nesting stack is reset on every event, so Pick must run before any Begin in the
             // window body.
             var e = Event.current; s_stack.Clear();
+            // A view that the last Repaint did not draw (another tab, a closed list) is dropped,
+            // so it can't keep taking the wheel.
+            if (e.type == EventType.Repaint)
+                foreach (var id in s_screen.Keys.Where(k => k.StartsWith(window + "/")).ToList())
+                    if (!s_seen.Remove(id)) { s_rects.Remove(id); s_screen.Remove(id); }
             if (e.type != EventType.ScrollWheel) return;
             s_target = null;
             float best = float.MaxValue;
@@ -67,6 +74,7 @@ namespace UIScriptingForEWP.Skin
                 var r = SafeRect.Last();
                 s_rects[id] = r;
                 s_screen[id] = GUIUtility.GUIToScreenRect(r);
+                s_seen.Add(id);
             }
         }
 
