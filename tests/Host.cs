@@ -67,6 +67,18 @@ internal static class Host
         Run($"type {m.Groups[1].Value} {text}");
     }
 
+    /// <summary>Writes a server file and opens its report on the Check tab; gives the file's path.</summary>
+    public static string ShowFile(string file, string yaml)
+    {
+        string path = Path.Combine(Scripts, file);
+        File.WriteAllText(path, yaml);
+        Open();
+        Click("Check scripts");
+        Click("Read files again");
+        Click(Path.GetFileNameWithoutExtension(file).Replace("expand_prefabs_", "").Replace("expand_data_", "") + " ");
+        return path;
+    }
+
     /// <summary>The Write tab in one of its modes: Scripts, Data, Groups or Keys.</summary>
     public static void Write(string mode)
     {

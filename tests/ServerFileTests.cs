@@ -5,22 +5,11 @@ public class ServerFileTests
 {
     const string Poker = "# poker\n- prefab: Boar\n  type: create\n  poke:\n  - prefab: Wood\n    pars: hello\n\n# poked\n- prefab: Wood\n  type: poke\n  exec:\n  - command: say hi\n";
 
-    static string Show(string name, string yaml)
-    {
-        Host.Start();
-        File.WriteAllText(Path.Combine(Host.Scripts, "expand_prefabs_" + name + ".yaml"), yaml);
-        Host.Open();
-        Host.Click("Check scripts");
-        Host.Click("Read files again");
-        Host.Click(name + " ");
-        return Path.Combine(Host.Scripts, "expand_prefabs_" + name + ".yaml");
-    }
-
     [Fact]
     public void AWholeFileEditedAsTextIsSavedInPlace()
     {
         Host.Start();
-        string file = Show("astext", Poker);
+        string file = Host.ShowFile("expand_prefabs_astext.yaml", Poker);
         Host.Click("Edit in text");
         Host.Run($"type {Host.Find("# poker", field: true)} {Poker.Replace("hello", "bye").Replace("\n", "\\n")}");
         Host.Click("Save in place");
@@ -31,7 +20,7 @@ public class ServerFileTests
     public void APokeLinkOpensTheOtherSection()
     {
         Host.Start();
-        Show("links", Poker);
+        Host.ShowFile("expand_prefabs_links.yaml", Poker);
         var screen = Host.Screen();
         Assert.Contains("Pokes:  ", screen);
         Assert.Contains("Poked by:  ", screen);
@@ -43,7 +32,7 @@ public class ServerFileTests
     public void AServerFileIsCopiedIntoMyScripts()
     {
         Host.Start();
-        Show("imp", "# one\n- prefab: Boar\n  type: create\n\n# two\n- prefab: Wood\n  type: destroy\n");
+        Host.ShowFile("expand_prefabs_imp.yaml", "# one\n- prefab: Boar\n  type: create\n\n# two\n- prefab: Wood\n  type: destroy\n");
         Host.Click("Copy whole file into my scripts");
         string mine = File.ReadAllText(Path.Combine(Host.Scripts, "expand_prefabs_EWPForDummies.yaml"));
         Assert.Matches(@"# UIS:\w+ one\n# UISDATA:\S+\n- prefab: Boar\n  type: create", mine);

@@ -6,12 +6,8 @@ public class TraceTests
     public void TestingASectionSpawnsItsPrefabAndShowsTheTrace()
     {
         Host.Start();
-        Host.Open();
-        File.WriteAllText(Path.Combine(Host.Scripts, "expand_prefabs_trace.yaml"), "- prefab: Beech1\n  type: create\n");
+        Host.ShowFile("expand_prefabs_trace.yaml", "- prefab: Beech1\n  type: create\n");
         Host.Run("wait 1.5");
-        Host.Click("Check scripts");
-        Host.Click("Read files again");
-        Host.Click("trace ");
         Host.Click("Test this section");
         Host.Run("wait 2");
         Assert.Contains("ran: script [Beech1 | create] on Beech1", Host.Screen());

@@ -6,12 +6,7 @@ public class UpgradeTests
     public void FixItShowsBeforeAndAfterAndReplaceItRewritesTheLine()
     {
         Host.Start();
-        string file = Path.Combine(Host.Scripts, "expand_prefabs_old.yaml");
-        File.WriteAllText(file, "- prefab: Boar\n  type: damage\n");
-        Host.Open();
-        Host.Click("Check scripts");
-        Host.Click("Read files again");
-        Host.Click("old ");
+        string file = Host.ShowFile("expand_prefabs_old.yaml", "- prefab: Boar\n  type: damage\n");
         Host.Click("Fix it");
         var screen = Host.Screen();
         Assert.Contains("{- prefab: Boar /   type: damage / }", screen);

@@ -27,12 +27,7 @@ public class WriteTests
     public void AnExistingSectionIsEditedInPlaceAndANewSectionAdded()
     {
         Host.Start();
-        string file = Path.Combine(Host.Scripts, "expand_prefabs_edit.yaml");
-        File.WriteAllText(file, "- prefab: wood_wall\n  type: create\n  spawn:\n  - prefab: Wood\n");
-        Host.Open();
-        Host.Click("Check scripts");
-        Host.Click("Read files again");
-        Host.Click("edit ");
+        string file = Host.ShowFile("expand_prefabs_edit.yaml", "- prefab: wood_wall\n  type: create\n  spawn:\n  - prefab: Wood\n");
         Host.Click("Edit in writer");
         Host.Click("Switch to chance");
         Host.Click("Save script");
@@ -61,12 +56,7 @@ public class WriteTests
     public void TheSectionMenuMovesASectionUp()
     {
         Host.Start();
-        string file = Path.Combine(Host.Scripts, "expand_prefabs_menu.yaml");
-        File.WriteAllText(file, "# first\n- prefab: Boar\n  type: create\n\n# second\n- prefab: Wood\n  type: create\n");
-        Host.Open();
-        Host.Click("Check scripts");
-        Host.Click("Read files again");
-        Host.Click("menu ");
+        string file = Host.ShowFile("expand_prefabs_menu.yaml", "# first\n- prefab: Boar\n  type: create\n\n# second\n- prefab: Wood\n  type: create\n");
         Host.Click("Edit in writer");
         Host.Run("rclick " + Host.Find("second", null, true));
         Host.Click("Move up");
