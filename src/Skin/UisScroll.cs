@@ -11,7 +11,6 @@ namespace UIScriptingForEWP.Skin
     internal static class UisScroll
     {
         public const float PxPerNotch = 120f;
-        private static readonly Dictionary<string, Rect> s_rects = new Dictionary<string, Rect>();
         private static readonly List<string> s_stack = new List<string>();
         private static readonly Dictionary<string, Rect> s_screen = new Dictionary<string, Rect>();
         private static readonly HashSet<string> s_seen = new HashSet<string>();
@@ -28,7 +27,7 @@ namespace UIScriptingForEWP.Skin
             // so it can't keep taking the wheel.
             if (e.type == EventType.Repaint)
                 foreach (var id in s_screen.Keys.Where(k => k.StartsWith(window + "/")).ToList())
-                    if (!s_seen.Remove(id)) { s_rects.Remove(id); s_screen.Remove(id); }
+                    if (!s_seen.Remove(id)) s_screen.Remove(id);
             if (e.type != EventType.ScrollWheel) return;
             s_target = null;
             float best = float.MaxValue;
@@ -67,13 +66,11 @@ namespace UIScriptingForEWP.Skin
         {
             GUILayout.EndScrollView();
             if (s_stack.Count > 0) s_stack.RemoveAt(s_stack.Count - 1);
-            // Rects are stored only on Repaint. The screen copy lets MouseInViewport compare
-            // points across nested clip groups.
+            // Rects are stored only on Repaint, in screen coordinates, so Pick and MouseInViewport
+            // compare points across nested clip groups.
             if (Event.current.type == EventType.Repaint)
             {
-                var r = SafeRect.Last();
-                s_rects[id] = r;
-                s_screen[id] = GUIUtility.GUIToScreenRect(r);
+                s_screen[id] = GUIUtility.GUIToScreenRect(SafeRect.Last());
                 s_seen.Add(id);
             }
         }
