@@ -24,6 +24,12 @@ public class WindowTests
         Host.Open();
         Host.Run("key Escape");
         Assert.False(UisWindow.IsOpen);
+        Host.Open();
+        StandIn.World.Leave();
+        Host.Run("wait 0.1");
+        Assert.False(UisWindow.IsOpen);
+        StandIn.World.Start();
+        Host.Run("wait 0.1");
     }
 
     [Fact]
