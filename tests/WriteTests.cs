@@ -4,6 +4,16 @@ namespace EWPForDummies.Tests;
 
 public class WriteTests
 {
+    /// <summary>The guide's first two steps: the object, then when the script runs.</summary>
+    static void PickObjectAndTrigger(string prefab, string trigger)
+    {
+        Host.Click("click to pick...");
+        Host.Type("prefab ", prefab);
+        Host.Click(prefab, true);
+        Host.Click("click to pick...");
+        Host.Click(trigger + "   when");
+    }
+
     [Fact]
     public void GuidedNewScriptIsSavedIntoAFileEwpReads()
     {
@@ -11,11 +21,7 @@ public class WriteTests
         Host.Write("Scripts");
         Host.Click("+ New script");
         Host.Type("expand_prefabs_", "guided");
-        Host.Click("click to pick...");
-        Host.Type("prefab ", "Boar");
-        Host.Click("Boar", true);
-        Host.Click("click to pick...");
-        Host.Click("create   when");
+        PickObjectAndTrigger("Boar", "create");
         Host.Click("Save script");
         Host.Run("wait 1.5");
         string file = Path.Combine(Host.Scripts, "expand_prefabs_guided.yaml");
@@ -33,11 +39,7 @@ public class WriteTests
         Host.Click("Save script");
         Assert.Equal("# Imported script\n- prefab: wood_wall\n  type: create\n  chance: 0.5\n  spawn:\n  - prefab: Wood\n", File.ReadAllText(file));
         Host.Click("+ New section");
-        Host.Click("click to pick...");
-        Host.Type("prefab ", "Wood");
-        Host.Click("Wood", true);
-        Host.Click("click to pick...");
-        Host.Click("destroy   when");
+        PickObjectAndTrigger("Wood", "destroy");
         Host.Click("Save script");
         Assert.EndsWith("  - prefab: Wood\n\n# Wood - destroy\n- prefab: Wood\n  type: destroy\n", File.ReadAllText(file));
     }
