@@ -346,11 +346,14 @@ namespace UnityEngine
             public RectOffset pad = new RectOffset();
             public readonly List<Entry> items = new List<Entry>();
             public Group content;      // a scroll view's inner group
-            public int cursor;
+            public int m_Cursor;
             public Vector2 pos;
         }
 
         static bool Layout => Event.current == null || Event.current.type == EventType.Layout;
+        // Unity's names for the group being filled and how far it is, which callers read by reflection.
+        internal sealed class LayoutCache { public Group topLevel; }
+        internal static LayoutCache current => new LayoutCache { topLevel = s_stack.Count > 0 ? s_stack.Peek() : null };
         // Each root (window, area, the top level) in the order it began this pass.
         internal static readonly Dictionary<object, List<Group>> Roots = new Dictionary<object, List<Group>>();
         internal static object Owner;
@@ -371,7 +374,7 @@ namespace UnityEngine
         {
             Group g;
             if (Layout) { g = new Group { rect = r, pad = style.padding }; MyRoots.Add(g); }
-            else { var roots = MyRoots; g = s_rootIndex < roots.Count ? roots[s_rootIndex] : new Group { rect = r }; g.cursor = 0; }
+            else { var roots = MyRoots; g = s_rootIndex < roots.Count ? roots[s_rootIndex] : new Group { rect = r }; g.m_Cursor = 0; }
             s_rootIndex++;
             s_stack.Push(g);
         }
@@ -396,8 +399,8 @@ namespace UnityEngine
         {
             var g = Top;
             if (Layout) { var e = make(); g.items.Add(e); return e; }
-            if (g.cursor < g.items.Count && g.items[g.cursor] is T t) { g.cursor++; return t; }
-            g.cursor++;
+            if (g.m_Cursor < g.items.Count && g.items[g.m_Cursor] is T t) { g.m_Cursor++; return t; }
+            g.m_Cursor++;
             return make();
         }
 
@@ -440,7 +443,7 @@ namespace UnityEngine
         internal static void BeginGroup(bool horizontal, GUIStyle s, GUILayoutOption[] o)
         {
             var g = Next(() => { var n = new Group { horizontal = horizontal, group = true, pad = s.padding }; Apply(n, o); return n; });
-            g.cursor = 0;
+            g.m_Cursor = 0;
             s_stack.Push(g);
         }
         internal static void EndGroup()
@@ -461,7 +464,7 @@ namespace UnityEngine
                 pos.x = 0;
             }
             g.pos = pos;
-            g.content.cursor = 0;
+            g.content.m_Cursor = 0;
             GUI.PushClip(g.rect, pos);
             s_stack.Push(g.content);
             return pos;
@@ -470,7 +473,7 @@ namespace UnityEngine
         {
             if (s_stack.Count > 1) s_stack.Pop();
             GUI.PopClip();
-            var g = s_stack.Count > 0 && s_stack.Peek().cursor > 0 ? s_stack.Peek().items.ElementAtOrDefault(s_stack.Peek().cursor - 1) : null;
+            var g = s_stack.Count > 0 && s_stack.Peek().m_Cursor > 0 ? s_stack.Peek().items.ElementAtOrDefault(s_stack.Peek().m_Cursor - 1) : null;
             s_last = g != null && !Layout ? g.rect : new Rect(0, 0, 1, 1);
         }
 
