@@ -336,7 +336,7 @@ namespace UnityEngine
         internal class Entry
         {
             public float w, h, minW;
-            public bool expandW = true, expandH, fixedW, fixedH, wrap, space, group;
+            public bool expandW = true, expandH, fixedW, fixedH, wrap;
             public GUIContent content; public GUIStyle style;
             public Rect rect;
         }
@@ -425,8 +425,8 @@ namespace UnityEngine
             {
                 var n = new Entry { w = w, h = h, content = c, style = s, wrap = s != null && s.wordWrap && c != null };
                 n.minW = n.wrap ? Math.Min(w, 60f) : w;
-                if (space || flexible) { n.space = space; n.expandW = n.expandH = flexible; }
-                if (space) { n.expandW = false; }
+                // A space claims only its size; a flexible space takes what is left.
+                if (space || flexible) n.expandW = n.expandH = flexible;
                 Apply(n, o);
                 return n;
             });
@@ -442,7 +442,7 @@ namespace UnityEngine
 
         internal static void BeginGroup(bool horizontal, GUIStyle s, GUILayoutOption[] o)
         {
-            var g = Next(() => { var n = new Group { horizontal = horizontal, group = true, pad = s.padding }; Apply(n, o); return n; });
+            var g = Next(() => { var n = new Group { horizontal = horizontal, pad = s.padding }; Apply(n, o); return n; });
             g.m_Cursor = 0;
             s_stack.Push(g);
         }
@@ -454,7 +454,7 @@ namespace UnityEngine
         {
             var g = Next(() =>
             {
-                var n = new Group { scroll = true, group = true, expandH = true, content = new Group() };
+                var n = new Group { scroll = true, expandH = true, content = new Group() };
                 Apply(n, o);
                 return n;
             });
