@@ -6,13 +6,14 @@ public class CheckTests
     public void ListsServerFilesAndReportsAMisspeltKey()
     {
         Host.Start();
-        Host.ShowFile("expand_prefabs_check.yaml", "- prefab: Boar\n  type: create\n  pokee: x\n");
+        string path = Host.ShowFile("expand_prefabs_check.yaml", "- prefab: Boar\n  type: create\n  pokee: x\n");
         var screen = Host.Screen();
         Assert.Contains("'pokee' is not a setting Expand World Prefabs knows", screen);
         Assert.Contains("Rename it to 'poke'", screen);
+        File.WriteAllText(path, "- prefab: Boar\n  type: [create\n");
         Host.Run("wait 1.5");
         Host.Click("Read files again");
-        Assert.Contains("expand_prefabs_check.yaml: Property 'pokee' not found", Host.Screen());
+        Assert.Contains("error: expand_prefabs_check.yaml: While parsing", Host.Screen());
     }
 
     [Fact]

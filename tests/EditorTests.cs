@@ -21,6 +21,11 @@ public class EditorTests
         Assert.Contains("<par0> is the 1st word", Host.Screen());
         Host.Click("+ par");
         Assert.Contains("[<par>   empty: this trigger has no parameters]", Host.Screen());
+        Loot();
+        Host.Run($"scroll {Host.Find("TrophyFrostTroll")} 5");
+        Host.Type("pos ", "0,0,1<");
+        Host.Click("<par>  - empty");
+        Assert.Contains("pos: 0,0,1<par>", Host.Screen());
     }
 
     [Fact]
@@ -30,7 +35,7 @@ public class EditorTests
         Loot();
         Assert.Contains("What Save writes, exactly.", Host.Screen());
         Host.Run("config Layout.Preview place Floating");
-        var floating = Host.Screen().Split("== window 21990 ==");
+        var floating = Host.Screen().Split("== window 21990 at");
         Assert.Equal(2, floating.Length);
         Assert.Contains("- prefab: Troll", floating[1]);
         Plugin.PreviewPlace.Value = "Auto";

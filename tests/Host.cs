@@ -43,7 +43,7 @@ internal static class Host
     /// <summary>The number of the first control (a button, a drag region or slider, or else a text field) on the screen whose text holds the given text.</summary>
     public static int Find(string text, string screen = null, bool exact = false, bool field = false)
     {
-        foreach (Match m in Regex.Matches(screen ?? Screen(), field ? @"(\d+)-?\{([^}]*)\}" : @"(\d+)-?(?:\[([^\]]*)\]|<([^>]*)>)"))
+        foreach (Match m in Regex.Matches(screen ?? Screen(), field ? @"(\d+)-?\{([^}]*)\}" : @"(\d+)-?(?:\[([^\]\n]*)\]|<([^>\n]*)>)"))
         {
             string t = m.Groups[2].Value + m.Groups[3].Value;
             if (exact ? t.Trim() == text : t.Contains(text)) return int.Parse(m.Groups[1].Value);

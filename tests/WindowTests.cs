@@ -1,5 +1,6 @@
 using UIScriptingForEWP;
 using UIScriptingForEWP.Ui;
+using System.Text.RegularExpressions;
 using UnityEngine;
 
 namespace EWPForDummies.Tests;
@@ -55,7 +56,10 @@ public class WindowTests
         Host.Run($"drag {Host.Find("drag")} -40 -20");
         var slider = StandIn.Screen.Controls[Host.Find("slider")];
         Host.Run($"drag @{slider.x + 5},{slider.center.y} 0 0");
+        var at = Regex.Match(Host.Screen(), @"window 21984 at (\d+),(\d+) (\d+)x(\d+)").Groups.Values.Skip(1).Select(g => int.Parse(g.Value)).ToArray();
+        Host.Run($"drag @{at[0] + at[2] - 17},{at[1] + at[3] - 17} -300 -200");
         Host.Close();
+        Assert.Equal((at[2] - 300, at[3] - 200), (Plugin.WinW.Value, Plugin.WinH.Value));
         Assert.True(Plugin.Opacity.Value < 1f);
         float savedX = Plugin.WinX.Value;
         Assert.NotEqual(x, savedX);
@@ -63,5 +67,6 @@ public class WindowTests
         Host.Close();
         Assert.Equal(savedX, Plugin.WinX.Value);
         Plugin.Opacity.Value = 1f;
+        Plugin.WinW.Value = Plugin.WinH.Value = -1f;
     }
 }

@@ -39,10 +39,11 @@ namespace UIScriptingForEWP.Ui
                 UisScroll.End("pvf/pv");
                 GUILayout.EndVertical();
                 var before = _pvRect;
+                bool wasResizing = _pvResizing;
                 ResizeGrip(ref _pvRect, ref _pvResizing, S(260f), S(180f));
                 // The position is saved once a resize ends or the window is moved, not every frame
                 // of a drag.
-                if (!_pvResizing && before != _pvRect) SaveFloatRect();
+                if (!_pvResizing && (wasResizing || before != _pvRect)) SaveFloatRect();
             }, "", LB.PopupWindow);
         }
 

@@ -49,8 +49,9 @@ namespace ExpandWorld.Prefab
             seen.Clear();
             foreach (var kv in stamps) seen[kv.Key] = kv.Value;
             var rules = new List<Rule>();
+            // A key EWP doesn't know is skipped; a broken layout still fails the file.
             var reader = new DeserializerBuilder().WithNamingConvention(CamelCaseNamingConvention.Instance)
-                .WithTypeConverter(new FlexibleYamlConverter()).Build();
+                .WithTypeConverter(new FlexibleYamlConverter()).IgnoreUnmatchedProperties().Build();
             foreach (var f in files)
             {
                 try

@@ -82,9 +82,18 @@ namespace StandIn
                 GUI.ResetClip(); e.mousePosition = Mouse;
                 GUI.changed = false; GUI.enabled = true; GUI.color = Color.white;
                 GUILayoutUtility.BeginPass(b);
-                try { Call(b, "OnGUI"); }
+                GUI.Windows.Clear();
+                try { Call(b, "OnGUI"); RunWindows(b); }
                 finally { GUILayoutUtility.EndPass(); }
             }
+        }
+
+        static void RunWindows(MonoBehaviour b)
+        {
+            GUILayoutUtility.EndPass(); GUI.ResetClip();
+            try { for (int i = 0; i < GUI.Windows.Count; i++) GUI.Windows[i](); }
+            catch (ExitGUIException) { }
+            catch (Exception x) { System.Console.Error.WriteLine($"{b.GetType().Name}.OnGUI: {x}"); }
         }
 
         /// <summary>Runs one typed command; what it prints (the screen) is returned.</summary>
@@ -123,9 +132,10 @@ namespace StandIn
             if (at != null) r = new Rect(float.Parse(at[0], CultureInfo.InvariantCulture), float.Parse(at[1], CultureInfo.InvariantCulture), 0, 0);
             else if (p.Length < 2 || !int.TryParse(p[1], out int n) || !Screen.Controls.TryGetValue(n, out r))
                 return "no control " + (p.Length > 1 ? p[1] : "") + " on the last screen\n";
-            // The mouse moves there first, and a frame runs, as a hand moves before it clicks.
+            // The mouse moves there first, and frames run, as a hand moves before it clicks: a hint
+            // drawn for the old place is gone by then, as it lags a frame in Unity.
             Mouse = r.center;
-            Frame();
+            Frame(); Frame();
             switch (p[0])
             {
                 case "click":
@@ -137,7 +147,11 @@ namespace StandIn
                     Frame(new Event(EventType.MouseUp) { button = button });
                     return "";
                 case "type":
-                    Frame(new Event(EventType.KeyDown) { typed = (p.Length > 2 ? p[2] : "").Replace("\\n", "\n") });
+                    // As in Unity, each character comes as a KeyDown of its own; the field under
+                    // the mouse gets the text typed so far.
+                    string text = (p.Length > 2 ? p[2] : "").Replace("\\n", "\n");
+                    if (text.Length == 0) Frame(new Event(EventType.KeyDown) { typed = "" });
+                    for (int i = 0; i < text.Length; i++) Frame(new Event(EventType.KeyDown) { typed = text.Substring(0, i + 1), character = text[i] });
                     return "";
                 case "drag":
                     var d = (p.Length > 2 ? p[2] : "0 0").Split(' ').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
@@ -203,7 +217,8 @@ namespace StandIn
                 if (w >= 0)
                 {
                     if (!s_nextWin.TryGetValue(w, out var win)) continue;
-                    sb.Append("== window ").Append(w).Append(string.IsNullOrEmpty(win.title) ? "" : " " + win.title).Append(" ==\n");
+                    sb.Append("== window ").Append(w).Append(string.IsNullOrEmpty(win.title) ? "" : " " + win.title)
+                        .Append(FormattableString.Invariant($" at {win.rect.x:0},{win.rect.y:0} {win.rect.width:0}x{win.rect.height:0} ==\n"));
                 }
                 float rowY = float.MinValue;
                 var row = new StringBuilder();

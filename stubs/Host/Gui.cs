@@ -200,11 +200,21 @@ namespace UnityEngine
 
         internal static int s_dragWin = -1;
         static int s_curWin = -1;
+        // As in Unity, a window's function runs after the component's OnGUI, not inside GUI.Window,
+        // so a rect the function changes is the one the next frame passes in.
+        internal static readonly List<Action> Windows = new List<Action>();
         public static Rect Window(int id, Rect r, WindowFunction func, string title, GUIStyle style)
         {
             var e = Event.current;
             if (s_dragWin == id && e.type == EventType.MouseDrag) { r.x += e.delta.x; r.y += e.delta.y; e.Use(); }
             if (s_dragWin == id && e.type == EventType.MouseUp) s_dragWin = -1;
+            var tint = color;
+            Windows.Add(() => { color = tint; DoWindow(id, r, func, title, style); });
+            return r;
+        }
+        static void DoWindow(int id, Rect r, WindowFunction func, string title, GUIStyle style)
+        {
+            var e = Event.current;
             StandIn.Screen.Window(id, title, r);
             var saved = e.type;
             // Only the front window under the pointer takes a mouse event, as in Unity.
@@ -222,7 +232,6 @@ namespace UnityEngine
                 if (e.type == EventType.Ignore) e.type = saved;
                 StandIn.Screen.EndWindow();
             }
-            return r;
         }
         public static void BringWindowToFront(int id) => StandIn.Engine.ToFront(id);
         public static void DragWindow(Rect r)
