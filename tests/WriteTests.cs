@@ -45,6 +45,18 @@ public class WriteTests
     }
 
     [Fact]
+    public void ASaveRefusedAsTheFileChangedOnDiskShowsTheRefusal()
+    {
+        Host.Start();
+        string file = Host.ShowFile("expand_prefabs_edit.yaml", "- prefab: wood_wall\n  type: create\n");
+        Host.Click("Edit in writer");
+        File.WriteAllText(file, "- prefab: Boar\n  type: create\n");
+        Host.Click("Switch to chance");
+        Host.Click("Save script");
+        Assert.Contains("Not upgraded: that script changed in expand_prefabs_edit.yaml since it was read.", Host.Screen());
+    }
+
+    [Fact]
     public void ATemplateFillsTheEditor()
     {
         Host.Start();

@@ -570,6 +570,7 @@ namespace UIScriptingForEWP.Net
 
         // The answering half: any answer clears the pending request and updates what
         // the client shows.
+        static int s_answeredFrame = -1;
         private static void ClientFile(ZPackage p)
         {
             // Any answer clears the pending request before parsing, including a refusal or an
@@ -600,7 +601,7 @@ namespace UIScriptingForEWP.Net
                         // MineReplies moving past MineBeforeSave is what tells a caller its save
                         // or write was answered.
                         MineReplies++; Version++;
-                        if (msg.Length > 0) OnMessage?.Invoke(ok, msg);
+                        if (msg.Length > 0) { s_answeredFrame = Time.frameCount; OnMessage?.Invoke(ok, msg); }
                         break;
                     }
                     case OpCheck:
@@ -612,7 +613,10 @@ namespace UIScriptingForEWP.Net
                         var files = packed.Select(f => new RemoteFile { Name = f.Name, Text = f.Text, Mine = f.Mine }).ToList();
                         TraceAvailable = traceAvail;
                         Files = files; EwpLog = log; Version++;
-                        OnMessage?.Invoke(true, Loc.F("net.read_files", "Read {0} files from the server.", files.Count));
+                        // The read that follows a save, answered in the same frame, leaves the
+                        // save's answer on the status line.
+                        if (s_answeredFrame != Time.frameCount)
+                            OnMessage?.Invoke(true, Loc.F("net.read_files", "Read {0} files from the server.", files.Count));
                         break;
                     }
                     case OpTrace:

@@ -141,6 +141,7 @@ namespace UIScriptingForEWP.Ui
             var body = KeepOuterComments(_editBefore, DataTools.BuildBody(_edit));
             var err = EwpYaml.Check(body, true);
             if (err != null) { Status(Loc.F("datawin.status_not_saved_check", "Not saved. {0}", err), true); return; }
+            Status(Loc.F("datawin.status_saving_in_place", "Saving '{0}' in place in {1}...", _edit.Name, _editRef.File));
             // The last argument is the old text the server looks for and replaces; an empty file
             // name and id mark this as an in-place edit, not a new entry.
             Rpc.Save(false, "", body, _editRef.File, _editBefore);
@@ -150,7 +151,6 @@ namespace UIScriptingForEWP.Ui
             _editBefore = body.Replace("\r", "").TrimEnd('\n');
             _editDirty = false;
             Rpc.RequestCheck();
-            Status(Loc.F("datawin.status_saving_in_place", "Saving '{0}' in place in {1}...", _edit.Name, _editRef.File));
         }
 
         void SaveEdit()
@@ -165,12 +165,12 @@ namespace UIScriptingForEWP.Ui
             var body = BuildFor(true, _edit, file);
             var err = EwpYaml.Check(body, true);
             if (err != null) { Status(Loc.F("datawin.status_not_saved_check", "Not saved. {0}", err), true); return; }
+            Status(Loc.F("datawin.status_saving_into", "Saving '{0}' into {1}...", _edit.Name, MyDataFile));
             Rpc.Save(true, _edit.Id, body, file, "");
             _editDirty = false;
             // Added locally at once so the new name can be picked in other boxes before the server
             // answers.
             if (!Rpc.DataNames.Contains(_edit.Name)) Rpc.DataNames.Add(_edit.Name);
-            Status(Loc.F("datawin.status_saving_into", "Saving '{0}' into {1}...", _edit.Name, MyDataFile));
         }
 
         void OpenDataEditor(ScriptModel existing, Action<string> onSaved, string forPrefab = null)
@@ -241,11 +241,11 @@ namespace UIScriptingForEWP.Ui
                 if (err != null) Status(Loc.F("datawin.status_entry_not_saved", "Data entry not saved. {0}", err), true);
                 else
                 {
+                    Status(Loc.F("datawin.status_saving_entry", "Saving data entry '{0}'...", _data.Name));
                     Rpc.Save(true, _data.Id, body, "", "");
                     // The callback gets the trimmed name, the same one stored in DataNames.
                     _dataTarget?.Invoke(_data.Name.Trim());
                     if (!Rpc.DataNames.Contains(_data.Name.Trim())) Rpc.DataNames.Add(_data.Name.Trim());
-                    Status(Loc.F("datawin.status_saving_entry", "Saving data entry '{0}'...", _data.Name));
                     _data = null;
                 }
             }

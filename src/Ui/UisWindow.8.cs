@@ -65,11 +65,13 @@ namespace UIScriptingForEWP.Ui
                 GUI.enabled = !NoAdmin && u.After != u.Before && p == null && (u.After ?? "").Trim().Length > 0;
                 if (GUILayout.Button(Loc.T("window.btn_save_in_place", "Save in place"), UisLook.BtnGold))
                 {
+                    // A whole file has Index 0, so it is named by the file alone.
+                    Status(u.Index == 0 ? Loc.F("window.status_saving_script", "Saving {0}...", Path.GetFileName(u.File))
+                        : Loc.F("window.status_saving_script_line", "Saving Script {0} in {1} (line {2})...", u.Index, Path.GetFileName(u.File), u.Line), false);
                     // The check request goes out with the save so the server's answer can end the
                     // pending notice shown below.
                     Rpc.Save(false, "", u.After, u.File, u.Before); Rpc.RequestCheck();
                     BeginPending(Loc.F("window.pending_updating", "Updating {0} on the server...", Path.GetFileName(u.File)));
-                    Status(Loc.F("window.status_saving_script_line", "Saving Script {0} in {1} (line {2})...", u.Index, Path.GetFileName(u.File), u.Line), false);
                     _upgrade = null;
                 }
                 GUI.enabled = true;
@@ -98,7 +100,7 @@ namespace UIScriptingForEWP.Ui
                 // failed check only reports, and the view closes either way.
                 string p = EwpYaml.Check(u.After, false);
                 if (p != null) { Status(Loc.F("window.status_fix_not_saved", "Fix not saved. {0}", p), true); }
-                else { Rpc.Save(false, "", u.After, u.File, u.Before); Rpc.RequestCheck(); BeginPending(Loc.F("window.pending_updating", "Updating {0} on the server...", Path.GetFileName(u.File))); Status(Loc.F("window.status_fixing_script", "Fixing Script {0} in {1} (line {2})...", u.Index, Path.GetFileName(u.File), u.Line), false); }
+                else { Status(Loc.F("window.status_fixing_script", "Fixing Script {0} in {1} (line {2})...", u.Index, Path.GetFileName(u.File), u.Line), false); Rpc.Save(false, "", u.After, u.File, u.Before); Rpc.RequestCheck(); BeginPending(Loc.F("window.pending_updating", "Updating {0} on the server...", Path.GetFileName(u.File))); }
                 // The view closes on both outcomes, so a fix that fails the check has to be opened
                 // again.
                 _upgrade = null;

@@ -273,6 +273,7 @@ namespace UIScriptingForEWP.Ui
                     Status(Loc.F("window.status_not_saved_dot", "Not saved. {0}", new object[] { err }), true);
                     return;
                 }
+                Status(Loc.F("window.status_saving_script", "Saving {0}...", new object[] { ShortFile(_inPlace.File) }), false);
                 Rpc.Save(false, "", text, _inPlace.File, _inPlace.Before);
                 BeginPending(Loc.F("window.pending_updating", "Updating {0} on the server...", new object[] { ShortFile(_inPlace.File) }));
                 // Before now tracks what was just sent, normalized to match how section text is
@@ -280,7 +281,6 @@ namespace UIScriptingForEWP.Ui
                 _inPlace.Before = text.Replace("\r", "").TrimEnd('\n');
                 Rpc.RequestCheck();
                 _dirty = false;
-                Status(Loc.F("window.status_saving_script", "Saving {0}...", new object[] { ShortFile(_inPlace.File) }), false);
                 return;
             }
             var target = NewSectionTarget();
@@ -311,6 +311,7 @@ namespace UIScriptingForEWP.Ui
                 Status(Loc.F("window.status_not_saved_dot", "Not saved. {0}", new object[] { problem }), true);
                 return;
             }
+            Status(Loc.F("window.status_saving_script", "Saving {0}...", new object[] { ShortFile(target) }), false);
             // The old text, empty for a new file, goes along so the server can compare it with the
             // current file.
             Rpc.WriteFile(false, target, old ?? "", whole);
@@ -331,7 +332,6 @@ namespace UIScriptingForEWP.Ui
             _newScript = false;
             _scriptFile = target;
             _dirty = false;
-            Status(Loc.F("window.status_saving_script", "Saving {0}...", new object[] { ShortFile(target) }), false);
         }
         static string BuildRuleFor(ScriptModel m, string rel)
         {
@@ -440,6 +440,11 @@ namespace UIScriptingForEWP.Ui
                 Status(Loc.F("window.status_not_saved_dot", "Not saved. {0}", new object[] { err }), true);
                 return;
             }
+            Status(op == "rm"
+                ? Loc.F("window.status_section_removed", "Removing '{0}' from {1}...", new object[] { SectionLabel(sc), ShortFile(cf.File.Name) })
+                : op == "dup"
+                    ? Loc.F("window.status_section_duplicated", "Duplicating '{0}' in {1}...", new object[] { SectionLabel(sc), ShortFile(cf.File.Name) })
+                    : Loc.F("window.status_section_moved", "Moving '{0}' in {1}...", new object[] { SectionLabel(sc), ShortFile(cf.File.Name) }), false);
             // The text the report was built from goes along as the expected current content.
             Rpc.WriteFile(false, cf.File.Name, cf.File.Text, text);
             BeginPending(Loc.F("window.pending_updating", "Updating {0} on the server...", new object[] { ShortFile(cf.File.Name) }));
@@ -450,11 +455,6 @@ namespace UIScriptingForEWP.Ui
                 _inPlace = null;
                 _model = null;
             }
-            Status(op == "rm"
-                ? Loc.F("window.status_section_removed", "Removing '{0}' from {1}...", new object[] { SectionLabel(sc), ShortFile(cf.File.Name) })
-                : op == "dup"
-                    ? Loc.F("window.status_section_duplicated", "Duplicating '{0}' in {1}...", new object[] { SectionLabel(sc), ShortFile(cf.File.Name) })
-                    : Loc.F("window.status_section_moved", "Moving '{0}' in {1}...", new object[] { SectionLabel(sc), ShortFile(cf.File.Name) }), false);
         }
         void DrawConfirmSection()
         {

@@ -303,11 +303,11 @@ namespace UIScriptingForEWP.Ui
             s_shrunk = false;        // a fresh open is never "coming back small"
             Plugin.Log.LogInfo("Window open: game keys are blocked until it closes (Ctrl+F12 / Esc / x close it).");
             if (ClickDebug) Plugin.Log.LogInfo("Window opened.");
+            Status(Loc.T("window.status_reading_scripts",
+                         "Reading your scripts from the server..."));
             Rpc.RequestMine();
             // Check the server files once, if that hasn't happened yet.
             if (Rpc.Files.Count == 0) Rpc.RequestCheck();
-            Status(Loc.T("window.status_reading_scripts",
-                         "Reading your scripts from the server..."));
         }
 
         void Close()
