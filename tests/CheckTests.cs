@@ -17,6 +17,15 @@ public class CheckTests
     }
 
     [Fact]
+    public void AKeyWithAnUnderscoreThatAScriptSavesIsNoProblem()
+    {
+        Host.Start();
+        Host.ShowFile("expand_prefabs_keys.yaml", "- prefab: Boar\n  type: destroy\n  commands:\n  - say <save++_boar_kills> <save++_deaths>\n"
+            + "- prefab: Boar\n  type: create\n  keys: boar_kills 1;10\n");
+        Assert.DoesNotContain("no script ever saves it", Host.Screen());
+    }
+
+    [Fact]
     public void AGroupNoFileUsesGetsANoteThatIsNoProblem()
     {
         Host.Start();

@@ -21,6 +21,35 @@ public class DataTests
     }
 
     [Fact]
+    public void TheListFollowsASaveAndADeleteInAnOwnFileAlreadyRead()
+    {
+        Host.Start();
+        File.WriteAllText(MyData, "- name: one_star\n  ints:\n  - level, 2\n");
+        Host.Write("Data");
+        Host.Click("Creature level / stars");
+        Host.Click("Save *");
+        Host.Expand("mine");
+        Host.Click("two_stars", true);
+        Host.Click("Delete");
+        Host.ClickLast("Delete");
+        var screen = Host.Screen();
+        Assert.DoesNotContain("two_stars", screen);
+        Assert.Contains("one_star", screen);
+    }
+
+    [Fact]
+    public void AServerEntryOpenIsNoDuplicateOfItselfAfterARead()
+    {
+        Host.Start();
+        File.WriteAllText(Path.Combine(Host.Scripts, "expand_data_x.yaml"), "- name: boar_lvl3\n  ints:\n  - level, 3\n");
+        Host.Write("Data");
+        Host.Expand("x");
+        Host.Click("boar_lvl3", true);
+        UIScriptingForEWP.Net.Rpc.RequestCheck();
+        Assert.DoesNotContain("is also a data entry", Host.Screen());
+    }
+
+    [Fact]
     public void ANewDataPresetFromADataFieldIsSavedAndFillsTheField()
     {
         Host.Start();

@@ -14,4 +14,14 @@ public class UpgradeTests
         Host.Click("Replace it");
         Assert.Equal("- prefab: Boar\n  type: state, damage\n", File.ReadAllText(file));
     }
+
+    [Fact]
+    public void ObjectsGivenAsOneLineAreKeptInTheWriter()
+    {
+        Host.Start();
+        string file = Host.ShowFile("expand_prefabs_objects.yaml", "- prefab: Boar\n  type: create\n  objects: Wolf, 10\n");
+        Host.Click("Edit in writer");
+        Host.Click("Save script");
+        Assert.Contains("objects:\n  - prefab: Wolf\n", File.ReadAllText(file));
+    }
 }

@@ -57,6 +57,17 @@ public class WriteTests
     }
 
     [Fact]
+    public void ACommandOfTwoLinesIsSavedBackAsEwpReadsIt()
+    {
+        Host.Start();
+        string yaml = "- prefab: Boar\n  type: create\n  exec:\n  - command: \"say one\\nsay two\"\n";
+        string file = Host.ShowFile("expand_prefabs_lines.yaml", yaml);
+        Host.Click("Edit in writer");
+        Host.Click("Save script");
+        Assert.Equal("# Imported script\n" + yaml, File.ReadAllText(file));
+    }
+
+    [Fact]
     public void ATemplateFillsTheEditor()
     {
         Host.Start();

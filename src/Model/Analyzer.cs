@@ -75,9 +75,8 @@ namespace UIScriptingForEWP.Model
         /// <summary>Keys a script writes: &lt;save++_x&gt;, &lt;save--_x&gt;, &lt;save_x_log&gt; and &lt;clear_x&gt;.</summary>
         public static IEnumerable<string> SavedKeysWritten(string text)
         {
-            // Unlike the read pattern, '_' is not allowed in the name here, so '<save++_a_b>'
-            // produces no match at all.
-            foreach (Match m in Regex.Matches(text ?? "", @"<(?:save\+\+|save--|clear)_([A-Za-z0-9\-/]+)>"))
+            // As in the read pattern, '_' is allowed in the name, so '<save++_a_b>' yields 'a_b'.
+            foreach (Match m in Regex.Matches(text ?? "", @"<(?:save\+\+|save--|clear)_([A-Za-z0-9_\-/]+)>"))
             {
                 yield return m.Groups[1].Value.ToLowerInvariant();
             }

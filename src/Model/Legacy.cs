@@ -350,7 +350,7 @@ namespace UIScriptingForEWP.Model
                 object raw;
                 if (!m.TryGetValue(listKey, out raw)) continue;
                 // 'objects' accepts the old one-line text or a mapping per entry.
-                m[listKey] = EwpYaml.AsList(raw).Select<object, object>(ObjectToFields).ToList();
+                m[listKey] = (raw is string one ? new[] { one } : EwpYaml.AsList(raw)).Select<object, object>(ObjectToFields).ToList();
             }
             object pokeRaw;
             if (m.TryGetValue("poke", out pokeRaw))

@@ -151,8 +151,9 @@ namespace UIScriptingForEWP.Model
             bool unsafeBody = v.Contains(": ") || v.Contains(" #") || v.EndsWith(":") || v != v.Trim()
                 || v.Contains("\n") || v.Contains("\t");
             if (!unsafeStart && !unsafeBody) return v;
-            // Backslashes are escaped before quotes so added escapes are not doubled.
-            return "\"" + v.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            // Backslashes are escaped before quotes so added escapes are not doubled; a newline and
+            // a tab are written as YAML's double-quoted form does.
+            return "\"" + v.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\t", "\\t") + "\"";
         }
 
         private static string OneLine(string s) { return (s ?? "").Replace("\r", " ").Replace("\n", " ").Trim(); }

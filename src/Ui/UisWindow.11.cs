@@ -167,6 +167,7 @@ namespace UIScriptingForEWP.Ui
             if (err != null) { Status(Loc.F("datawin.status_not_saved_check", "Not saved. {0}", err), true); return; }
             Status(Loc.F("datawin.status_saving_into", "Saving '{0}' into {1}...", _edit.Name, MyDataFile));
             Rpc.Save(true, _edit.Id, body, file, "");
+            Rpc.RequestCheck();
             _editDirty = false;
             // Added locally at once so the new name can be picked in other boxes before the server
             // answers.

@@ -44,6 +44,7 @@ namespace UIScriptingForEWP.Ui
                 {
                     // The library reference id is used before the id of the loaded entry.
                     Rpc.Delete(true, _editRef?.Id ?? _edit.Id);
+                    Rpc.RequestCheck();
                     _edit = null; _editRef = null;
                 }
                 else if (_confirmKind == "keydel" || _confirmKind == "keyset")

@@ -251,7 +251,7 @@ namespace UIScriptingForEWP.Ui
                     if (ddOf != null && ddSec != null) { _rmFile = ddOf; _rmSec = ddSec; _confirmKind = "section"; _confirmDelete = true; _confirmRect = default(Rect); }
                     else { _model = null; _inPlace = null; Status(Loc.T("window.status_section_dropped", "The new section was not saved; it is gone."), false); }
                 }
-                if (!NoAdmin) UisSkin.MarkHint(_model == null ? Loc.T("window.tip_pick_section_first", "Pick a section first.") : InPlaceActive ? Loc.T("window.tip_delete_in_place", "A server script opened with Edit in writer is not deleted from here: remove it with Edit in text if you really want it gone.") : Loc.T("window.tip_remove_section", "Removes this section from its script. The rest of the script stays. Asks first."));
+                if (!NoAdmin) UisSkin.MarkHint(_model == null ? Loc.T("window.tip_pick_section_first", "Pick a section first.") : Loc.T("window.tip_remove_section", "Removes this section from its script. The rest of the script stays. Asks first."));
                 // Save stays disabled while the picked section is still waiting in the guide.
                 GUI.enabled = _model != null && !GuideWaiting(_model);
                 string saveLbl = Loc.T("window.btn_save_script", "Save script") + (_dirty ? " *" : "");

@@ -192,7 +192,7 @@ namespace UIScriptingForEWP.Ui
                     {
                         OpenInWriter(c, s);
                     }
-                    if (c.File.Mine && GUILayout.Button(Loc.T("window.btn_copy_into_my_scripts", "Copy into my scripts"), UisSkin.ButtonSmall, WFit(Loc.T("window.btn_copy_into_my_scripts", "Copy into my scripts"), UisSkin.ButtonSmall, 150)))
+                    if (!c.File.Mine && GUILayout.Button(Loc.T("window.btn_copy_into_my_scripts", "Copy into my scripts"), UisSkin.ButtonSmall, WFit(Loc.T("window.btn_copy_into_my_scripts", "Copy into my scripts"), UisSkin.ButtonSmall, 150)))
                     {
                         // Legacy patterns are upgraded before the copy is made. Parts the importer
                         // can't model come back in drop, and at most 6 of them are named in the
@@ -203,6 +203,8 @@ namespace UIScriptingForEWP.Ui
                         _model.Id = ScriptModel.NewId();
                         _dirty = true;
                         _tab = 0;
+                        // A new section of the user's own scripts, in the script pane.
+                        _leftMode = 0; _scriptFile = OwnRel(false); _newScript = false;
                         Recheck();
                         Status(drop.Count == 0
                             ? Loc.T("window.status_copied", "Copied. Careful: if you Save it, the original stays too and BOTH run (double effect). Edit the original in its own file instead if you only want to change it.")

@@ -93,6 +93,11 @@ internal sealed partial class UisWindow : MonoBehaviour
 				item.Mine = false;
 			}
 		}
+		// The open entry is pointed at in the new index, by name or else by line, so it is never
+		// taken for a second copy of itself.
+		DataRef was = _editRef;
+		if (was != null) _editRef = _dataIndex.FirstOrDefault((DataRef d) => d.File == was.File && d.Group == was.Group && d.Name == was.Name)
+			?? _dataIndex.FirstOrDefault((DataRef d) => d.File == was.File && d.Group == was.Group && d.Line == was.Line) ?? was;
 		DataTools.AllRefs = _dataIndex;
 		Analyzer.GroupNames = new HashSet<string>(_dataIndex.Where((DataRef d) => d.Group && !d.NotData).Select((DataRef d) => d.Name).Concat(DataTools.ValueNames(files)), StringComparer.OrdinalIgnoreCase);
 		HashSet<string> dataNames = new HashSet<string>(StringComparer.Ordinal);
