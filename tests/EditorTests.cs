@@ -29,6 +29,20 @@ public class EditorTests
     }
 
     [Fact]
+    public void AnEmptiedSpawnPrefabKeepsItsRowAndIsNotOfferedAgain()
+    {
+        Host.Start();
+        Loot();
+        Host.Run($"scroll {Host.Find("TrophyFrostTroll")} 5");
+        Host.Run($"click {Host.Find("TrophyFrostTroll") + 1}");
+        Assert.Contains("What to spawn", Host.Screen());
+        Host.Click("+ Add argument");
+        var screen = Host.Screen();
+        Assert.Contains("[rot]", screen);
+        Assert.DoesNotContain("[prefab]", screen);
+    }
+
+    [Fact]
     public void ThePreviewFloatsInAPanelOfItsOwn()
     {
         Host.Start();

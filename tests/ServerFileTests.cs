@@ -38,4 +38,17 @@ public class ServerFileTests
         Assert.Matches(@"# UIS:\w+ one\n# UISDATA:\S+\n- prefab: Boar\n  type: create", mine);
         Assert.Matches(@"# UIS:\w+ two\n# UISDATA:\S+\n- prefab: Wood\n  type: destroy", mine);
     }
+
+    [Fact]
+    public void ACopiedSectionIsRemovedFromMyScriptsAfterAConfirm()
+    {
+        Host.Start();
+        Host.ShowFile("expand_prefabs_imp.yaml", "# one\n- prefab: Boar\n  type: create\n");
+        Host.Click("Copy whole file into my scripts");
+        Host.Write("Scripts");
+        Host.Click("Remove section");
+        Assert.Contains("Delete this script?", Host.Screen());
+        Host.ClickLast("Delete");
+        Assert.DoesNotContain("prefab: Boar", File.ReadAllText(Path.Combine(Host.Scripts, "expand_prefabs_EWPForDummies.yaml")));
+    }
 }

@@ -228,7 +228,7 @@ namespace UIScriptingForEWP.Model
 
         static List<FieldDef> SpawnFields() => new List<FieldDef>
         {
-            F("prefab", FieldKind.Prefab, Loc.S("schema.spawn.prefab.label", "What to spawn"), Loc.S("schema.spawn.prefab.hint", "Pick an object. <prefab> = the same kind."), Loc.S("schema.spawn.prefab.tip", "Value groups pick a random one."), "Boar"),
+            Req(F("prefab", FieldKind.Prefab, Loc.S("schema.spawn.prefab.label", "What to spawn"), Loc.S("schema.spawn.prefab.hint", "Pick an object. <prefab> = the same kind."), Loc.S("schema.spawn.prefab.tip", "Value groups pick a random one."), "Boar")),
             F("pos", FieldKind.Text, Loc.S("schema.spawn.pos.label", "Offset"), Loc.S("schema.spawn.pos.hint", "x,z,y from the object (y = up)."), Loc.S("schema.spawn.pos.tip", "Or 'distance, 45deg, y'."), "0,0,0"),
             F("rot", FieldKind.Text, Loc.S("schema.spawn.rot.label", "Rotation"), Loc.S("schema.spawn.rot.hint", "y,x,z degrees."), NoText, "0,0,0"),
             F("snap", FieldKind.Bool, Loc.S("schema.spawn.snap.label", "Snap to ground"), Loc.S("schema.spawn.snap.hint", "On = placed on the ground."), NoText, "true"),
@@ -249,7 +249,7 @@ namespace UIScriptingForEWP.Model
 
         static List<FieldDef> ObjectFields() => new List<FieldDef>
         {
-            F("prefab", FieldKind.Prefab, Loc.S("schema.objects.prefab.label", "Object"), Loc.S("schema.objects.prefab.hint", "Which object to look for nearby."), NoText, "Boar"),
+            Req(F("prefab", FieldKind.Prefab, Loc.S("schema.objects.prefab.label", "Object"), Loc.S("schema.objects.prefab.hint", "Which object to look for nearby."), NoText, "Boar")),
             F("maxDistance", FieldKind.Number, Loc.S("schema.objects.maxdistance.label", "Within (m)"), Loc.S("schema.objects.maxdistance.hint", "Search radius. Default 100. Keep it small."), Loc.S("schema.objects.maxdistance.tip", "Over 10000 scans the whole world."), "10"),
             F("minDistance", FieldKind.Number, Loc.S("schema.objects.mindistance.label", "But not closer than (m)"), NoText, NoText, "0"),
             F("minHeight", FieldKind.Number, Loc.S("schema.objects.minheight.label", "Smallest height difference (m)"), Loc.S("schema.objects.minheight.hint", "Up or down, counted the same."), NoText, "0"),
@@ -268,7 +268,7 @@ namespace UIScriptingForEWP.Model
 
         static List<FieldDef> RpcFields() => new List<FieldDef>
         {
-            F("name", FieldKind.Text, Loc.S("schema.rpc.name.label", "RPC name"), Loc.S("schema.rpc.name.hint", "Exact name from EWP docs/RPCs.md."), NoText, "SetTrigger"),
+            Req(F("name", FieldKind.Text, Loc.S("schema.rpc.name.label", "RPC name"), Loc.S("schema.rpc.name.hint", "Exact name from EWP docs/RPCs.md."), NoText, "SetTrigger")),
             F("target", FieldKind.Choice, Loc.S("schema.rpc.target.label", "Send to"), Loc.S("schema.rpc.target.hint", "owner, all or an object id."), NoText, "owner", "owner", "all", "<zdo>"),
             F("1", FieldKind.Text, Loc.S("schema.rpc.1.label", "Value 1"), Loc.S("schema.rpc.1.hint", "First RPC value, e.g. string:jump."), NoText, ""),
             F("2", FieldKind.Text, Loc.S("schema.rpc.2.label", "Value 2"), NoText, NoText, ""),
@@ -468,6 +468,8 @@ namespace UIScriptingForEWP.Model
         /// </summary>
         static FieldDef F(string key, FieldKind kind, LocStr label, LocStr hint, LocStr tip, string def, bool objOnly, params string[] options)
             => new FieldDef(key, kind, label, hint, tip, def, options) { ObjOnly = objOnly };
+        /// <summary>A field the save check insists on: its row stays shown.</summary>
+        static FieldDef Req(FieldDef f) { f.Required = true; return f; }
 
         /// <summary>
         /// Returns null for a key that is not a rule field (for example entry-only keys like

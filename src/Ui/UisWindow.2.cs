@@ -246,9 +246,11 @@ namespace UIScriptingForEWP.Ui
                     // from one.
                     Checked ddOf = InPlaceActive ? _checked.FirstOrDefault(c => c.File.Name == _inPlace.File) : null;
                     ScriptReport ddSec = ddOf != null ? ddOf.Report.Scripts.FirstOrDefault(s => s.Index + 1 == _inPlace.Index) : null;
-                    // A known server section goes through the delete confirmation; a section never
-                    // saved is just dropped, since there is nothing on the server to remove.
+                    // A known server section goes through the delete confirmation, and so does a
+                    // section of the user's own scripts; a section never saved is just dropped,
+                    // since there is nothing on the server to remove.
                     if (ddOf != null && ddSec != null) { _rmFile = ddOf; _rmSec = ddSec; _confirmKind = "section"; _confirmDelete = true; _confirmRect = default(Rect); }
+                    else if (_mine.Any(l => l.Id == _model.Id)) { _confirmKind = "script"; _confirmDelete = true; _confirmRect = default(Rect); }
                     else { _model = null; _inPlace = null; Status(Loc.T("window.status_section_dropped", "The new section was not saved; it is gone."), false); }
                 }
                 if (!NoAdmin) UisSkin.MarkHint(_model == null ? Loc.T("window.tip_pick_section_first", "Pick a section first.") : Loc.T("window.tip_remove_section", "Removes this section from its script. The rest of the script stays. Asks first."));
