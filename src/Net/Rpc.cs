@@ -568,9 +568,11 @@ namespace UIScriptingForEWP.Net
             if (obj != null) UnityEngine.Object.Destroy(obj);
         }
 
+        // The frame in which a save's answer came, for the read that follows it.
+        static int s_answeredFrame = -1;
+
         // The answering half: any answer clears the pending request and updates what
         // the client shows.
-        static int s_answeredFrame = -1;
         private static void ClientFile(ZPackage p)
         {
             // Any answer clears the pending request before parsing, including a refusal or an

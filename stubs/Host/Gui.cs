@@ -208,8 +208,7 @@ namespace UnityEngine
             var e = Event.current;
             if (s_dragWin == id && e.type == EventType.MouseDrag) { r.x += e.delta.x; r.y += e.delta.y; e.Use(); }
             if (s_dragWin == id && e.type == EventType.MouseUp) s_dragWin = -1;
-            var tint = color;
-            Windows.Add(() => { color = tint; DoWindow(id, r, func, title, style); });
+            Windows.Add(() => DoWindow(id, r, func, title, style));
             return r;
         }
         static void DoWindow(int id, Rect r, WindowFunction func, string title, GUIStyle style)
