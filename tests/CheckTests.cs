@@ -26,6 +26,16 @@ public class CheckTests
     }
 
     [Fact]
+    public void AKeyThatOnlyEwpDataHoldsIsKnownBeforeTheKeysTabOpens()
+    {
+        Host.Start();
+        Service.DataStorage.SetValue("76561198011111111/visits", "3");
+        Host.ShowFile("expand_prefabs_visits.yaml", "- prefab: Boar\n  type: create\n  keys: visits 5;100\n"
+            + "- prefab: Beech1\n  type: destroy\n  commands:\n  - say <save++_tree_cut_count>\n");
+        Assert.DoesNotContain("no script ever saves it", Host.Screen());
+    }
+
+    [Fact]
     public void AGroupNoFileUsesGetsANoteThatIsNoProblem()
     {
         Host.Start();

@@ -9,6 +9,7 @@ public class WriteTests
     {
         Host.Click("click to pick...");
         Host.Type("prefab ", prefab);
+        Assert.Contains("{" + prefab + "}", Host.Screen());
         Host.Click(prefab, true);
         Host.Click("click to pick...");
         Host.Click(trigger + "   when");
@@ -86,5 +87,17 @@ public class WriteTests
         Host.Run("rclick " + Host.Find("second", null, true));
         Host.Click("Move up");
         Assert.Equal("# second\n- prefab: Wood\n  type: create\n\n# first\n- prefab: Boar\n  type: create\n", File.ReadAllText(file));
+    }
+
+    [Fact]
+    public void TheSectionMenuDuplicatesASectionBetweenBlankLines()
+    {
+        Host.Start();
+        string file = Host.ShowFile("expand_prefabs_menu.yaml", "# first\n- prefab: Boar\n  type: create\n\n# second\n- prefab: Wood\n  type: create\n");
+        Host.Click("Edit in writer");
+        Host.Run("rclick " + Host.Find("first", null, true));
+        Host.Click("Duplicate");
+        Assert.Equal("# first\n- prefab: Boar\n  type: create\n\n# first (copy)\n- prefab: Boar\n  type: create\n\n# second\n- prefab: Wood\n  type: create\n",
+            File.ReadAllText(file));
     }
 }

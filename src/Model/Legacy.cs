@@ -68,9 +68,9 @@ namespace UIScriptingForEWP.Model
             {
                 object v;
                 if (!map.TryGetValue(listKey, out v)) continue;
-                // A plain string entry in the list is the old one-line form. A mapping entry is
-                // the new form.
-                if (EwpYaml.AsList(v).Any(x => x is string))
+                // A plain string, alone or as an entry in the list, is the old one-line form. A
+                // mapping entry is the new form.
+                if (v is string || EwpYaml.AsList(v).Any(x => x is string))
                     add("objectsline");
                 if (EwpYaml.AsList(v).Any(x =>
                     {

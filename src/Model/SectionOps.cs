@@ -85,8 +85,9 @@ namespace UIScriptingForEWP.Model
                 string _r, _t;
                 List<string> _h;
                 Split(s, out _h, out _r, out _t);
-                // The copy is placed after the original with a blank line between them.
-                return text.Substring(0, at1) + "\n\n" + WithName(s, copyName ?? "copy", _r) + text.Substring(at1);
+                // The copy is placed after the original with one blank line before it and one
+                // after it; a section ending in a newline already holds the line break before.
+                return text.Substring(0, at1) + (s.EndsWith("\n") ? "\n" : "\n\n") + WithName(s, copyName ?? "copy", _r) + "\n" + text.Substring(at1);
             }
             int dir = op == "up" ? i - 1 : op == "down" ? i + 1 : -1;
             if (dir < 0 || dir >= sections.Count) return null;

@@ -306,6 +306,8 @@ namespace UIScriptingForEWP.Ui
             Status(Loc.T("window.status_reading_scripts",
                          "Reading your scripts from the server..."));
             Rpc.RequestMine();
+            // The saved keys count as written in the Check tab's notes, so they are read with the rest.
+            Rpc.RequestKeys();
             // Check the server files once, if that hasn't happened yet.
             if (Rpc.Files.Count == 0) Rpc.RequestCheck();
         }

@@ -125,18 +125,40 @@ namespace ExpandWorld.Prefab
         static void Prefix(ZDO zdo) => Manager.Run("destroy", zdo);
     }
 
-    /// <summary>A text field also takes a list, read as its items joined by commas.</summary>
+    /// <summary>A text field also takes a list, read as its items joined by commas; a spawn, swap or
+    /// objects list also takes one-line text ('id, ...'), as one entry or as an entry of the list.</summary>
     public class FlexibleYamlConverter : IYamlTypeConverter
     {
-        public bool Accepts(Type type) => type == typeof(string);
+        public bool Accepts(Type type) => type == typeof(string) || type == typeof(List<SpawnYaml>) || type == typeof(List<ObjectYaml>);
 
         public object ReadYaml(IParser parser, Type type, ObjectDeserializer rootDeserializer)
         {
+            if (type != typeof(string))
+            {
+                var entry = type.GetGenericArguments()[0];
+                var list = (System.Collections.IList)Activator.CreateInstance(type);
+                if (parser.TryConsume<Scalar>(out var line)) list.Add(FromLine(entry, line.Value));
+                else
+                {
+                    parser.Consume<SequenceStart>();
+                    while (!parser.TryConsume<SequenceEnd>(out _))
+                        list.Add(parser.TryConsume<Scalar>(out var one) ? FromLine(entry, one.Value) : rootDeserializer(entry));
+                }
+                return list;
+            }
             if (parser.TryConsume<Scalar>(out var scalar)) return scalar.Value;
             parser.Consume<SequenceStart>();
             var items = new List<string>();
             while (!parser.TryConsume<SequenceEnd>(out _)) items.Add(parser.Consume<Scalar>().Value);
             return string.Join(", ", items);
+        }
+
+        // The stand-in runs no actions, so of a one-line entry only its prefab is kept.
+        static object FromLine(Type entry, string line)
+        {
+            var e = Activator.CreateInstance(entry);
+            entry.GetField("prefab").SetValue(e, line.Split(',')[0].Trim());
+            return e;
         }
 
         public void WriteYaml(IEmitter emitter, object value, Type type, ObjectSerializer serializer)

@@ -79,6 +79,15 @@ namespace ExpandWorld.Prefab
         public string command;
         public string separate;
         public string terrainHeight;
+        // The older ways of writing, which EWP still reads.
+        public List<SpawnYaml> spawns;
+        public List<SpawnYaml> swaps;
+        public float spawnDelay;
+        public float delay;
+        public string pokes;
+        public float pokeLimit;
+        public string pokeParameter;
+        public float pokeDelay;
     }
     public class SpawnYaml
     {

@@ -74,7 +74,7 @@ namespace StandIn
         {
             e.mousePosition = Mouse;
             Event.current = e;
-            GUIUtility.nextId = 0;
+            GUIUtility.nextId = GUIUtility.nextFieldId = 0;
             if (e.type == EventType.Repaint) Screen.Begin();
             foreach (var b in Live())
             {
@@ -147,11 +147,12 @@ namespace StandIn
                     Frame(new Event(EventType.MouseUp) { button = button });
                     return "";
                 case "type":
-                    // As in Unity, each character comes as a KeyDown of its own; the field under
-                    // the mouse gets the text typed so far.
+                    // As in Unity, each character comes as a KeyDown of its own; the first focuses
+                    // the field under the mouse, as a click does, and the focused field gets the
+                    // text typed so far.
                     string text = (p.Length > 2 ? p[2] : "").Replace("\\n", "\n");
-                    if (text.Length == 0) Frame(new Event(EventType.KeyDown) { typed = "" });
-                    for (int i = 0; i < text.Length; i++) Frame(new Event(EventType.KeyDown) { typed = text.Substring(0, i + 1), character = text[i] });
+                    if (text.Length == 0) Frame(new Event(EventType.KeyDown) { typed = "", focus = true });
+                    for (int i = 0; i < text.Length; i++) Frame(new Event(EventType.KeyDown) { typed = text.Substring(0, i + 1), character = text[i], focus = i == 0 });
                     return "";
                 case "drag":
                     var d = (p.Length > 2 ? p[2] : "0 0").Split(' ').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();

@@ -28,6 +28,7 @@ namespace UnityEngine
         public int button { get; set; }
         public bool isMouse => rawType == EventType.MouseDown || rawType == EventType.MouseUp || rawType == EventType.MouseDrag;
         internal string typed;
+        internal bool focus;
         public Event() { }
         public Event(EventType t) { type = rawType = t; }
         public void Use() { if (type != EventType.Repaint && type != EventType.Layout) type = EventType.Used; }
@@ -139,9 +140,11 @@ namespace UnityEngine
     {
         public static int hotControl { get; set; }
         public static int keyboardControl { get; set; }
-        internal static int nextId;
+        internal static int nextId, nextFieldId;
         static readonly Dictionary<(Type, int), object> s_state = new Dictionary<(Type, int), object>();
-        public static int GetControlID(FocusType f) => ++nextId;
+        // As in Unity, ids count per kind of control, so a text field keeps its id, and the
+        // keyboard focus, when a button before it comes or goes.
+        public static int GetControlID(FocusType f) => f == FocusType.Keyboard ? (1 << 20) + ++nextFieldId : ++nextId;
         public static int GetControlID(FocusType f, Rect r)
         {
             int id = ++nextId;
@@ -280,7 +283,8 @@ namespace UnityEngine
             string name = s_nextName; s_nextName = null;
             var e = Event.current;
             if (e.type == EventType.MouseDown && enabled && MouseIn(r)) { GUIUtility.keyboardControl = id; s_focusName = name; e.Use(); }
-            else if (e.type == EventType.KeyDown && e.typed != null && enabled && MouseIn(r))
+            // Keys go to the field with keyboard focus; a 'type' focuses the field under the mouse first.
+            else if (e.type == EventType.KeyDown && e.typed != null && enabled && (e.focus ? MouseIn(r) : GUIUtility.keyboardControl == id))
             {
                 GUIUtility.keyboardControl = id; s_focusName = name;
                 text = multi ? e.typed : e.typed.Replace("\n", "");
