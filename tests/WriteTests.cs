@@ -78,26 +78,28 @@ public class WriteTests
         Assert.Contains("- prefab: Boar /   type: create /   swap: /   - prefab: Wolf", Host.Screen());
     }
 
-    [Fact]
-    public void TheSectionMenuMovesASectionUp()
+    /// <summary>A file of two sections, "first" and "second", with an item of one section's menu
+    /// chosen in the writer; gives the file's text after it.</summary>
+    static string AfterSectionMenu(string section, string item)
     {
         Host.Start();
         string file = Host.ShowFile("expand_prefabs_menu.yaml", "# first\n- prefab: Boar\n  type: create\n\n# second\n- prefab: Wood\n  type: create\n");
         Host.Click("Edit in writer");
-        Host.Run("rclick " + Host.Find("second", null, true));
-        Host.Click("Move up");
-        Assert.Equal("# second\n- prefab: Wood\n  type: create\n\n# first\n- prefab: Boar\n  type: create\n", File.ReadAllText(file));
+        Host.Run("rclick " + Host.Find(section, null, true));
+        Host.Click(item);
+        return File.ReadAllText(file);
+    }
+
+    [Fact]
+    public void TheSectionMenuMovesASectionUp()
+    {
+        Assert.Equal("# second\n- prefab: Wood\n  type: create\n\n# first\n- prefab: Boar\n  type: create\n", AfterSectionMenu("second", "Move up"));
     }
 
     [Fact]
     public void TheSectionMenuDuplicatesASectionBetweenBlankLines()
     {
-        Host.Start();
-        string file = Host.ShowFile("expand_prefabs_menu.yaml", "# first\n- prefab: Boar\n  type: create\n\n# second\n- prefab: Wood\n  type: create\n");
-        Host.Click("Edit in writer");
-        Host.Run("rclick " + Host.Find("first", null, true));
-        Host.Click("Duplicate");
         Assert.Equal("# first\n- prefab: Boar\n  type: create\n\n# first (copy)\n- prefab: Boar\n  type: create\n\n# second\n- prefab: Wood\n  type: create\n",
-            File.ReadAllText(file));
+            AfterSectionMenu("first", "Duplicate"));
     }
 }
