@@ -1,3 +1,4 @@
+using UIScriptingForEWP.Model;
 using UIScriptingForEWP.Net;
 
 namespace EWPForDummies.Tests;
@@ -13,6 +14,8 @@ public class LibraryTests
         Host.Click("Ores");
         Host.Click("Save *");
         Assert.Contains("- valueGroup: ores\n  values:\n  - rock4_copper\n", File.ReadAllText(Path.Combine(Host.Scripts, "expand_data_EWPForDummies.yaml")));
+        var old = DataTools.FromMap(new Dictionary<string, object> { ["value"] = "bosses, Eikthyr, gd_king" });
+        Assert.Equal(new[] { "Eikthyr", "gd_king" }, old.Entries.Select(e => e.Get("value")));
     }
 
     [Fact]

@@ -69,6 +69,20 @@ public class WriteTests
     }
 
     [Fact]
+    public void TypedBiomesKeepTheirCommaUntilTheNextName()
+    {
+        Host.Start();
+        string file = Host.ShowFile("expand_prefabs_biomes.yaml", "- prefab: Boar\n  type: create\n  biomes: Meadows\n");
+        Host.Click("Edit in writer");
+        Host.Click("type a mod biome");
+        Host.Run($"type {Host.Find("Meadows", exact: true, field: true)} Meadows,");
+        Assert.Contains("{Meadows,}", Host.Screen());
+        Host.Run($"type {Host.Find("Meadows,", exact: true, field: true)} Meadows, MyBiome");
+        Host.Click("Save script");
+        Assert.Contains("  biomes: Meadows, MyBiome\n", File.ReadAllText(file));
+    }
+
+    [Fact]
     public void ATemplateFillsTheEditor()
     {
         Host.Start();

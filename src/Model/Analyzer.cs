@@ -808,8 +808,7 @@ namespace UIScriptingForEWP.Model
             if (!clean || DataNames.Count == 0) { return; }
             // A long base64 value is an object's own data, not a name.
             if (v.Length >= 12 && v.Length % 4 == 0 && IsBase64(v)) { return; }
-            // DataNames compares without case, but the note says names are case-sensitive, so a
-            // name that differs only in case is not flagged here.
+            // Names are case-sensitive in EWP, so a name that differs only in case is flagged.
             if (!DataNames.Contains(v))
             {
                 notes.Add(new Note(1,
@@ -1133,10 +1132,10 @@ namespace UIScriptingForEWP.Model
         /// </summary>
         public static Func<string, bool> PrefabKnown = DefaultPrefabKnown;
         /// <summary>
-        /// DataNames and GroupNames compare without case. KeysWritten does too, which matters
-        /// because read keys are lower-cased.
+        /// DataNames compares by exact case, as EWP does. GroupNames and KeysWritten compare
+        /// without case, which matters for keys because read keys are lower-cased.
         /// </summary>
-        public static HashSet<string> DataNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        public static HashSet<string> DataNames = new HashSet<string>(StringComparer.Ordinal);
         public static HashSet<string> GroupNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         public static HashSet<string> KeysWritten = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         public static Func<IEnumerable<string>> NameSource = delegate { return Enumerable.Empty<string>(); };

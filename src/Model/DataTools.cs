@@ -313,9 +313,9 @@ namespace UIScriptingForEWP.Model
                 }
                 return m;
             }
-            // The old inline form, "value:" with no "name:". Only the first comma splits it.
-            // "bosses, Eikthyr, gd_king" gives the group "bosses" with one row holding "Eikthyr,
-            // gd_king".
+            // The old inline form, "value:" with no "name:". The first comma ends the name and
+            // each later one starts a row: "bosses, Eikthyr, gd_king" gives the group "bosses"
+            // with the rows "Eikthyr" and "gd_king".
             if (!map.ContainsKey("name") && map.TryGetValue("value", out var ov))
             {
                 var text = EwpYaml.AsText(ov);
@@ -323,8 +323,8 @@ namespace UIScriptingForEWP.Model
                 var comma = text.IndexOf(',');
                 var m = NewGroup((comma >= 0 ? text.Substring(0, comma) : text).Trim());
                 if (comma >= 0)
-                    m.Entries.Add(new ScriptEntry
-                        { Kind = "gv", V = { ["value"] = text.Substring(comma + 1).Trim() } });
+                    foreach (var x in text.Substring(comma + 1).Split(','))
+                        m.Entries.Add(new ScriptEntry { Kind = "gv", V = { ["value"] = x.Trim() } });
                 return m;
             }
             // Anything else is a data entry. A missing name becomes "" and is flagged later by

@@ -169,8 +169,8 @@ namespace UIScriptingForEWP.Model
             // Only the first "*" inside is used: "a*b*c" needs the prefix "a" and the suffix "b*c"
             // taken literally.
             int mid = wild.IndexOf('*');
-            // The prefix and suffix may overlap, so "ab*ba" matches "aba".
-            if (mid > 0) return str.StartsWith(wild.Substring(0, mid), StringComparison.OrdinalIgnoreCase) && str.EndsWith(wild.Substring(mid + 1), StringComparison.OrdinalIgnoreCase);
+            // The prefix and suffix may not overlap, so "ab*ba" needs at least "abba".
+            if (mid > 0) return str.Length >= wild.Length - 1 && str.StartsWith(wild.Substring(0, mid), StringComparison.OrdinalIgnoreCase) && str.EndsWith(wild.Substring(mid + 1), StringComparison.OrdinalIgnoreCase);
             return string.Equals(wild, str, StringComparison.OrdinalIgnoreCase);
         }
     }

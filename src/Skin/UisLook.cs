@@ -63,9 +63,10 @@ namespace UIScriptingForEWP.Skin
                 { border = new RectOffset(12, 12, 12, 12), padding = new RectOffset(0, 0, 0, 0) };
             Window.normal.background = Window.onNormal.background = s_winTex;
 
-            // The font size follows the scale, so the font is recreated on each rebuild. If
-            // neither OS font can be created, s_mono becomes null and Key, CardKey and CodeBox
-            // fall back to the skin's default font.
+            // The font size follows the scale, so the font is recreated on each rebuild and the
+            // old one destroyed. If neither OS font can be created, s_mono becomes null and Key,
+            // CardKey and CodeBox fall back to the skin's default font.
+            if (s_mono != null) Object.Destroy(s_mono);
             try { s_mono = Font.CreateDynamicFontFromOSFont(new[] { "Consolas", "Courier New" }, UisScale.I(13f)); }
             catch { s_mono = null; }
 
@@ -183,8 +184,8 @@ namespace UIScriptingForEWP.Skin
 
             Card = Box(GUI.skin.box, fillNav, 14, Text, UisScale.R(10, 10, 7, 7), TextAnchor.UpperLeft);
             Card.margin = UisScale.R(0, 0, 7, 7);
-            // A new dashed texture is created on every rebuild, while the earlier one is not
-            // destroyed here.
+            // A new dashed texture is created on every rebuild, so the earlier one is destroyed.
+            if (CardDashed != null) Object.Destroy(CardDashed.normal.background);
             CardDashed = Box(GUI.skin.button, DashedTex(), 14, Hint, UisScale.R(10, 10, 7, 7));
             CardDashed.alignment = TextAnchor.MiddleLeft;
             CardDashed.hover.textColor = Text;

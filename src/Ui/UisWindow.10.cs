@@ -50,9 +50,9 @@ namespace UIScriptingForEWP.Ui
 
             // Used-by also lists my own entries.
             var used = DataTools.UsedBy(d.Name, _allScripts, group);
-            // Only entries with a non-empty Used field are added, and a name already matched by
-            // prefix in the list is not added twice.
-            foreach (var mine in _mine.Where(m => !string.IsNullOrEmpty(m.Used)))
+            // Only entries whose Used text names this entry are added, and a name already matched
+            // by prefix in the list is not added twice.
+            foreach (var mine in _mine.Where(m => DataTools.Mentions(m.Used, d.Name, group)))
                 if (!used.Any(u => u.StartsWith(mine.Name))) used.Add(Loc.F("datawin.used_by_mine", "{0} (mine)", mine.Name));
             GUILayout.Label(Loc.T("datawin.used_by", "Used by"), UisLook.Sub);
             // At most 20 users are listed so a widely used entry does not push the preview off

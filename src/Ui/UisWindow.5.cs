@@ -258,17 +258,19 @@ namespace UIScriptingForEWP.Ui
                     var chosen = v.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
                     GUILayout.BeginHorizontal();
                     int col = 0;
+                    bool chip = false;
                     foreach (string b in EwpSchema.Biomes)
                     {
                         bool on = chosen.Contains(b, StringComparer.OrdinalIgnoreCase);
-                        if (GUILayout.Button(b, on ? UisSkin.NavSel : UisSkin.NavItem, GUILayout.Height(S(22)))) { if (on) chosen.RemoveAll(s => s.Equals(b, StringComparison.OrdinalIgnoreCase)); else chosen.Add(b); }
+                        if (GUILayout.Button(b, on ? UisSkin.NavSel : UisSkin.NavItem, GUILayout.Height(S(22)))) { chip = true; if (on) chosen.RemoveAll(s => s.Equals(b, StringComparison.OrdinalIgnoreCase)); else chosen.Add(b); }
                         // The chips wrap to a new line after every fifth biome.
                         if (++col % 5 == 0) { GUILayout.EndHorizontal(); GUILayout.BeginHorizontal(); }
                     }
                     GUILayout.EndHorizontal();
+                    // The text keeps what was typed, separators included, until a chip is clicked.
                     if (_biomeText.Contains(sk))
                     {
-                        v = GUILayout.TextField(string.Join(", ", chosen), UisLook.Input);
+                        v = GUILayout.TextField(chip ? string.Join(", ", chosen) : v, UisLook.Input);
                     }
                     else
                     {

@@ -566,7 +566,7 @@ namespace UIScriptingForEWP.Ui
                     GUI.BringWindowToFront(ContextId);
                 }
             }
-            else if (_showTemplates)
+            if (_showTemplates)
             {
                 if (_templateRect.width < 1f)
                     _templateRect = new Rect(_rect.x + S(60f), _rect.y + S(60f), S(560f),
