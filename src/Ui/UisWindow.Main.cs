@@ -40,7 +40,7 @@ namespace UIScriptingForEWP.Ui
                 pos, c.type == EventType.Used, GUIUtility.hotControl, GUIUtility.keyboardControl, over, _resizing));
         }
 
-        /// <summary>V1.9.3c: the tab and pages against what was last drawn. When they differ — a flag changed on another path — the in-flight pass throws out through GUIUtility.ExitGUI and the next pass draws with them, instead of emitting a control vector that does not match its own structure.</summary>
+        /// <summary>The tab and pages against what was last drawn. When they differ — a flag changed on another path — the in-flight pass throws out through GUIUtility.ExitGUI and the next pass draws with them, instead of emitting a control vector that does not match its own structure.</summary>
         private string StructKey()
         {
             // The key joins every value that decides which controls a pass emits; any such value
@@ -79,7 +79,7 @@ namespace UIScriptingForEWP.Ui
             // never stays drawn under the new popup.
             if (popupNow && !_wasPopup && SearchDropdown.OpenFieldList) SearchDropdown.CloseAll();
             _wasPopup = popupNow;
-            // V1.9.2h: diagnostic — every closed dropdown's skin rect at the close (Tab drag test)
+            // Diagnostic: every closed dropdown's skin rect at the close
             SearchDropdown.ClosedRectHook = ClickDebug ? (Action<string>)(ddId => DbgRect("Tab DD " + ddId)) : null;
             UisSkin.ResetTooltip();
             UisSkin.SuppressTips = _overPopup;
@@ -103,7 +103,7 @@ namespace UIScriptingForEWP.Ui
             GUILayout.EndHorizontal();
             UisLook.HLine();
             float top = S(50f) + 1f;
-            // V1.8.4: the save row (file name + Save to script) moved to the footer, one level with the page buttons. The page box then gets the whole height between the line and the footer.
+            // The save row (file name + Save to script) moved to the footer, one level with the page buttons. The page box then gets the whole height between the line and the footer.
             float footH = FooterH;
             Rect footArea = new Rect(0f, _rect.height - footH, _rect.width, footH);
             // The footer is drawn before the page even though it sits below it, so its buttons get
@@ -114,7 +114,7 @@ namespace UIScriptingForEWP.Ui
             DrawFooter();
             GUILayout.EndArea();
             LayoutGuard();
-            // V1.7.5: when the write tab's save popup is open it covers the footer; the covered part must take no mouse event. The test is each mouse event's own position.
+            // When the write tab's save popup is open it covers the footer; the covered part must take no mouse event. The test is each mouse event's own position.
             Event evt = Event.current;
             bool savePopOpen = _tab == 0 && SaveRow && SearchDropdown.IsOpen(SaveRowData ? "savedata" : "savefile");
             Rect savePop = savePopOpen ? SavePopupRect(footArea) : default(Rect);
@@ -155,7 +155,7 @@ namespace UIScriptingForEWP.Ui
             }
             else if (_tab == 0) DrawMine(contH - banner); else DrawCheck(contH - banner);
             GUILayout.EndArea();
-            if (mouseOverPopup && evt.type == EventType.Ignore) evt.type = outerType; // V1.7.5: restored for the popup's own interactions (the test above uses mouse position, not events).
+            if (mouseOverPopup && evt.type == EventType.Ignore) evt.type = outerType; // Restored for the popup's own interactions (the test above uses mouse position, not events).
             // The save popup is drawn after the page, with the real event type back, so it lies on
             // top and gets the clicks that were hidden from the page.
             if (savePopOpen) DrawSavePopup(savePop, SaveRowData, SaveRowData ? _edit.Id : _model.Id);
@@ -187,7 +187,7 @@ namespace UIScriptingForEWP.Ui
         /// rows give 57+34+6 = 97.
         /// </summary>
         private float FooterH { get { return 1f + S(10f) + FooterRowH + (TwoRowFooter ? FooterRowH + S(6f) : 0f) + S(10f) + 2f; } }
-        /// <summary>V1.8.4: bottom strip: the status, the save row and the tab's action buttons. A narrow window puts the buttons on a second line.</summary>
+        /// <summary>Bottom strip: the status, the save row and the tab's action buttons. A narrow window puts the buttons on a second line.</summary>
         private void DrawFooter()
         {
             UisLook.HLine();
@@ -203,7 +203,7 @@ namespace UIScriptingForEWP.Ui
             GUILayout.Label(_statusError ? "<color=#F0A898>" + shown + "</color>" : shown, StatusLine,
                 GUILayout.Width(Mathf.Clamp(StatusLine.CalcSize(new GUIContent(shown)).x + 2f, S(60f), Mathf.Max(S(120f), _rect.width * (_tab == 0 && SaveRow ? 0.2f : 0.45f)))),
                 GUILayout.MinHeight(S(30f)));
-            // V1.9.3c: hint with the whole text when the line is cut off
+            // Hint with the whole text when the line is cut off
             UisSkin.MarkHint(StatusLine.CalcSize(new GUIContent(shown)).x > SafeRect.Last().width + 1f ? shown : null);
             // The footer's save row is shown only while its strip is not opened in the page, so it
             // never appears twice.
@@ -323,7 +323,7 @@ namespace UIScriptingForEWP.Ui
             if (PreviewSide == "Left" && _leftMode == 0 && _model != null) DrawPreviewColumn(h, true);
 
             GUILayout.BeginVertical(Pad(16, 10, 10, 0));
-            // V1.8.4: the save row stays out of the page scroll: it belongs to the script being edited and must stay on screen, in a box of its own below the scrolled page.
+            // The save row stays out of the page scroll: it belongs to the script being edited and must stay on screen, in a box of its own below the scrolled page.
             bool saveData = SaveRowData;
             bool saveRowDown = SaveRow && SaveStripOpen(saveData);
             float saveH = saveRowDown ? SaveRowH(saveData) : 0f;

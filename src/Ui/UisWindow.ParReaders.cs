@@ -23,7 +23,7 @@ namespace UIScriptingForEWP.Ui
                     reads == null ? Loc.T("datawin.no_script", "no script") : string.Join(", ", reads.Take(4))), UisLook.HintLine);
         }
 
-        // Delete / change-key confirmation, inside the window first screen (routing spec 18.1)
+        // Delete / change-key confirmation, inside the window first screen
         void DrawConfirmOther()
         {
             string title = _confirmKind == "data" ? Loc.T("datawin.confirm_delete_entry", "Delete this entry?")
@@ -268,7 +268,7 @@ namespace UIScriptingForEWP.Ui
             if (_parExplain) DrawParamExplainer();
         }
 
-        // Change example values in place next to the chips, like a conv_test case (spec 19)
+        // Change example values in place next to the chips
         void DrawExampleEditor(string type, string param, int show)
         {
             GUILayout.BeginVertical(UisLook.Card);
@@ -350,7 +350,7 @@ namespace UIScriptingForEWP.Ui
             }
         }
 
-        // replaceLt: the '<' TYPED into a field lands as the first typed character; remove it too (VIB 91.56)
+        // replaceLt: the '<' TYPED into a field lands as the first typed character; remove it too
         void ParInsert(string token, bool replaceLt)
         {
             _parPopup = null;
@@ -397,7 +397,7 @@ namespace UIScriptingForEWP.Ui
             { _editDirty = true; RecheckEdit(); }
         }
 
-        // A text field that remembers its caret world-wide (so a picked token lands at the cursor) and yellows when over budget (VIB 91.56)
+        // A text field that remembers its caret world-wide (so a picked token lands at the cursor) and yellows when over budget
         string ParField(string id, string v, Dictionary<string, string> store, string key, bool multiline, params GUILayoutOption[] opts)
         {
             var name = ParPrefix + id;
@@ -413,7 +413,7 @@ namespace UIScriptingForEWP.Ui
             GUI.SetNextControlName(name);
             // Focus is set only on Layout, so the Layout and Repaint passes of the same frame
             // agree on which control has focus.
-            if (_parRefocus == name && Event.current.type == EventType.Layout) GUI.FocusControl(name);   // back after an insert (spec 20.1)
+            if (_parRefocus == name && Event.current.type == EventType.Layout) GUI.FocusControl(name);   // back after an insert
             var ev = Event.current;
             // Only a '<' typed into this focused field opens the list. The character still reaches
             // the field, and the insert removes it again.

@@ -100,7 +100,7 @@ namespace UIScriptingForEWP.Ui
         static Dictionary<string, string> s_prefabCase;
         // Parameter help (guide section 19)
         const string ParPrefix = "uispar_";
-        // field under the mouse: the explainer lights every field that uses it (VIB 91.51)
+        // field under the mouse: the explainer lights every field that uses it
         string _parHoverNow;
         string _parHoverPrev;
         bool _parExplain;
@@ -114,7 +114,7 @@ namespace UIScriptingForEWP.Ui
         int _parCaret;
         int _parSelect;
         bool _parAtEnd;                                           // caret left at the end: inserts go at the end
-        string _parRefocus;                                       // field to focus again after a click-insert (spec 20.1)
+        string _parRefocus;                                       // field to focus again after a click-insert
         int _parRefocusCaret;
         string _parPopup;
         const string FnColor = "#d8c08a";
