@@ -252,7 +252,7 @@ namespace UIScriptingForEWP.Model
                 // content line shows whether they belong to this block or the next one.
                 if (start >= 0 && !t.StartsWith("- ") && t != "-"
                      && (t.StartsWith("#") || t.Trim().Length == 0)
-                     && !(t.StartsWith("# UIS:") || t.StartsWith("# UISDATA:")))
+                     && !(t.StartsWith(YamlWriter.BlockTag) || t.StartsWith(YamlWriter.DataTag)))
                 {
                     gap.Add(t);
                     continue;
@@ -261,7 +261,7 @@ namespace UIScriptingForEWP.Model
                 // gap must now be assigned.
                 if (start >= 0 && gap.Count > 0)
                 {
-                    if (t.StartsWith("- ") || t == "-" || t.StartsWith("# UIS:") || t.StartsWith("# UISDATA:"))
+                    if (t.StartsWith("- ") || t == "-" || t.StartsWith(YamlWriter.BlockTag) || t.StartsWith(YamlWriter.DataTag))
                     {
                         // From the first comment on, the gap goes with
                         // the next block.
@@ -298,7 +298,7 @@ namespace UIScriptingForEWP.Model
                     {
                         // Above the first block, only the comments right
                         // above it travel with it.
-                        bool uisLines = pending.Any(x => x.StartsWith("# UIS:") || x.StartsWith("# UISDATA:"));
+                        bool uisLines = pending.Any(x => x.StartsWith(YamlWriter.BlockTag) || x.StartsWith(YamlWriter.DataTag));
                         if (!uisLines)
                         {
                             int j = pending.Count;
@@ -320,14 +320,14 @@ namespace UIScriptingForEWP.Model
                 }
                 // Before the first block every comment is collected; after it, only UIS lines get
                 // this far, since plain comments went to the gap.
-                if (t.StartsWith("#") && (start < 0 || t.StartsWith("# UIS:") || t.StartsWith("# UISDATA:")))
+                if (t.StartsWith("#") && (start < 0 || t.StartsWith(YamlWriter.BlockTag) || t.StartsWith(YamlWriter.DataTag)))
                 {
                     // '# UIS:' and '# UISDATA:' lines travel with the next
                     // block; '# UIS:' also names it.
                     pending.Add(t);
-                    if (t.StartsWith("# UIS:"))
+                    if (t.StartsWith(YamlWriter.BlockTag))
                     {
-                        string rest = t.Substring("# UIS:".Length);
+                        string rest = t.Substring(YamlWriter.BlockTag.Length);
                         int cut = rest.IndexOf(' ');
                         // The first word after '# UIS:' is skipped, and the rest of the line is
                         // the name. Here '# UIS:' followed by a space gives cut 0, so the full
@@ -368,7 +368,7 @@ namespace UIScriptingForEWP.Model
             for (int i = first; i < header.Count; i++)
             {
                 string c = header[i];
-                if (c.StartsWith("# UIS:") || c.StartsWith("# UISDATA:")) { continue; }
+                if (c.StartsWith(YamlWriter.BlockTag) || c.StartsWith(YamlWriter.DataTag)) { continue; }
                 // Strips '#' and decoration made of '-', '=' and '*', so a '# ---- Name ----'
                 // banner gives 'Name'; a banner made only of decoration is skipped.
                 string clean = c.TrimStart('#').Trim().Trim('-', '=', '*', ' ');
@@ -494,7 +494,7 @@ namespace UIScriptingForEWP.Model
                     // Each list gets at most one note, because of the break.
                     if (fields.Skip(1).Any(f => f.Trim().Length == 0))
                     {
-                        notes.Add(new Note(1,
+                        notes.Add(new Note(Sev.Warn,
                             Loc.F("analyzer.empty_field", "'{0}': the one-line entry '{1}' has an empty field. EWP skips empty fields, so the values after it move one place to the left.", listName, item),
                             Loc.T("analyzer.fix_fill_empty_field", "Fill in the empty field, or write the entry as settings."),
                             null, null));
@@ -507,7 +507,7 @@ namespace UIScriptingForEWP.Model
             // 2. Trigger and prefab basics
             if (r.Type.Length == 0)
             {
-                notes.Add(new Note(1,
+                notes.Add(new Note(Sev.Warn,
                     Loc.T("analyzer.no_trigger", "No trigger is set, so this script runs when the object appears (create)."),
                     Loc.T("analyzer.fix_pick_trigger", "Pick a trigger."), null, null));
             }
@@ -545,7 +545,7 @@ namespace UIScriptingForEWP.Model
             }
             if (r.Type == "command")
             {
-                notes.Add(new Note(1,
+                notes.Add(new Note(Sev.Warn,
                     Loc.T("analyzer.command_is_old", "'command' is an old trigger."),
                     Loc.T("analyzer.fix_use_say_admins", "Use 'say' with 'Only for admins' on."),
                     null, null));
@@ -554,7 +554,7 @@ namespace UIScriptingForEWP.Model
             // its own note, so neither asks for a prefab here.
             if (!global && r.Prefab.Length == 0 && r.Type.Length > 0)
             {
-                notes.Add(new Note(1,
+                notes.Add(new Note(Sev.Warn,
                     Loc.T("analyzer.no_object", "No object is picked, so the script watches nothing."),
                     Loc.T("analyzer.fix_pick_object", "Pick an object (or * for all)."),
                     null, null));
@@ -565,7 +565,7 @@ namespace UIScriptingForEWP.Model
             {
                 if (!PrefabKnown(name))
                 {
-                    notes.Add(new Note(1,
+                    notes.Add(new Note(Sev.Warn,
                         Loc.F("analyzer.unknown_object", "'{0}' is not an object or value group in this game.", name),
                         NameFix(name), null, null));
                 }
@@ -579,7 +579,7 @@ namespace UIScriptingForEWP.Model
                 // as well.
                 if (KeysWritten.Count > 0 && !KeysWritten.Contains(key) && !key.Contains("*") && !key.Contains("<"))
                 {
-                    notes.Add(new Note(1,
+                    notes.Add(new Note(Sev.Warn,
                         Loc.F("analyzer.key_never_saved", "This script checks the saved key '{0}', but no script ever saves it (no <save_{0}_...>) and it is not in ewp_data.yaml.", key),
                         Loc.T("analyzer.fix_spelling_or_saver", "Check the spelling, or add a script that saves it."),
                         null, null));
@@ -601,7 +601,7 @@ namespace UIScriptingForEWP.Model
                     {
                         if (!PrefabKnown(name))
                         {
-                            notes.Add(new Note(1,
+                            notes.Add(new Note(Sev.Warn,
                                 Loc.F("analyzer.unknown_object_in", "{0}: '{1}' is not an object or value group in this game.", listName, name),
                                 NameFix(name), null, null));
                         }
@@ -648,7 +648,7 @@ namespace UIScriptingForEWP.Model
                 // treated as errors.
                 if (!((IEnumerable<string>)EwpSchema.Biomes).Contains(biomeName, StringComparer.OrdinalIgnoreCase))
                 {
-                    notes.Add(new Note(1,
+                    notes.Add(new Note(Sev.Warn,
                         Loc.F("analyzer.not_vanilla_biome", "'{0}' is not a vanilla biome.", biomeName),
                         Loc.T("analyzer.fix_biome_mod_or_spelling", "Fine if a world mod adds it (check ewp_biomes); otherwise fix the spelling."),
                         null, null));
@@ -725,7 +725,7 @@ namespace UIScriptingForEWP.Model
                 // Only the presence of the keys is checked; any value, even 'false', is flagged.
                 if (m.map.ContainsKey("data") || m.map.ContainsKey("remove"))
                 {
-                    notes.Add(new Note(1,
+                    notes.Add(new Note(Sev.Warn,
                         Loc.T("analyzer.destroy_data_remove", "On 'destroy' the object is already gone, so 'data' and 'remove' do nothing here."),
                         Loc.T("analyzer.fix_delete_or_spawn", "Delete them, or spawn a new object with that data."),
                         null, null));
@@ -733,7 +733,7 @@ namespace UIScriptingForEWP.Model
             }
             if (global && m.map.ContainsKey("remove"))
             {
-                notes.Add(new Note(1,
+                notes.Add(new Note(Sev.Warn,
                     Loc.F("analyzer.remove_on_global", "'remove' does nothing on a '{0}' script: it is not about one object.", r.Type),
                     Loc.T("analyzer.fix_delete_it", "Delete it."),
                     null, null));
@@ -811,7 +811,7 @@ namespace UIScriptingForEWP.Model
             // Names are case-sensitive in EWP, so a name that differs only in case is flagged.
             if (!DataNames.Contains(v))
             {
-                notes.Add(new Note(1,
+                notes.Add(new Note(Sev.Warn,
                     Loc.F("analyzer.data_entry_missing", "Data entry '{0}' was not found (names are case-sensitive; a value group can't be used here). EWP will log 'Data entry not found'.", v),
                     Loc.T("analyzer.fix_pick_or_new_data", "Pick one from the list or make it with 'New data preset...'."),
                     null, null));
@@ -874,7 +874,7 @@ namespace UIScriptingForEWP.Model
                 }
                 else
                 {
-                    notes.Add(new Note(1, LeadABit + " " + Loc.F("analyzer.abit_checks_on_change", "this checks the {0} every time that saved value changes, which can be often.", Thing(r.Prefab)),
+                    notes.Add(new Note(Sev.Warn, LeadABit + " " + Loc.F("analyzer.abit_checks_on_change", "this checks the {0} every time that saved value changes, which can be often.", Thing(r.Prefab)),
                         Loc.F("analyzer.fix_use_event", "If one fits, use an event instead: {0}.", PrefabKind.Events(r.Prefab)),
                         null, null));
                 }
@@ -897,7 +897,7 @@ namespace UIScriptingForEWP.Model
                 // objects.
                 if (all || r.Prefab == "ZSyncTransform")
                 {
-                    notes.Add(new Note(1, LeadABit + " " + (type == "create" ? Loc.F("analyzer.abit_covers_appears", "'{0}' also covers every arrow, dropped item and effect, so this runs each time any of them appears.", Thing(r.Prefab)) : Loc.F("analyzer.abit_covers_disappears", "'{0}' also covers every arrow, dropped item and effect, so this runs each time any of them disappears.", Thing(r.Prefab))),
+                    notes.Add(new Note(Sev.Warn, LeadABit + " " + (type == "create" ? Loc.F("analyzer.abit_covers_appears", "'{0}' also covers every arrow, dropped item and effect, so this runs each time any of them appears.", Thing(r.Prefab)) : Loc.F("analyzer.abit_covers_disappears", "'{0}' also covers every arrow, dropped item and effect, so this runs each time any of them disappears.", Thing(r.Prefab))),
                         Loc.T("analyzer.fix_exact_thing", "Pick the exact thing it should watch."), null, null));
                 }
             }
@@ -956,7 +956,7 @@ namespace UIScriptingForEWP.Model
                     // More than 10 repeats is flagged; a value that does not parse is ignored.
                     if (sub.TryGetValue("repeat", out rep) && Num(EwpYaml.AsText(rep), out rv) && rv > 10f)
                     {
-                        notes.Add(new Note(1,
+                        notes.Add(new Note(Sev.Warn,
                             LeadABit + " " + Loc.F("analyzer.abit_repeats", "{0} repeats {1} times every time this runs.", SearchNameMid(sec), rv),
                             Loc.T("analyzer.fix_low_repeats", "Keep repeats low."), null, null));
                     }
@@ -965,7 +965,7 @@ namespace UIScriptingForEWP.Model
             // A ';' in the limit marks a maximum as well as a minimum.
             if (Get("objectsLimit").Contains(";") || Get("bannedObjectsLimit").Contains(";"))
             {
-                notes.Add(new Note(1,
+                notes.Add(new Note(Sev.Warn,
                     LeadABit + " " + Loc.T("analyzer.abit_objects_max", "a maximum on how many objects are nearby makes it look through everything around."),
                     Loc.T("analyzer.fix_minimum_only", "Use only a minimum, e.g. 1."), null, null));
             }
@@ -978,7 +978,7 @@ namespace UIScriptingForEWP.Model
             // respawn.
             if (Get("data").Contains(".m_") && Get("injectData").Length == 0)
             {
-                notes.Add(new Note(1,
+                notes.Add(new Note(Sev.Warn,
                     LeadABit + " " + Loc.T("analyzer.abit_component_respawn", "changing a component value makes the object vanish and come back."),
                     Loc.T("analyzer.fix_without_respawning", "If that isn't needed, use plain data with 'without respawning' on."), null, null));
             }
@@ -997,7 +997,7 @@ namespace UIScriptingForEWP.Model
             // 'clientstate' only fires on objects the server owns (EWP 1.60 and newer).
             if (type == "clientstate" && !Legacy.Older(Net.Rpc.ServerEwpVersion, "1.60"))
             {
-                notes.Add(new Note(1,
+                notes.Add(new Note(Sev.Warn,
                     Loc.T("analyzer.clientstate_server_owned", "Only fires on objects the server owns. Setting the owner on this same script is too late."),
                     Loc.F("analyzer.fix_owner_script", "Make sure another script (trigger 'create', object '{0}') sets owner to server.", Thing(r.Prefab)), null, null));
             }
@@ -1037,7 +1037,7 @@ namespace UIScriptingForEWP.Model
                     bool otherAlwaysRuns = plain.Any(other => other.Map.Keys.All(k => k == "prefab" || k == "type" || k.StartsWith("spawn") || k == "swap" || k == "commands" || k == "remove" || k == "data"));
                     if (otherAlwaysRuns)
                     {
-                        fb.Notes.Add(new Note(1,
+                        fb.Notes.Add(new Note(Sev.Warn,
                             Loc.T("analyzer.fallback_never", "A script for the same object + trigger always runs, so this fallback never does."),
                             Loc.T("analyzer.fix_fallback", "Add a condition to the other script, or remove 'Only if nothing else matched'."),
                             null, null));

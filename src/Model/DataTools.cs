@@ -492,8 +492,8 @@ namespace UIScriptingForEWP.Model
             var sb = new StringBuilder();
             // Line breaks in the name become spaces so the header stays on one line. A null name
             // gives an empty header name.
-            sb.Append("# UIS:").Append(d.Id).Append(' ').AppendLine((d.Name ?? "").Replace("\n", " ").Trim());
-            sb.Append("# UISDATA:").AppendLine(d.Encode());
+            sb.Append(YamlWriter.BlockTag).Append(d.Id).Append(' ').AppendLine((d.Name ?? "").Replace("\n", " ").Trim());
+            sb.Append(YamlWriter.DataTag).AppendLine(d.Encode());
             sb.Append(BuildBody(d));
             return sb.ToString();
         }
@@ -515,7 +515,7 @@ namespace UIScriptingForEWP.Model
             if (name.Length == 0)
                 notes.Add(new Note(2, Loc.T("data.no_name", "The entry has no name, so no script can use it."), Loc.T("data.fix_type_name", "Type a name, e.g. tamed_wolf.")));
             else if (name.Contains(" ") || name.Contains(","))
-                notes.Add(new Note(1, Loc.T("data.name_spaces", "Names with spaces or commas are hard to use in scripts."), Loc.T("data.fix_name_chars", "Use letters, numbers and _ only.")));
+                notes.Add(new Note(Sev.Warn, Loc.T("data.name_spaces", "Names with spaces or commas are hard to use in scripts."), Loc.T("data.fix_name_chars", "Use letters, numbers and _ only.")));
 
             if (IsGroup(d))
             {
@@ -524,10 +524,10 @@ namespace UIScriptingForEWP.Model
                 var sameNameGroups = refs.Where(o => o.Group
                     && string.Equals(o.Name, name, StringComparison.OrdinalIgnoreCase)).ToList();
                 if (name.Length > 0 && sameNameGroups.Count > 0)
-                    notes.Add(new Note(1, Loc.F("data.group_also_in", "Group '{0}' is also defined in {1}. EWP joins both lists into one group (the server logs 'Duplicate value group entry').", name, Files(sameNameGroups)),
+                    notes.Add(new Note(Sev.Warn, Loc.F("data.group_also_in", "Group '{0}' is also defined in {1}. EWP joins both lists into one group (the server logs 'Duplicate value group entry').", name, Files(sameNameGroups)),
                         Loc.T("data.fix_group_join", "Fine if you meant to add to it; otherwise rename one of them.")));
                 if (name.Length > 0 && ObjectExists(name))
-                    notes.Add(new Note(1, Loc.F("data.group_named_like_object", "Group '{0}' has the same name as an object, so in prefab fields the object wins and the group is ignored there.", name),
+                    notes.Add(new Note(Sev.Warn, Loc.F("data.group_named_like_object", "Group '{0}' has the same name as an object, so in prefab fields the object wins and the group is ignored there.", name),
                         Loc.F("data.fix_rename_group", "Rename the group, e.g. {0}_group.", name)));
                 var gvals = d.Entries.Where(e => e.Kind == "gv").Select(e => e.Get("value").Trim())
                     .Where(v => v.Length > 0).ToList();
@@ -552,12 +552,12 @@ namespace UIScriptingForEWP.Model
                         // non-empty reason (shown as it is) or null for unknown (the "missing
                         // group" text).
                         if (!Analyzer.GroupNames.Contains(gn) && issue != "")
-                            notes.Add(new Note(1, issue ?? Loc.F("data.group_ref_missing", "'{0}' points to a group that doesn't exist, so it stays as that text.", v),
+                            notes.Add(new Note(Sev.Warn, issue ?? Loc.F("data.group_ref_missing", "'{0}' points to a group that doesn't exist, so it stays as that text.", v),
                                 Loc.T("data.fix_check_group_name", "Check the group name.")));
                     }
                     else if (v.Contains("*"))
                         // Wildcards inside a group used as an object list are read as plain text
-                        notes.Add(new Note(1, Loc.F("data.group_wildcard", "'{0}': wildcards don't work inside a group used as an object list (they are read as plain text there).", v),
+                        notes.Add(new Note(Sev.Warn, Loc.F("data.group_wildcard", "'{0}': wildcards don't work inside a group used as an object list (they are read as plain text there).", v),
                             Loc.T("data.fix_list_objects", "List the objects by name, or put the wildcard straight into the prefab field.")));
                     else if (!PrefabKnown(v))
                     {
@@ -565,7 +565,7 @@ namespace UIScriptingForEWP.Model
                         // means no object matches in any case, which is only a hint because groups
                         // may hold other values.
                         string fix = ObjectCase(v);
-                        if (fix != null) notes.Add(new Note(1, Loc.F("data.object_case", "'{0}': object names are case-sensitive; the game calls it '{1}'.", v, fix), Loc.F("data.fix_write", "Write {0}.", fix)));
+                        if (fix != null) notes.Add(new Note(Sev.Warn, Loc.F("data.object_case", "'{0}': object names are case-sensitive; the game calls it '{1}'.", v, fix), Loc.F("data.fix_write", "Write {0}.", fix)));
                         else notes.Add(new Note(0, Loc.F("data.not_an_object", "'{0}' is not an object in this game.", v), Loc.T("data.fix_non_object_values", "Fine for non-object values (biomes, text); otherwise check the spelling.")));
                     }
                 }
@@ -579,7 +579,7 @@ namespace UIScriptingForEWP.Model
             {
                 // EWP builds the data table one file at a time: the last copy read wins
                 string winner = (ownFile != null) ? LastLoaded(same.Select(t => t.File).Concat(new[] { ownFile })) : null;
-                notes.Add(new Note(1, winner != null ? Loc.F("data.dup_entry_last_file", "'{0}' is also a data entry in {1}. Both load: the server logs 'Duplicate data entry' and only one is used (the copy in {2}, which loads last).", name, Files(same), winner) :
+                notes.Add(new Note(Sev.Warn, winner != null ? Loc.F("data.dup_entry_last_file", "'{0}' is also a data entry in {1}. Both load: the server logs 'Duplicate data entry' and only one is used (the copy in {2}, which loads last).", name, Files(same), winner) :
                     Loc.F("data.dup_entry", "'{0}' is also a data entry in {1}. Both load: the server logs 'Duplicate data entry' and only one is used (the one loaded last).", name, Files(same)),
                     Loc.T("data.fix_rename_one", "Rename one of them if they are meant to be different.")));
             }
@@ -604,7 +604,7 @@ namespace UIScriptingForEWP.Model
                 var ck = Common(key);
                 // Wrong capitalization: EWP reads Dictionary<string, ...>, so the key is not found
                 if (ck != null && ck.Key != key)
-                    notes.Add(new Note(1, Loc.F("data.wrong_key_case", "Keys are case-sensitive: the game uses '{0}', not '{1}'.", ck.Key, key), Loc.F("data.fix_write", "Write {0}.", ck.Key)));
+                    notes.Add(new Note(Sev.Warn, Loc.F("data.wrong_key_case", "Keys are case-sensitive: the game uses '{0}', not '{1}'.", ck.Key, key), Loc.F("data.fix_write", "Write {0}.", ck.Key)));
                 else if (ck != null && Family(ck.Type) != Family(type))
                     notes.Add(new Note(2, Loc.F("data.wrong_key_type", "'{0}' is a {1} in the game, but this row says {2}. The game won't read it.", key, ck.Type, type), Loc.F("data.fix_change_type", "Change the type to {0}.", ck.Type)));
                 // Values holding a <function> are filled in at runtime and can't be checked as
@@ -627,7 +627,7 @@ namespace UIScriptingForEWP.Model
                             // EWP parses bools with TryParse: anything else is read as false
                             var badBool = val.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0 && !bool.TryParse(s, out _)).ToList();
                             if (badBool.Count > 0)
-                                notes.Add(new Note(1, Loc.F("data.read_as_false", "'{0}': '{1}' is read as false. Only true or false (any case) count.", key, badBool[0]), Loc.T("data.fix_true_false", "Write true or false.")));
+                                notes.Add(new Note(Sev.Warn, Loc.F("data.read_as_false", "'{0}': '{1}' is read as false. Only true or false (any case) count.", key, badBool[0]), Loc.T("data.fix_true_false", "Write true or false.")));
                             break;
                         case "vec": case "quat":
                             // EWP reads these with float.TryParse: unparsable parts become 0
@@ -649,17 +649,17 @@ namespace UIScriptingForEWP.Model
                             // A bad part is reported before any version guard, so one row gets at
                             // most one note here.
                             if (badPart != null)
-                                notes.Add(new Note(1, Loc.F("data.not_a_number_zero", "'{0}': '{1}' is not a number, so it is read as 0.", key, badPart),
+                                notes.Add(new Note(Sev.Warn, Loc.F("data.not_a_number_zero", "'{0}': '{1}' is not a number, so it is read as 0.", key, badPart),
                                     type == "vec" ? Loc.T("data.fix_write_vec", "Write x,z,y, e.g. 0,0,1 (or distance, 90deg).") : Loc.T("data.fix_write_quat", "Write y,x,z degrees, e.g. 90,0,0.")));
                             else if (angleWith != null && EwpOlder("1.63"))
-                                notes.Add(new Note(1, Loc.F("data.angle_needs_163", "'{0}': the 'distance, {1}' form needs Expand World Prefabs 1.63+ (this server runs {2}).", key, angleWith, Ewp),
+                                notes.Add(new Note(Sev.Warn, Loc.F("data.angle_needs_163", "'{0}': the 'distance, {1}' form needs Expand World Prefabs 1.63+ (this server runs {2}).", key, angleWith, Ewp),
                                     Loc.T("data.fix_xzy_numbers", "Write x,z,y numbers instead.")));
                             break;
                     }
                     // Only the "item" key of type string is looked up as an item, and only when it
                     // has no function.
                     if (key == "item" && type == "string" && val.Length > 0 && !ItemKnown(val))
-                        notes.Add(new Note(1, Loc.F("data.not_an_item", "'{0}' is not an item in this game.", val), Loc.T("data.fix_pick_item_list", "Pick an item from the list.")));
+                        notes.Add(new Note(Sev.Warn, Loc.F("data.not_an_item", "'{0}' is not an item in this game.", val), Loc.T("data.fix_pick_item_list", "Pick an item from the list.")));
                 }
             }
             foreach (var it in d.Entries.Where(e => e.Kind == "item"))
@@ -675,8 +675,8 @@ namespace UIScriptingForEWP.Model
                 {
                     string fix = ObjectCase(prow);
                     notes.Add(fix != null
-                        ? new Note(1, Loc.F("data.item_case", "'{0}': item names are case-sensitive; the game calls it '{1}'.", prow, fix), Loc.F("data.fix_write", "Write {0}.", fix))
-                        : new Note(1, Loc.F("data.not_an_item", "'{0}' is not an item in this game.", prow), Loc.T("data.fix_pick_item_chest", "Pick an item from the list (only items can go in a chest).")));
+                        ? new Note(Sev.Warn, Loc.F("data.item_case", "'{0}': item names are case-sensitive; the game calls it '{1}'.", prow, fix), Loc.F("data.fix_write", "Write {0}.", fix))
+                        : new Note(Sev.Warn, Loc.F("data.not_an_item", "'{0}' is not an item in this game.", prow), Loc.T("data.fix_pick_item_chest", "Pick an item from the list (only items can go in a chest).")));
                 }
                 string stack = it.Get("stack").Trim();
                 if (stack.Length > 0 && !stack.Contains("<"))
@@ -691,16 +691,16 @@ namespace UIScriptingForEWP.Model
             string sz = d.Get("containerSize").Trim();
             // A single number: warn that no rows are given
             if (sz.Length > 0 && !sz.Contains("<") && !sz.Contains(","))
-                notes.Add(new Note(1, Loc.F("data.container_one_number", "containerSize '{0}' has one number; with no rows given no items are placed.", sz), Loc.T("data.fix_container_size", "Write columns,rows, e.g. 4,2, or leave it out to use the chest's own size.")));
+                notes.Add(new Note(Sev.Warn, Loc.F("data.container_one_number", "containerSize '{0}' has one number; with no rows given no items are placed.", sz), Loc.T("data.fix_container_size", "Write columns,rows, e.g. 4,2, or leave it out to use the chest's own size.")));
 
             // item: exists only since Expand World Prefabs 1.63
             if (d.Entries.Any(e => e.Kind == "item1") && EwpOlder("1.63"))
-                notes.Add(new Note(1, Loc.F("data.single_item_needs_163", "The single 'item:' setting needs Expand World Prefabs 1.63+ (this server runs {0}).", Ewp), Loc.T("data.fix_items_list", "Use an 'items:' list instead.")));
+                notes.Add(new Note(Sev.Warn, Loc.F("data.single_item_needs_163", "The single 'item:' setting needs Expand World Prefabs 1.63+ (this server runs {0}).", Ewp), Loc.T("data.fix_items_list", "Use an 'items:' list instead.")));
             // Counts as empty only when there are no value rows, no item rows and every rule key
             // is an "@" marker. A group marker alone still counts as nothing set.
             if (rows.Count == 0 && !d.Entries.Any(e => e.Kind == "item" || e.Kind == "item1")
                 && d.Rule.Keys.All(k => k.StartsWith("@")))
-                notes.Add(new Note(1, Loc.T("data.sets_nothing", "The entry sets nothing."), Loc.T("data.fix_add_value_or_item", "Add a value or an item.")));
+                notes.Add(new Note(Sev.Warn, Loc.T("data.sets_nothing", "The entry sets nothing."), Loc.T("data.fix_add_value_or_item", "Add a value or an item.")));
             return notes;
         }
 
@@ -845,17 +845,17 @@ namespace UIScriptingForEWP.Model
             // From 1.57 on, a block whose first setting isn't name, valueGroup or value is read as
             // a script.
             if (self != null && self.NotData && !EwpOlder("1.57"))
-                notes.Add(new Note(1, Loc.F("data.read_as_script", "EWP reads this block as a script, not as data, because its first setting is '{0}'.", self.FirstKey),
+                notes.Add(new Note(Sev.Warn, Loc.F("data.read_as_script", "EWP reads this block as a script, not as data, because its first setting is '{0}'.", self.FirstKey),
                     Loc.T("data.fix_name_to_top", "Move the 'name:' line to the top of the block.")));
             // Before 1.57 data in expand_prefabs* files and in subfolders is not read
             if (self != null && EwpOlder("1.57"))
             {
                 var sf = (self.File ?? "").Replace('\\', '/');
                 if (sf.Substring(sf.LastIndexOf('/') + 1).StartsWith("expand_prefabs", StringComparison.OrdinalIgnoreCase))
-                    notes.Add(new Note(1, Loc.F("data.prefabs_file_needs_157", "Data in expand_prefabs files needs Expand World Prefabs 1.57+ (this server runs {0}), so this entry is not loaded.", Ewp),
+                    notes.Add(new Note(Sev.Warn, Loc.F("data.prefabs_file_needs_157", "Data in expand_prefabs files needs Expand World Prefabs 1.57+ (this server runs {0}), so this entry is not loaded.", Ewp),
                         Loc.T("data.fix_move_to_data_file", "Move it to an expand_data file.")));
                 else if (sf.Count(ch => ch == '/') > 1)
-                    notes.Add(new Note(1, Loc.F("data.subfolder_needs_157", "Files in subfolders are read by Expand World Prefabs 1.57+ only (this server runs {0}), so this entry is not loaded.", Ewp),
+                    notes.Add(new Note(Sev.Warn, Loc.F("data.subfolder_needs_157", "Files in subfolders are read by Expand World Prefabs 1.57+ only (this server runs {0}), so this entry is not loaded.", Ewp),
                         Loc.T("data.fix_move_up", "Move the file up to the main folder.")));
             }
             var known = new HashSet<string>(EwpYaml.Keys["data"], StringComparer.Ordinal);
@@ -887,18 +887,18 @@ namespace UIScriptingForEWP.Model
                     var bad = EwpYaml.AsText(bv).Split(',').Select(s => s.Trim())
                         .FirstOrDefault(s => s.Length > 0 && !s.Contains("<") && !bool.TryParse(s, out _));
                     if (bad != null)
-                        notes.Add(new Note(1, Loc.F("data.read_as_false", "'{0}': '{1}' is read as false. Only true or false (any case) count.", key, bad), Loc.T("data.fix_true_false", "Write true or false.")));
+                        notes.Add(new Note(Sev.Warn, Loc.F("data.read_as_false", "'{0}': '{1}' is read as false. Only true or false (any case) count.", key, bad), Loc.T("data.fix_true_false", "Write true or false.")));
                 }
             if (map.TryGetValue("priority", out var pv))
             {
                 var bad = EwpYaml.AsText(pv).Trim();
                 // Matched against ZDO.ObjectType ignoring case, so "solid" is accepted.
                 if (bad.Length > 0 && !Enum.TryParse<ZDO.ObjectType>(bad, true, out _))
-                    notes.Add(new Note(1, Loc.F("data.not_a_priority", "'priority: {0}' is not a priority, so it is ignored.", bad), Loc.T("data.fix_priority_values", "Use Default, Prioritized, Solid or Terrain.")));
+                    notes.Add(new Note(Sev.Warn, Loc.F("data.not_a_priority", "'priority: {0}' is not a priority, so it is ignored.", bad), Loc.T("data.fix_priority_values", "Use Default, Prioritized, Solid or Terrain.")));
             }
             // EWP reads single "item:" values since 1.63
             if (map.ContainsKey("item") && EwpOlder("1.63"))
-                notes.Add(new Note(1, Loc.F("data.item_needs_163", "'item:' needs Expand World Prefabs 1.63+ (this server runs {0}).", Ewp), Loc.T("data.fix_items_list", "Use an 'items:' list instead.")));
+                notes.Add(new Note(Sev.Warn, Loc.F("data.item_needs_163", "'item:' needs Expand World Prefabs 1.63+ (this server runs {0}).", Ewp), Loc.T("data.fix_items_list", "Use an 'items:' list instead.")));
             // Legacy notes come before the entry's own validation. The model that Validate sees is
             // built again from the map each time.
             notes.AddRange(LegacyData(map));

@@ -581,7 +581,7 @@ namespace UIScriptingForEWP.Model
                 {
                     // A rule that cannot be fixed still reads with the same meaning, so its text
                     // says nothing needs to change.
-                    if (!Fix) return Loc.F("legacy.text_older", "Older way of writing: {0}. EWP {1} still reads it with the same meaning, so nothing needs to change (newer scripts write {2}).", Old, "1.65.0", Now);
+                    if (!Fix) return Loc.F("legacy.text_older", "Older way of writing: {0}. EWP {1} still reads it with the same meaning, so nothing needs to change (newer scripts write {2}).", Old, Plugin.TargetEwp, Now);
                     if (Since == null) return Loc.F("legacy.text_fix", "{0} no longer works. {1}", Old, Now);
                     return Loc.F("legacy.text_fix_since", "{0} no longer works (since EWP {1}). {2}", Old, Since, Now);
                 }

@@ -328,13 +328,13 @@ namespace UIScriptingForEWP.Model
                 // Each distinct raw token is reported once, however many times it is repeated.
                 if (!seen.Add(t.Raw)) continue;
                 if (t.Unsupported)
-                    notes.Add(new Note(1, Loc.F("paramhelp.unsupported_note", "'{0}' is not something EWP reads, so it stays as plain text.", t.Raw),
+                    notes.Add(new Note(Sev.Warn, Loc.F("paramhelp.unsupported_note", "'{0}' is not something EWP reads, so it stays as plain text.", t.Raw),
                         t.Rest ? Loc.F("paramhelp.fix_rest", "Write <rest_{0}> (everything from part {0} on).", t.Index) : Loc.F("paramhelp.fix_par", "Write <par_{0}> (only par0 to par9 have the short form).", t.Index)));
                 else if (max < 0 || (t.Index >= 0 && t.Index > max))
                 {
                     string which = t.Index < 0 ? "par" : t.Name;
                     string because = max < 0 ? Loc.F("paramhelp.why_no_params", "a '{0}' trigger has no parameters", about) : Loc.F("paramhelp.why_only_gives", "a '{0}' trigger only gives par0 to par{1}", about, max);
-                    notes.Add(new Note(1, Loc.F("paramhelp.used_but_empty", "{0} is used, but {1}, so it will be empty", which, because)
+                    notes.Add(new Note(Sev.Warn, Loc.F("paramhelp.used_but_empty", "{0} is used, but {1}, so it will be empty", which, because)
                         + (t.Default != null ? " " + Loc.F("paramhelp.it_uses_default", "(it uses its default '{0}').", t.Default) : "."),
                         max < 0 ? Loc.T("paramhelp.fix_use_trigger_with_params", "Use a trigger that has parameters (say, poke, state, change...), or remove it.") : Loc.F("paramhelp.fix_use_range", "Use par0 to par{0}, or remove it.", max)));
                 }
@@ -346,7 +346,7 @@ namespace UIScriptingForEWP.Model
             // The note applies only when the server version is 1.61 or later; the fix offered
             // depends on whether it is before 1.64.
             if (agreed && !Legacy.Older(sVer, "1.61") && PokeCountBare.IsMatch(sb.ToString()))
-                notes.Add(new Note(1, Loc.F("paramhelp.pokecount_bare", "<pokecount> only works when the trigger's parameter has 0 or 1 parts, and a '{0}' trigger always sends 2 or more, so EWP leaves it as plain text.", about),
+                notes.Add(new Note(Sev.Warn, Loc.F("paramhelp.pokecount_bare", "<pokecount> only works when the trigger's parameter has 0 or 1 parts, and a '{0}' trigger always sends 2 or more, so EWP leaves it as plain text.", about),
                     Legacy.Older(sVer, "1.64") ? Loc.T("paramhelp.fix_pokecount_other_trigger", "Count the pokes in a script with a create, poke or say trigger instead.") : Loc.T("paramhelp.fix_pokecount_star", "Write <pokecount_*> (it counts every poke target, whatever the parameter)." )));
             return notes;
         }

@@ -34,7 +34,7 @@ namespace UIScriptingForEWP.Model
             string oldRule, tail;
             Split(before, out head, out oldRule, out tail);
             // Lines starting "# UIS:" or "# UISDATA:" are dropped from the head.
-            head = head.Where(l => !l.StartsWith("# UIS:") && !l.StartsWith("# UISDATA:")).ToList();
+            head = head.Where(l => !l.StartsWith(YamlWriter.BlockTag) && !l.StartsWith(YamlWriter.DataTag)).ToList();
             int name0 = head.Count;
             while (name0 > 0 && head[name0 - 1].StartsWith("#")) name0--;
             string nameLine = "# " + (name ?? "").Replace("\n", " ").Trim();

@@ -80,7 +80,7 @@ namespace UIScriptingForEWP.Model
                 Emit(lines, f, v, "");
             }
             // Keys starting with "~" hold raw YAML lines copied verbatim, without quoting.
-            foreach (KeyValuePair<string, string> kv in m.Rule.Where(x => x.Key.StartsWith("~")))
+            foreach (KeyValuePair<string, string> kv in m.Rule.Where(x => x.Key.StartsWith(Importer.RawPrefix)))
                 lines.AddRange((kv.Value ?? "").Replace("\r", "").Split('\n'));
 
             foreach (string kind in EwpSchema.EntryFields.Keys)
@@ -98,7 +98,7 @@ namespace UIScriptingForEWP.Model
                         if (v.Trim().Length == 0) continue;
                         Emit(el, f, v, "");
                     }
-                    foreach (KeyValuePair<string, string> kv in e.V.Where(x => x.Key.StartsWith("~")))
+                    foreach (KeyValuePair<string, string> kv in e.V.Where(x => x.Key.StartsWith(Importer.RawPrefix)))
                         el.AddRange((kv.Value ?? "").Replace("\r", "").Split('\n'));
                     // An entry with no written fields is left out; a kind with no remaining
                     // entries gets no key at all.

@@ -105,12 +105,12 @@ namespace UIScriptingForEWP.Net
             // "\r" is removed so CRLF files split into the same lines as LF files.
             foreach (string line in (text ?? "").Replace("\r", "").Split('\n'))
             {
-                if (line.StartsWith("# UIS:"))
+                if (line.StartsWith(YamlBlocks.BlockTag))
                 {
                     // Each block is closed with exactly one trailing newline, however many blank
                     // lines followed it.
                     if (curId != null) { blocks.Add(new KeyValuePair<string, string>(curId, cur.ToString().TrimEnd('\n') + "\n")); }
-                    string rest = line.Substring("# UIS:".Length);
+                    string rest = line.Substring(YamlBlocks.BlockTag.Length);
                     int sp = rest.IndexOf(' ');
                     // An id is the text after "# UIS:" up to the first space; a marker without a
                     // name makes the whole rest the id.
@@ -215,7 +215,7 @@ namespace UIScriptingForEWP.Net
             {
                 return "That script has a broken id. Make a new one.";
             }
-            if (block != null && !block.StartsWith("# UIS:" + id))
+            if (block != null && !block.StartsWith(YamlBlocks.BlockTag + id))
             {
                 return "The script text is damaged. Try saving again.";
             }

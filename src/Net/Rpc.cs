@@ -184,7 +184,7 @@ namespace UIScriptingForEWP.Net
             {
                 var v = ServerEwpVersion;
                 // An unknown version, null or empty, never counts as older.
-                return !string.IsNullOrEmpty(v) && Legacy.Older(v, "1.65.0");
+                return !string.IsNullOrEmpty(v) && Legacy.Older(v, Plugin.TargetEwp);
             }
         }
 

@@ -351,13 +351,13 @@ internal sealed partial class UisWindow : MonoBehaviour
 			CommonKey commonKey = DataTools.Common(item.Get("key"));
 			if (commonKey != null && commonKey.Needs != null && !commonKey.Needs.Any(components.Contains))
 			{
-				list.Add(new Note(1, Loc.F("datawin.fit_value", "'{0}' does nothing on {1}.", commonKey.Key, value), Loc.T("datawin.fit_value_fix", "Remove that value, or pick the object it is meant for.")));
+				list.Add(new Note(Sev.Warn, Loc.F("datawin.fit_value", "'{0}' does nothing on {1}.", commonKey.Key, value), Loc.T("datawin.fit_value_fix", "Remove that value, or pick the object it is meant for.")));
 			}
 		}
 		// Items, a container size or an item amount need a Container component on the object.
 		if (!components.Contains("Container") && (d.Entries.Any((ScriptEntry x) => x.Kind == "item") || d.Rule.ContainsKey("containerSize") || d.Rule.ContainsKey("itemAmount")))
 		{
-			list.Add(new Note(1, Loc.F("datawin.fit_items", "{0} has no inventory: the container contents do nothing.", value), Loc.T("datawin.fit_items_fix", "Remove them (button above the items), or pick a chest.")));
+			list.Add(new Note(Sev.Warn, Loc.F("datawin.fit_items", "{0} has no inventory: the container contents do nothing.", value), Loc.T("datawin.fit_items_fix", "Remove them (button above the items), or pick a chest.")));
 		}
 		return list;
 	}

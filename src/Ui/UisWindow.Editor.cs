@@ -471,8 +471,8 @@ namespace UIScriptingForEWP.Ui
             StepClose();
 
             // preview + the other settings it can't hold in this view
-            var unknown = m.Rule.Where(x => x.Key.StartsWith("~")).Select(x => x.Value)
-                .Concat(m.Entries.SelectMany(e => e.V.Where(x => x.Key.StartsWith("~")).Select(x => e.Kind + ":  " + x.Value))).ToList();
+            var unknown = m.Rule.Where(x => x.Key.StartsWith(Importer.RawPrefix)).Select(x => x.Value)
+                .Concat(m.Entries.SelectMany(e => e.V.Where(x => x.Key.StartsWith(Importer.RawPrefix)).Select(x => e.Kind + ":  " + x.Value))).ToList();
             if (unknown.Count > 0)
             {
                 GUILayout.Space(S(8));
@@ -485,14 +485,14 @@ namespace UIScriptingForEWP.Ui
             {
                 // The "light" line shows only when no note has severity 1 or more. Such notes are
                 // drawn one by one below instead.
-                if (!_notes.Any(n => n.Severity >= 1))
+                if (!_notes.Any(n => n.Severity >= Sev.Warn))
                     GUILayout.Label(Loc.F("window.light_on_server", "Light on the server: {0}", FastText(m, trig)) +
                                     (_notes.Count > 0 ? "  " + string.Join("  ", _notes.Select(n => NoteLabel(n, false) + n.What + " " + n.Fix)) : ""), UisLook.Ok);
             }
 
             if (!GuideWaiting(m))
             {
-                foreach (var n in _notes.Where(n => n.Severity >= 1).ToList())
+                foreach (var n in _notes.Where(n => n.Severity >= Sev.Warn).ToList())
                     DrawNote(n, true);
             }
 

@@ -146,7 +146,7 @@ namespace UIScriptingForEWP.Ui
             }
             if (Rpc.ServerEwpOlder)
             {
-                GUILayout.Label(Loc.F("window.banner_older_ewp", "<color=#F0D080>This server runs Expand World Prefabs {0}; this tool is made for {1}. Things only the newer version has are marked, and the tool won't write them.</color>", Rpc.ServerEwpVersion, "1.65.0"), StatusLine, GUILayout.Height(S(26f)));
+                GUILayout.Label(Loc.F("window.banner_older_ewp", "<color=#F0D080>This server runs Expand World Prefabs {0}; this tool is made for {1}. Things only the newer version has are marked, and the tool won't write them.</color>", Rpc.ServerEwpVersion, Plugin.TargetEwp), StatusLine, GUILayout.Height(S(26f)));
                 banner += S(26f) + StatusLine.margin.vertical;
             }
             if (_docked)

@@ -72,7 +72,7 @@ namespace UIScriptingForEWP.Ui
             // Notes whose text already opens with one of these leads show no label, so the lead is
             // never said twice.
             if (PlainLeads.Any(l => n.What.StartsWith(l))) return "";
-            string word = n.Severity >= 2 ? Loc.T("window.label_problem", "Problem") : n.Severity == 1 ? Loc.T("window.label_check", "Check") : Loc.T("window.label_tip", "Tip");
+            string word = n.Severity >= 2 ? Loc.T("window.label_problem", "Problem") : n.Severity == Sev.Warn ? Loc.T("window.label_check", "Check") : Loc.T("window.label_tip", "Tip");
             return bold ? "<b>" + word + ":</b> " : word + ": ";
         }
         /// When a script with this trigger runs, in plain words.
@@ -117,7 +117,7 @@ namespace UIScriptingForEWP.Ui
         {
             if (GuideWaiting(_model)) return Loc.T("window.guide_preview_waiting", "Nothing to save yet: pick the object and when the script runs.");
             // The marker lines are dropped from the preview only, and the built yaml keeps them.
-            return string.Join("\n", (_builtYaml ?? "").Split('\n').Where(l => !l.StartsWith("# UISDATA:"))).TrimEnd();
+            return string.Join("\n", (_builtYaml ?? "").Split('\n').Where(l => !l.StartsWith(YamlWriter.DataTag))).TrimEnd();
         }
         private static bool CardStart(string title, string hint, Action<int> move)
         {

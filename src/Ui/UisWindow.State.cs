@@ -124,7 +124,7 @@ internal sealed partial class UisWindow : MonoBehaviour
         {
             File = f,
             Report = report,
-            Problems = (report.ParseError != null ? 1 : 0) + report.Scripts.Sum(s => s.Notes.Count(n => n.Severity >= 1))
+            Problems = (report.ParseError != null ? 1 : 0) + report.Scripts.Sum(s => s.Notes.Count(n => n.Severity >= Sev.Warn))
         };
 
         // Each data entry from this file is checked against the names of every other indexed

@@ -288,7 +288,7 @@ namespace UIScriptingForEWP.Ui
 
         void DrawNoteBody(Note n, bool canApply)
         {
-            GUILayout.BeginHorizontal(n.Severity >= 2 ? UisLook.Bad : n.Severity == 1 ? UisLook.Warn : UisLook.Ok);
+            GUILayout.BeginHorizontal(n.Severity >= 2 ? UisLook.Bad : n.Severity == Sev.Warn ? UisLook.Warn : UisLook.Ok);
             GUILayout.Label(Loc.F("window.note_line", "{0}{1}  <i>Fix: {2}</i>", NoteLabel(n, true), n.What, n.Fix), UisLook.ListItem);
             if (canApply && n.ApplyKey != null && GUILayout.Button(Loc.T("window.btn_use_suggestion", "Use suggestion"), UisLook.Btn, new GUILayoutOption[] { WFit(Loc.T("window.btn_use_suggestion", "Use suggestion"), UisLook.Btn, 120f) }))
             {
@@ -489,7 +489,7 @@ namespace UIScriptingForEWP.Ui
 
         static string OwnRel(bool data)
         {
-            return "expand_world/" + (data ? MyDataFile : "expand_prefabs_EWPForDummies.yaml");
+            return "expand_world/" + (data ? MyDataFile : FileStore.ScriptName);
         }
 
         // The strip in the page, with its new-file name field, opens once "new file" is picked.

@@ -17,7 +17,7 @@ namespace UIScriptingForEWP.Ui
         private const int TemplateId = 21987;
         private const int ContextId = 21988;
         private const int TooltipId = 21989;
-        const string MyDataFile = "expand_data_EWPForDummies.yaml"; // EWP's own key file only; copied entries keep their source file
+        const string MyDataFile = FileStore.DataName; // EWP's own key file only; copied entries keep their source file
 
         static UisWindow s_inst;
 
@@ -405,7 +405,7 @@ namespace UIScriptingForEWP.Ui
         static bool MentionsGroup(DataRef r, DataRef g) =>
             !ReferenceEquals(r, g) && DataTools.Mentions(Analyzer.AllText(r.Map), g.Name, true);
         // As with script notes, severity 1 and above counts; tips are shown but not counted.
-        static bool IsProblem(KeyValuePair<string, Note> n) => n.Value.Severity >= 1;
+        static bool IsProblem(KeyValuePair<string, Note> n) => n.Value.Severity >= Sev.Warn;
 
         static List<Listed> ParseBlocks(string text)
         {
@@ -415,14 +415,14 @@ namespace UIScriptingForEWP.Ui
                 string[] lines = block.Value.Split('\n');
                 // Each block is assumed to start with "# UIS:"; after it comes an id, a space,
                 // then the name, and with no space the whole rest is the name.
-                string head = lines[0].Substring("# UIS:".Length);
+                string head = lines[0].Substring(YamlWriter.BlockTag.Length);
                 int space = head.IndexOf(' ');
                 string name = space > 0 ? head.Substring(space + 1) : head;
-                string dataLine = lines.FirstOrDefault(l => l.StartsWith("# UISDATA:"));
+                string dataLine = lines.FirstOrDefault(l => l.StartsWith(YamlWriter.DataTag));
                 // Without a UISDATA line the block stays in the list with a null Model; Select
                 // refuses such blocks as edited by hand.
                 ScriptModel model = dataLine != null
-                    ? ScriptModel.Decode(dataLine.Substring("# UISDATA:".Length))
+                    ? ScriptModel.Decode(dataLine.Substring(YamlWriter.DataTag.Length))
                     : null;
                 if (model != null) model.Id = block.Key;
                 list.Add(new Listed { Id = block.Key, Name = name, Model = model });
