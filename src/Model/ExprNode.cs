@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+
 namespace UIScriptingForEWP.Model
 {
     /// <summary>A node of a yaml expression tree, with the value region and the token children.</summary>
@@ -9,7 +12,7 @@ namespace UIScriptingForEWP.Model
         /// A node is dynamic when any direct child is a token; deeper descendants are not looked
         /// at.
         /// </summary>
-        public bool Dynamic { get { return System.Linq.Enumerable.Any(Children, delegate (ExprNode c) { return c.IsToken; }); } }
+        public bool Dynamic { get { return Children.Any(c => c.IsToken); } }
 
         public int End;
         public int Depth;
@@ -18,6 +21,6 @@ namespace UIScriptingForEWP.Model
         /// Defaults to true.
         /// </summary>
         public bool Closed = true;
-        public System.Collections.Generic.List<ExprNode> Children = new System.Collections.Generic.List<ExprNode>();
+        public List<ExprNode> Children = new List<ExprNode>();
     }
 }

@@ -41,7 +41,7 @@ internal sealed class ScriptReport
     public List<PokeLinks.Link> Pokes = new();      // how this script's rules interact with others
     public List<PokeLinks.Link> PokedBy = new();
     public List<Legacy.Rule> Legacy = new();        // legacy names in use and their later forms
-    public List<System.Collections.Generic.KeyValuePair<string, string>> Exprs = new();
+    public List<KeyValuePair<string, string>> Exprs = new();
 }
 
 internal sealed class FileReport

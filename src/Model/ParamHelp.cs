@@ -237,7 +237,7 @@ namespace UIScriptingForEWP.Model
 
         /// <summary>The example value for part <paramref name="i"/>, or <c>null</c> out of range.</summary>
         public static string Example(string type, string param, int i,
-            System.Collections.Generic.IDictionary<int, string> mine)
+            IDictionary<int, string> mine)
         {
             // Checked first so that user values for parts the trigger never fills are ignored.
             if (i > MaxIndex(type, param)) return null;
@@ -252,7 +252,7 @@ namespace UIScriptingForEWP.Model
         }
 
         public static string[] ExampleArgs(string type, string param,
-            System.Collections.Generic.IDictionary<int, string> mine)
+            IDictionary<int, string> mine)
         {
             int max = MaxIndex(type, param);
             if (max < 0) return new string[0];
@@ -261,7 +261,7 @@ namespace UIScriptingForEWP.Model
             int count = max == Unlimited
                 ? Math.Max(3, Math.Max((param ?? "").Trim().Split(' ').Length, mine != null && mine.Count > 0 ? mine.Keys.Max() + 1 : 0))
                 : max + 1;
-            var list = new System.Collections.Generic.List<string>();
+            var list = new List<string>();
             for (int i = 0; i < count; i++) list.Add(Example(type, param, i, mine) ?? "");
             while (list.Count > 0 && list[list.Count - 1].Length == 0) list.RemoveAt(list.Count - 1);
             return list.ToArray();
@@ -269,7 +269,7 @@ namespace UIScriptingForEWP.Model
 
         /// <summary>One sentence for the hover text: what this token is, and whether this object fills it in.</summary>
         public static string Explain(ParToken t, string type, string param,
-            System.Collections.Generic.IDictionary<int, string> mine = null)
+            IDictionary<int, string> mine = null)
         {
             // No type is read as "create", which has no parameters.
             string tp = string.IsNullOrEmpty(type) ? "create" : type;

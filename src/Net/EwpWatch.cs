@@ -35,7 +35,7 @@ internal static class SavedKeys
     public static bool CanEdit { get { Look(); return s_set != null; } }
 
     /// <summary>The saved keys, live (EWP's dictionary) or, failing that, read off the file.</summary>
-    public static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> Read(out bool live)
+    public static List<KeyValuePair<string, string>> Read(out bool live)
     {
         Look();
         live = false;
@@ -46,9 +46,9 @@ internal static class SavedKeys
             if (db != null)
             {
                 live = true;
-                var l = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
+                var l = new List<KeyValuePair<string, string>>();
                 foreach (System.Collections.DictionaryEntry e in db)
-                    l.Add(new System.Collections.Generic.KeyValuePair<string, string>(
+                    l.Add(new KeyValuePair<string, string>(
                         System.Convert.ToString(e.Key), System.Convert.ToString(e.Value)));
                 // Sorted by key with ordinal-free default ordering, so the live and file views
                 // list keys in the same order.
@@ -57,7 +57,7 @@ internal static class SavedKeys
         }
         catch { /* fall through to the file */ }
 
-        var file = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
+        var file = new List<KeyValuePair<string, string>>();
         try
         {
             string path = System.IO.Path.Combine(FileStore.Dir, "ewp_data.yaml");
@@ -70,7 +70,7 @@ internal static class SavedKeys
                     // cut <= 0 also skips lines starting with ": " and lines with no separator at
                     // all.
                     if (cut <= 0 || raw.TrimStart().StartsWith("#")) continue;
-                    file.Add(new System.Collections.Generic.KeyValuePair<string, string>(
+                    file.Add(new KeyValuePair<string, string>(
                         raw.Substring(0, cut).Trim().Trim('"', '\''), raw.Substring(cut + 2).Trim().Trim('"', '\'')));
                 }
         }
@@ -98,8 +98,8 @@ internal static class SavedKeys
     // ----- who is behind an id -----
     // Peer host names mapped to player names, also under the part after the first '_';
     // a name learned once stays.
-    static readonly System.Collections.Generic.Dictionary<string, string> Names =
-        new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+    static readonly Dictionary<string, string> Names =
+        new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
 
     public static void TrackPeers()
     {
@@ -192,7 +192,7 @@ internal sealed class EwpLogTap : BepInEx.Logging.ILogListener
                                                      System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete))
             using (var sr = new System.IO.StreamReader(fs)) text = sr.ReadToEnd();
 
-            var found = new System.Collections.Generic.List<string>();
+            var found = new List<string>();
             foreach (string raw in text.Replace("\r", "").Split('\n'))
             {
                 int at = raw.IndexOf(TagErr, System.StringComparison.Ordinal);

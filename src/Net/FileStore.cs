@@ -67,9 +67,8 @@ namespace UIScriptingForEWP.Net
             try
             {
                 BepInEx.Configuration.KeyboardShortcut k = Plugin.Hotkey.Value;
-                System.Collections.Generic.List<string> parts = System.Linq.Enumerable.ToList(
-                    System.Linq.Enumerable.Select(k.Modifiers, (UnityEngine.KeyCode m) => m.ToString()
-                        .Replace("Left", "").Replace("Right", "").Replace("Control", "Ctrl")));
+                List<string> parts = k.Modifiers.Select(m => m.ToString()
+                        .Replace("Left", "").Replace("Right", "").Replace("Control", "Ctrl")).ToList();
                 parts.Add(k.MainKey.ToString());
                 return string.Join("+", parts);
             }
@@ -502,7 +501,7 @@ namespace UIScriptingForEWP.Net
         /// <summary>Every entry name and group name in all files, sorted.</summary>
         public static List<string> DataNames()
         {
-            var names = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+            var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string f in AllFiles())
             {
                 string text = SafeRead(f);

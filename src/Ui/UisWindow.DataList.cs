@@ -16,12 +16,11 @@ internal sealed partial class UisWindow : MonoBehaviour
 		// The grip sits Grip plus an 8-unit inset in from the bottom-right corner, in window-local
 		// coordinates.
 		Rect gripRect = new Rect(r.width - Grip - S(8f), r.height - Grip - S(8f), Grip, Grip);
-		Event current = Event.current;
-		if (current.type == EventType.Repaint)
+		Event evt = Event.current;
+		if (evt.type == EventType.Repaint)
 		{
 			GUI.DrawTexture(new Rect(gripRect.x + S(2f), gripRect.y + S(2f), S(14f), S(14f)), UisLook.GripTex);
 		}
-		Event evt = Event.current;
 		int controlID = GUIUtility.GetControlID(FocusType.Passive);
 		// A mouse-up can happen outside the window or while another control holds the event, so
 		// the live button state is polled to end a resize that never saw its MouseUp.
@@ -68,21 +67,21 @@ internal sealed partial class UisWindow : MonoBehaviour
 
 	private void RebuildData()
 	{
-		List<KeyValuePair<string, string>> files = Rpc.Files.Select((RemoteFile f) => new KeyValuePair<string, string>(f.Name, f.Text)).ToList();
+		List<KeyValuePair<string, string>> files = Rpc.Files.Select(f => new KeyValuePair<string, string>(f.Name, f.Text)).ToList();
 		// The server's data text is added as a file of its own only when no listed file already
 		// ends with MyDataFile and the text is non-empty, so the same entries are never indexed
 		// twice.
-		if (!files.Any((KeyValuePair<string, string> f) => f.Key.EndsWith(MyDataFile)) && Rpc.DataText.Length != 0)
+		if (!files.Any(f => f.Key.EndsWith(MyDataFile)) && Rpc.DataText.Length != 0)
 		{
 			files.Add(new KeyValuePair<string, string>("expand_world/expand_data_EWPForDummies.yaml", Rpc.DataText));
 		}
-		_dataIndex = DataTools.Index(files, (string n) => FileStore.IsOwnName(n) || Rpc.BlockFile.ContainsValue(n));
+		_dataIndex = DataTools.Index(files, n => FileStore.IsOwnName(n) || Rpc.BlockFile.ContainsValue(n));
 		// Own entries are matched to the local list by name, ignoring case, and by group kind, so
 		// they keep their local Id and model; an entry with no match that sits in a file not named
 		// as ours is treated as not mine.
-		foreach (DataRef item in _dataIndex.Where((DataRef d) => d.Mine))
+		foreach (DataRef item in _dataIndex.Where(d => d.Mine))
 		{
-			Listed listed = _myData.FirstOrDefault((Listed m) => m.Model != null && string.Equals(m.Model.Name, item.Name, StringComparison.OrdinalIgnoreCase) && DataTools.IsGroup(m.Model) == item.Group);
+			Listed listed = _myData.FirstOrDefault(m => m.Model != null && string.Equals(m.Model.Name, item.Name, StringComparison.OrdinalIgnoreCase) && DataTools.IsGroup(m.Model) == item.Group);
 			if (listed != null)
 			{
 				item.Id = listed.Id;
@@ -96,12 +95,12 @@ internal sealed partial class UisWindow : MonoBehaviour
 		// The open entry is pointed at in the new index, by name or else by line, so it is never
 		// taken for a second copy of itself.
 		DataRef was = _editRef;
-		if (was != null) _editRef = _dataIndex.FirstOrDefault((DataRef d) => d.File == was.File && d.Group == was.Group && d.Name == was.Name)
-			?? _dataIndex.FirstOrDefault((DataRef d) => d.File == was.File && d.Group == was.Group && d.Line == was.Line) ?? was;
+		if (was != null) _editRef = _dataIndex.FirstOrDefault(d => d.File == was.File && d.Group == was.Group && d.Name == was.Name)
+			?? _dataIndex.FirstOrDefault(d => d.File == was.File && d.Group == was.Group && d.Line == was.Line) ?? was;
 		DataTools.AllRefs = _dataIndex;
-		Analyzer.GroupNames = new HashSet<string>(_dataIndex.Where((DataRef d) => d.Group && !d.NotData).Select((DataRef d) => d.Name).Concat(DataTools.ValueNames(files)), StringComparer.OrdinalIgnoreCase);
+		Analyzer.GroupNames = new HashSet<string>(_dataIndex.Where(d => d.Group && !d.NotData).Select(d => d.Name).Concat(DataTools.ValueNames(files)), StringComparer.OrdinalIgnoreCase);
 		HashSet<string> dataNames = new HashSet<string>(StringComparer.Ordinal);
-		foreach (DataRef entry in _dataIndex.Where((DataRef d) => !d.Group && !d.NotData))
+		foreach (DataRef entry in _dataIndex.Where(d => !d.Group && !d.NotData))
 		{
 			dataNames.Add(entry.Name);
 		}
@@ -109,7 +108,7 @@ internal sealed partial class UisWindow : MonoBehaviour
 		// entry and no group name, so a group is never also counted as a data entry.
 		foreach (string n in Rpc.DataNames)
 		{
-			if (!_dataIndex.Any((DataRef d) => string.Equals(d.Name, n, StringComparison.OrdinalIgnoreCase)) && !Analyzer.GroupNames.Contains(n))
+			if (!_dataIndex.Any(d => string.Equals(d.Name, n, StringComparison.OrdinalIgnoreCase)) && !Analyzer.GroupNames.Contains(n))
 			{
 				dataNames.Add(n);
 			}
@@ -118,7 +117,7 @@ internal sealed partial class UisWindow : MonoBehaviour
 		HashSet<string> keysWritten = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		// The user's own scripts text is scanned with the server files, so keys written only by
 		// those scripts also count as written.
-		foreach (KeyValuePair<string, string> file in files.Concat(new KeyValuePair<string, string>[1]
+		foreach (KeyValuePair<string, string> file in files.Concat(new[]
 		{
 			new KeyValuePair<string, string>("mine", Rpc.ScriptsText)
 		}))
@@ -139,22 +138,21 @@ internal sealed partial class UisWindow : MonoBehaviour
 		Analyzer.KeysWritten = keysWritten;
 		// With no ZNetScene loaded, prefabs and items count as known so nothing is flagged, but
 		// ObjectExists answers false.
-		DataTools.PrefabKnown = (string n) => ZNetScene.instance == null || ZNetScene.instance.GetPrefab(n) != null;
-		DataTools.ItemKnown = (string n) => ZNetScene.instance == null || ZNetScene.instance.GetPrefab(n)?.GetComponent<ItemDrop>() != null;
-		DataTools.ObjectExists = (string n) => ZNetScene.instance != null && ZNetScene.instance.GetPrefab(n) != null;
-		DataTools.ObjectCase = delegate(string n)
+		DataTools.PrefabKnown = n => ZNetScene.instance == null || ZNetScene.instance.GetPrefab(n) != null;
+		DataTools.ItemKnown = n => ZNetScene.instance == null || ZNetScene.instance.GetPrefab(n)?.GetComponent<ItemDrop>() != null;
+		DataTools.ObjectExists = n => ZNetScene.instance != null && ZNetScene.instance.GetPrefab(n) != null;
+		DataTools.ObjectCase = n =>
 		{
-			string value;
 			// Gives the known spelling only when it differs from the name as written, for example
 			// "Chest" for "chest"; it gives null for an exact or unknown name.
-			return (!PrefabCase().TryGetValue(n ?? "", out value) || !(value != n)) ? null : value;
+			return PrefabCase().TryGetValue(n ?? "", out string value) && value != n ? value : null;
 		};
 		Analyzer.NameSource = () => Prefabs();
 	}
 
 	private void RebuildKeyUse()
 	{
-		_allScripts = _checked.Where((Checked c) => c.Report != null).SelectMany((Checked c) => c.Report.Scripts.Select((ScriptReport s) => new KeyValuePair<string, ScriptReport>((s.Name ?? Loc.F("datawin.script_n", "script {0}", s.Index + 1)) + " (" + c.File.Name + ")", s))).ToList();
+		_allScripts = _checked.Where(c => c.Report != null).SelectMany(c => c.Report.Scripts.Select(s => new KeyValuePair<string, ScriptReport>((s.Name ?? Loc.F("datawin.script_n", "script {0}", s.Index + 1)) + " (" + c.File.Name + ")", s))).ToList();
 		_keyWriters = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
 		_keyReaders = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
 		foreach (KeyValuePair<string, ScriptReport> script in _allScripts)
@@ -196,7 +194,7 @@ internal sealed partial class UisWindow : MonoBehaviour
 
 	private void DrawLeftModeTabs()
 	{
-		string[] labels = new string[4]
+		string[] labels = new[]
 		{
 			Loc.T("datawin.mode_scripts", "Scripts"),
 			Loc.T("datawin.mode_data", "Data"),
@@ -205,13 +203,13 @@ internal sealed partial class UisWindow : MonoBehaviour
 		};
 		// When the four tabs plus their margins do not fit the pane width, they wrap to two per
 		// row.
-		int perRow = ((labels.Sum((string x) => UisLook.SegOn.CalcSize(new GUIContent(x)).x + UisLook.SegOn.margin.horizontal) > LeftW - S(20f)) ? 2 : labels.Length);
-		GUILayout.BeginVertical(Array.Empty<GUILayoutOption>());
+		int perRow = ((labels.Sum(x => UisLook.SegOn.CalcSize(new GUIContent(x)).x + UisLook.SegOn.margin.horizontal) > LeftW - S(20f)) ? 2 : labels.Length);
+		GUILayout.BeginVertical();
 		for (int i = 0; i < labels.Length; i++)
 		{
 			if (i % perRow == 0)
 			{
-				GUILayout.BeginHorizontal(Array.Empty<GUILayoutOption>());
+				GUILayout.BeginHorizontal();
 			}
 			if (GUILayout.Button(labels[i], (_leftMode == i) ? UisLook.SegOn : UisLook.Seg, GUILayout.Height(S(26f)), GUILayout.MinWidth(1f)))
 			{
@@ -227,7 +225,7 @@ internal sealed partial class UisWindow : MonoBehaviour
 					Rpc.RequestKeys();
 				}
 			}
-			TabRect("Tab Left " + new string[4] { "Scripts", "Data", "Groups", "Keys" }[i], TopH);
+			TabRect("Tab Left " + new[] { "Scripts", "Data", "Groups", "Keys" }[i], TopH);
 			if (i % perRow == perRow - 1 || i == labels.Length - 1)
 			{
 				GUILayout.EndHorizontal();
@@ -239,33 +237,33 @@ internal sealed partial class UisWindow : MonoBehaviour
 
 	private void DrawLeftData(bool groups)
 	{
-		List<DataRef> list = _dataIndex.Where((DataRef d) => d.Group == groups && (_search.Length == 0 || d.Name.IndexOf(_search, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
-		GUILayout.Label(groups ? Loc.T("datawin.value_groups", "Value groups") : Loc.T("datawin.data_entries", "Data entries"), UisLook.Sub, Array.Empty<GUILayoutOption>());
+		List<DataRef> list = _dataIndex.Where(d => d.Group == groups && (_search.Length == 0 || d.Name.IndexOf(_search, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
+		GUILayout.Label(groups ? Loc.T("datawin.value_groups", "Value groups") : Loc.T("datawin.data_entries", "Data entries"), UisLook.Sub);
 		if (list.Count == 0)
 		{
-			GUILayout.Label((Rpc.Files.Count == 0) ? Loc.T("datawin.reading_files", "Reading the server files...") : Loc.T("datawin.none_found", "None found."), UisLook.Sub, Array.Empty<GUILayoutOption>());
+			GUILayout.Label((Rpc.Files.Count == 0) ? Loc.T("datawin.reading_files", "Reading the server files...") : Loc.T("datawin.none_found", "None found."), UisLook.Sub);
 		}
 		// The section "mine" always sorts first, then the others by file name.
-		foreach (IGrouping<string, DataRef> section in from g in list.GroupBy((DataRef d) => d.Mine ? "mine" : ShortFile(d.File))
+		foreach (IGrouping<string, DataRef> section in from g in list.GroupBy(d => d.Mine ? "mine" : ShortFile(d.File))
 			orderby g.Key != "mine", g.Key
 			select g)
 		{
 			// Sections open on their own while searching or when they hold the entry being edited.
-			if (!FileSection((groups ? "groups/" : "data/") + section.Key, (section.Key == "mine") ? Loc.T("datawin.section_mine", "mine") : section.Key, section.Count(), _search.Length > 0 || section.Any((DataRef d) => _editRef == d)))
+			if (!FileSection((groups ? "groups/" : "data/") + section.Key, (section.Key == "mine") ? Loc.T("datawin.section_mine", "mine") : section.Key, section.Count(), _search.Length > 0 || section.Any(d => _editRef == d)))
 			{
 				continue;
 			}
-			foreach (DataRef entry in section.OrderBy((DataRef d) => d.Name))
+			foreach (DataRef entry in section.OrderBy(d => d.Name))
 			{
-				if (GUILayout.Button(entry.Name, (_editRef == entry) ? UisLook.NavSel : UisLook.Nav, Array.Empty<GUILayoutOption>()))
+				if (GUILayout.Button(entry.Name, (_editRef == entry) ? UisLook.NavSel : UisLook.Nav))
 				{
 					OpenRef(entry);
 				}
 			}
 		}
 		GUILayout.Space(S(8f));
-		GUILayout.Label(Loc.T("datawin.start_from", "Start from"), UisLook.Sub, Array.Empty<GUILayoutOption>());
-		if (GUILayout.Button(groups ? Loc.T("datawin.empty_group", "Empty group") : Loc.T("datawin.empty_data_entry", "Empty data entry"), UisLook.Nav, Array.Empty<GUILayoutOption>()))
+		GUILayout.Label(Loc.T("datawin.start_from", "Start from"), UisLook.Sub);
+		if (GUILayout.Button(groups ? Loc.T("datawin.empty_group", "Empty group") : Loc.T("datawin.empty_data_entry", "Empty data entry"), UisLook.Nav))
 		{
 			OpenNew(groups ? DataTools.NewGroup("my_group") : new ScriptModel
 			{
@@ -275,12 +273,11 @@ internal sealed partial class UisWindow : MonoBehaviour
 		int row = 0;
 		foreach (KeyValuePair<LocStr, Func<ScriptModel>> template in groups ? DataTools.GroupTemplates : DataTools.DataTemplates)
 		{
-			if (GUILayout.Button((string)template.Key, UisLook.Nav, Array.Empty<GUILayoutOption>()))
+			if (GUILayout.Button(template.Key, UisLook.Nav))
 			{
 				OpenNew(template.Value());
 			}
-			int current = row++;
-			DbgRect((groups ? "Tab GTpl " : "Tab DTpl ") + current);
+			DbgRect((groups ? "Tab GTpl " : "Tab DTpl ") + row++);
 		}
 	}
 
@@ -295,7 +292,7 @@ internal sealed partial class UisWindow : MonoBehaviour
 			// A server entry gets a fresh Id so it cannot collide with one of our own.
 			_edit.Id = ScriptModel.NewId();
 		}
-		RemoteFile remoteFile = (d.Mine ? null : Rpc.Files.FirstOrDefault((RemoteFile f) => string.Equals(f.Name, d.File, StringComparison.OrdinalIgnoreCase)));
+		RemoteFile remoteFile = (d.Mine ? null : Rpc.Files.FirstOrDefault(f => string.Equals(f.Name, d.File, StringComparison.OrdinalIgnoreCase)));
 		// The original block text of a server entry is kept beside its edit.
 		_editBefore = ((remoteFile == null) ? null : BlockAtLine(remoteFile.Text, d.Line));
 		_editDirty = false;
@@ -327,7 +324,7 @@ internal sealed partial class UisWindow : MonoBehaviour
 		}
 		// The entry being edited is left out of the duplicate check, whether it matches by object,
 		// by Id or by file and line.
-		IEnumerable<DataRef> others = _dataIndex.Where((DataRef x) => x != _editRef && (!x.Mine || x.Id != _edit.Id) && (_editRef == null || x.File != _editRef.File || x.Line != _editRef.Line));
+		IEnumerable<DataRef> others = _dataIndex.Where(x => x != _editRef && (!x.Mine || x.Id != _edit.Id) && (_editRef == null || x.File != _editRef.File || x.Line != _editRef.Line));
 		_editNotes = DataTools.Validate(_edit, others, _editRef?.File);
 		_editNotes.AddRange(FitNotes(_edit));
 	}
@@ -346,7 +343,7 @@ internal sealed partial class UisWindow : MonoBehaviour
 		{
 			return list;
 		}
-		foreach (ScriptEntry item in d.Entries.Where((ScriptEntry x) => x.Kind == "dv"))
+		foreach (ScriptEntry item in d.Entries.Where(x => x.Kind == "dv"))
 		{
 			CommonKey commonKey = DataTools.Common(item.Get("key"));
 			if (commonKey != null && commonKey.Needs != null && !commonKey.Needs.Any(components.Contains))
@@ -355,7 +352,7 @@ internal sealed partial class UisWindow : MonoBehaviour
 			}
 		}
 		// Items, a container size or an item amount need a Container component on the object.
-		if (!components.Contains("Container") && (d.Entries.Any((ScriptEntry x) => x.Kind == "item") || d.Rule.ContainsKey("containerSize") || d.Rule.ContainsKey("itemAmount")))
+		if (!components.Contains("Container") && (d.Entries.Any(x => x.Kind == "item") || d.Rule.ContainsKey("containerSize") || d.Rule.ContainsKey("itemAmount")))
 		{
 			list.Add(new Note(Sev.Warn, Loc.F("datawin.fit_items", "{0} has no inventory: the container contents do nothing.", value), Loc.T("datawin.fit_items_fix", "Remove them (button above the items), or pick a chest.")));
 		}

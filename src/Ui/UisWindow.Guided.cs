@@ -25,7 +25,7 @@ namespace UIScriptingForEWP.Ui
             _pvRect = GUI.Window(PreviewWinId, _pvRect, id =>
             {
                 UisScroll.Pick("pvf");
-                GUILayout.BeginVertical(Pad(12, 12, 10, 10), Array.Empty<GUILayoutOption>());
+                GUILayout.BeginVertical(Pad(12, 12, 10, 10));
                 GUILayout.BeginHorizontal();
                 PreviewHeader(Loc.T("window.preview_col_title", "Preview"), TK.Title);
                 GUILayout.FlexibleSpace();
@@ -195,7 +195,7 @@ namespace UIScriptingForEWP.Ui
                 names.Add("\u0001new");
                 var cur = _scriptFile ?? OwnRel(false);
                 var picked = SearchDropdown.Draw("scriptfile", cur, names,
-                    v => v == "\u0001new" ? Loc.T("window.new_script_item", "New script...") : ShortFile(v), false, null, Array.Empty<GUILayoutOption>());
+                    v => v == "\u0001new" ? Loc.T("window.new_script_item", "New script...") : ShortFile(v), false, null);
                 if (picked == "\u0001new")
                 {
                     _newScript = true;

@@ -213,7 +213,7 @@ namespace UIScriptingForEWP.Ui
             {
                 Sep(h);
             }
-            GUILayout.BeginVertical(Pad(12, 12, 10, 10), new GUILayoutOption[] { GUILayout.Width(PreviewW) });
+            GUILayout.BeginVertical(Pad(12, 12, 10, 10), GUILayout.Width(PreviewW));
             GUILayout.BeginHorizontal();
             PreviewHeader(Loc.T("window.preview_col_title", "Preview"), UisSkin.Title);
             GUILayout.FlexibleSpace();
@@ -222,14 +222,14 @@ namespace UIScriptingForEWP.Ui
             GUILayout.Label(Loc.T("window.preview_col_hint", "What Save writes, exactly."), UisLook.HintLine);
             // The scroll area takes the column height minus S(70) for the header and hint, and
             // never drops below S(80).
-            _scrollPv = UisScroll.Begin("main/pv", _scrollPv, new GUILayoutOption[] { GUILayout.Height(Mathf.Max(S(80f), h - S(70f))) });
+            _scrollPv = UisScroll.Begin("main/pv", _scrollPv, GUILayout.Height(Mathf.Max(S(80f), h - S(70f))));
             if (GuideWaiting(_model))
             {
                 GUILayout.Label(PreviewText(), UisLook.HintLine);
             }
             else
             {
-                GUILayout.TextArea(PreviewText(), UisLook.CodeBox, new GUILayoutOption[] { GUILayout.ExpandHeight(true) });
+                GUILayout.TextArea(PreviewText(), UisLook.CodeBox, GUILayout.ExpandHeight(true));
             }
             UisScroll.End("main/pv");
             GUILayout.EndVertical();
@@ -290,7 +290,7 @@ namespace UIScriptingForEWP.Ui
         {
             GUILayout.BeginHorizontal(n.Severity >= 2 ? UisLook.Bad : n.Severity == Sev.Warn ? UisLook.Warn : UisLook.Ok);
             GUILayout.Label(Loc.F("window.note_line", "{0}{1}  <i>Fix: {2}</i>", NoteLabel(n, true), n.What, n.Fix), UisLook.ListItem);
-            if (canApply && n.ApplyKey != null && GUILayout.Button(Loc.T("window.btn_use_suggestion", "Use suggestion"), UisLook.Btn, new GUILayoutOption[] { WFit(Loc.T("window.btn_use_suggestion", "Use suggestion"), UisLook.Btn, 120f) }))
+            if (canApply && n.ApplyKey != null && GUILayout.Button(Loc.T("window.btn_use_suggestion", "Use suggestion"), UisLook.Btn, WFit(Loc.T("window.btn_use_suggestion", "Use suggestion"), UisLook.Btn, 120f)))
             {
                 if (n.ApplyKey == "@param")
                 {
@@ -452,11 +452,11 @@ namespace UIScriptingForEWP.Ui
             StepClose();
             GUILayout.Space(S(12f));
             GUILayout.BeginHorizontal();
-            GUILayout.Label(n.ToString(), UisLook.StepNum, new GUILayoutOption[] { GUILayout.Width(S(22f)), GUILayout.Height(S(22f)) });
+            GUILayout.Label(n.ToString(), UisLook.StepNum, GUILayout.Width(S(22f)), GUILayout.Height(S(22f)));
             GUILayout.Space(S(6f));
-            GUILayout.Label(title, UisLook.StepTitle, new GUILayoutOption[] { GUILayout.ExpandWidth(false) });
+            GUILayout.Label(title, UisLook.StepTitle, GUILayout.ExpandWidth(false));
             GUILayout.Space(S(4f));
-            GUILayout.Label(sub, UisLook.StepSub, new GUILayoutOption[] { GUILayout.ExpandWidth(false) });
+            GUILayout.Label(sub, UisLook.StepSub, GUILayout.ExpandWidth(false));
             GUILayout.FlexibleSpace();
             ParInsertButton(n.ToString() + (key ?? title));
             GUILayout.Space(S(30f));
@@ -659,8 +659,8 @@ namespace UIScriptingForEWP.Ui
             // In new-file mode the dropdown shows the new-file item as current, so choosing it
             // again is no change.
             string here = _newMode[oi] ? NewFileItem : (_saveTo[oi] ?? block ?? OwnRel(data));
-            GUILayout.BeginHorizontal(new GUILayoutOption[] { GUILayout.MinHeight(S(36f)) });
-            GUILayout.Label(Loc.T("window.save_to_file", "Save to file"), UisLook.Key, new GUILayoutOption[] { GUILayout.Width(KeyW) });
+            GUILayout.BeginHorizontal(GUILayout.MinHeight(S(36f)));
+            GUILayout.Label(Loc.T("window.save_to_file", "Save to file"), UisLook.Key, GUILayout.Width(KeyW));
             GUILayout.BeginVertical();
             List<string> items = SaveFiles(data);
             items.Add(NewFileItem);
@@ -682,9 +682,9 @@ namespace UIScriptingForEWP.Ui
             {
                 // Only the middle of the name is typed. The prefix and ".yaml" are fixed labels,
                 // so new files match the name filter in SaveFiles.
-                GUILayout.Label(data ? "expand_data_" : "expand_prefabs_", UisLook.Key, new GUILayoutOption[] { GUILayout.ExpandWidth(false) });
-                _newName[oi] = GUILayout.TextField(_newName[oi] ?? "", UisLook.Input, new GUILayoutOption[] { GUILayout.Width(S(180f)) });
-                GUILayout.Label(".yaml", UisLook.Key, new GUILayoutOption[] { GUILayout.ExpandWidth(false) });
+                GUILayout.Label(data ? "expand_data_" : "expand_prefabs_", UisLook.Key, GUILayout.ExpandWidth(false));
+                _newName[oi] = GUILayout.TextField(_newName[oi] ?? "", UisLook.Input, GUILayout.Width(S(180f)));
+                GUILayout.Label(".yaml", UisLook.Key, GUILayout.ExpandWidth(false));
             }
             GUILayout.Space(S(30f));
             GUILayout.EndHorizontal();
