@@ -571,7 +571,7 @@ namespace UIScriptingForEWP.Model
 
 
         // The EWP version the server runs.
-        private static string Srv { get { return UIScriptingForEWP.Net.Rpc.ServerEwpVersion; } }
+        private static string Srv { get { return Net.Rpc.ServerEwpVersion; } }
         private static bool SrvOlder(string than) { return Legacy.Older(Srv, than); }
 
         public static string Explain(string text, Ctx ctx, List<string> steps, bool condition = false)

@@ -7,8 +7,6 @@ using UnityEngine;
 using UIScriptingForEWP.Skin;
 using UIScriptingForEWP.Model;
 using UIScriptingForEWP.Net;
-using LB = UIScriptingForEWP.Skin.UisLook;
-using TK = UIScriptingForEWP.Skin.UisSkin;
 
 namespace UIScriptingForEWP.Ui
 {
@@ -27,15 +25,15 @@ namespace UIScriptingForEWP.Ui
                 UisScroll.Pick("pvf");
                 GUILayout.BeginVertical(Pad(12, 12, 10, 10));
                 GUILayout.BeginHorizontal();
-                PreviewHeader(Loc.T("window.preview_col_title", "Preview"), TK.Title);
+                PreviewHeader(Loc.T("window.preview_col_title", "Preview"), UisSkin.Title);
                 GUILayout.FlexibleSpace();
                 GUILayout.EndHorizontal();
-                GUILayout.Label(Loc.T("window.preview_col_hint", "What Save writes, exactly."), LB.HintLine);
+                GUILayout.Label(Loc.T("window.preview_col_hint", "What Save writes, exactly."), UisLook.HintLine);
                 _scrollPv = UisScroll.Begin("pvf/pv", _scrollPv, new[] { GUILayout.ExpandHeight(true) });
                 if (GuideWaiting(_model))
-                    GUILayout.Label(PreviewText(), LB.HintLine);
+                    GUILayout.Label(PreviewText(), UisLook.HintLine);
                 else
-                    GUILayout.TextArea(PreviewText(), LB.CodeBox, GUILayout.ExpandHeight(true));
+                    GUILayout.TextArea(PreviewText(), UisLook.CodeBox, GUILayout.ExpandHeight(true));
                 UisScroll.End("pvf/pv");
                 GUILayout.EndVertical();
                 var before = _pvRect;
@@ -44,7 +42,7 @@ namespace UIScriptingForEWP.Ui
                 // The position is saved once a resize ends or the window is moved, not every frame
                 // of a drag.
                 if (!_pvResizing && (wasResizing || before != _pvRect)) SaveFloatRect();
-            }, "", LB.PopupWindow);
+            }, "", UisLook.PopupWindow);
         }
 
         // --- the script list --------------------------------------------------
@@ -86,14 +84,14 @@ namespace UIScriptingForEWP.Ui
         void DrawLeftScripts(float h)
         {
             GUILayout.BeginHorizontal();
-            GUILayout.Label(Loc.T("window.scripts", "Scripts"), LB.Sub);
+            GUILayout.Label(Loc.T("window.scripts", "Scripts"), UisLook.Sub);
             GUILayout.FlexibleSpace();
-            if (AdminBtn(Loc.T("window.btn_new_script", "+ New script"), LB.BtnSmall, 40f, "New script")) StartNewSection(null, true);
+            if (AdminBtn(Loc.T("window.btn_new_script", "+ New script"), UisLook.BtnSmall, 40f, "New script")) StartNewSection(null, true);
             GUILayout.EndHorizontal();
-            if (!NoAdmin) TK.MarkHint(Loc.T("window.tip_new_script", "A new script is a new yaml file. Name it, write its first section, then Save."));
+            if (!NoAdmin) UisSkin.MarkHint(Loc.T("window.tip_new_script", "A new script is a new yaml file. Name it, write its first section, then Save."));
             if (_checked.Count == 0)
             {
-                if (GUILayout.Button(Loc.T("window.btn_read_server_files", "Read server files..."), LB.Nav)) Rpc.RequestCheck();
+                if (GUILayout.Button(Loc.T("window.btn_read_server_files", "Read server files..."), UisLook.Nav)) Rpc.RequestCheck();
                 return;
             }
             var files = ScriptFiles().Where(cf => _search.Length == 0
@@ -116,7 +114,7 @@ namespace UIScriptingForEWP.Ui
                     // ScriptReport.Index is zero-based while InPlace.Index is one-based, hence the
                     // + 1 when comparing.
                     var open = InPlaceActive && _inPlace.File == cf.File.Name && _inPlace.Index == sc.Index + 1;
-                    if (GUILayout.Button(SectionLabel(sc) + (open && _dirty ? " *" : ""), open ? LB.NavSel : LB.Nav)) OpenInWriter(cf, sc);
+                    if (GUILayout.Button(SectionLabel(sc) + (open && _dirty ? " *" : ""), open ? UisLook.NavSel : UisLook.Nav)) OpenInWriter(cf, sc);
                     // Taken right after the button so the right-click test below hits this
                     // section's row and not a later control.
                     var r = SafeRect.Last();
@@ -134,9 +132,9 @@ namespace UIScriptingForEWP.Ui
                         // this frame.
                         ev.Use();
                     }
-                    TK.MarkHint(SectionLabel(sc) + "\n" + sc.Summary + "\n" + Loc.T("window.tip_section_right_click", "Right-click: remove, duplicate or move this section."));
+                    UisSkin.MarkHint(SectionLabel(sc) + "\n" + sc.Summary + "\n" + Loc.T("window.tip_section_right_click", "Right-click: remove, duplicate or move this section."));
                 }
-                if (AdminBtn(Loc.T("window.btn_new_section", "+ New section"), LB.BtnSmall, 40f, "New section " + ShortFile(cf.File.Name)))
+                if (AdminBtn(Loc.T("window.btn_new_section", "+ New section"), UisLook.BtnSmall, 40f, "New section " + ShortFile(cf.File.Name)))
                     StartNewSection(cf.File.Name, false);
             }
             UisScroll.End("main/lfiles");
@@ -166,20 +164,20 @@ namespace UIScriptingForEWP.Ui
         void DrawScriptHeader(ScriptModel m)
         {
             GUILayout.BeginHorizontal();
-            GUILayout.Label(Loc.T("window.label_script", "Script"), LB.Label, GUILayout.Width(S(120f)));
+            GUILayout.Label(Loc.T("window.label_script", "Script"), UisLook.Label, GUILayout.Width(S(120f)));
             if (InPlaceActive)
             {
-                GUILayout.Label(ShortFile(_inPlace.File), TK.Desc, GUILayout.ExpandWidth(false));
-                if (GUILayout.Button(Loc.T("window.btn_edit_script_text", "Edit script in text"), LB.BtnSmall, GUILayout.ExpandWidth(false))) OpenScriptText(_inPlace.File, 0);
-                TK.MarkHint(Loc.T("window.tip_edit_script_text", "The whole yaml as text. Save writes the file; it is checked first."));
+                GUILayout.Label(ShortFile(_inPlace.File), UisSkin.Desc, GUILayout.ExpandWidth(false));
+                if (GUILayout.Button(Loc.T("window.btn_edit_script_text", "Edit script in text"), UisLook.BtnSmall, GUILayout.ExpandWidth(false))) OpenScriptText(_inPlace.File, 0);
+                UisSkin.MarkHint(Loc.T("window.tip_edit_script_text", "The whole yaml as text. Save writes the file; it is checked first."));
                 GUILayout.FlexibleSpace();
             }
             else if (_newScript)
             {
-                GUILayout.Label("expand_prefabs_", TK.Desc, GUILayout.ExpandWidth(false));
-                _newScriptName = GUILayout.TextField(_newScriptName ?? "", LB.Input, GUILayout.Width(S(240f)));
-                GUILayout.Label(".yaml", TK.Desc, GUILayout.ExpandWidth(false));
-                if (GUILayout.Button(Loc.T("window.btn_pick_existing_script", "Pick an existing script"), LB.BtnSmall, GUILayout.ExpandWidth(false)))
+                GUILayout.Label("expand_prefabs_", UisSkin.Desc, GUILayout.ExpandWidth(false));
+                _newScriptName = GUILayout.TextField(_newScriptName ?? "", UisLook.Input, GUILayout.Width(S(240f)));
+                GUILayout.Label(".yaml", UisSkin.Desc, GUILayout.ExpandWidth(false));
+                if (GUILayout.Button(Loc.T("window.btn_pick_existing_script", "Pick an existing script"), UisLook.BtnSmall, GUILayout.ExpandWidth(false)))
                 {
                     _newScript = false;
                     // Setting GUI.changed makes the caller treat switching modes as an edit this
@@ -209,24 +207,24 @@ namespace UIScriptingForEWP.Ui
                 }
             }
             GUILayout.Space(S(10f));
-            if (GUILayout.Button(_expert ? Loc.T("window.btn_guided", "Guided") : Loc.T("window.btn_show_everything", "Show everything"), _expert ? LB.SegOn : LB.Seg, GUILayout.ExpandWidth(false)))
+            if (GUILayout.Button(_expert ? Loc.T("window.btn_guided", "Guided") : Loc.T("window.btn_show_everything", "Show everything"), _expert ? UisLook.SegOn : UisLook.Seg, GUILayout.ExpandWidth(false)))
                 _expert = !_expert;
-            TK.MarkHint(Loc.T("window.tip_show_everything", "Guided: a new script opens one step at a time, and lists only show what fits the object. Show everything: every step and every option."));
+            UisSkin.MarkHint(Loc.T("window.tip_show_everything", "Guided: a new script opens one step at a time, and lists only show what fits the object. Show everything: every step and every option."));
             GUILayout.Space(S(20f));
             GUILayout.EndHorizontal();
-            TK.MarkHint(Loc.T("window.tip_script_file", "The script is the whole yaml file. Save writes the file; only this section's lines change."));
+            UisSkin.MarkHint(Loc.T("window.tip_script_file", "The script is the whole yaml file. Save writes the file; only this section's lines change."));
 
             GUILayout.BeginHorizontal();
-            GUILayout.Label(Loc.T("window.label_section_name", "Section name"), LB.Label, GUILayout.Width(S(120f)));
+            GUILayout.Label(Loc.T("window.label_section_name", "Section name"), UisLook.Label, GUILayout.Width(S(120f)));
             // Default names are shown as an empty field so the auto-name placeholder can be drawn
             // over it.
-            m.Name = GUILayout.TextField(IsDefaultName(m.Name) ? "" : m.Name, LB.Input);
+            m.Name = GUILayout.TextField(IsDefaultName(m.Name) ? "" : m.Name, UisLook.Input);
             // Drawn only on Repaint, where SafeRect.Last() holds the text field's rect.
             if (IsDefaultName(m.Name) && Event.current.type == EventType.Repaint)
-                GUI.Label(SafeRect.Last(), AutoName(m), LB.Placeholder);
+                GUI.Label(SafeRect.Last(), AutoName(m), UisLook.Placeholder);
             GUILayout.Space(S(20f));
             GUILayout.EndHorizontal();
-            TK.MarkHint(Loc.T("window.tip_section_name", "Written as the # comment above the section, the way scripters name sections. Empty = the object and trigger."));
+            UisSkin.MarkHint(Loc.T("window.tip_section_name", "Written as the # comment above the section, the way scripters name sections. Empty = the object and trigger."));
         }
 
         // --- saving -----------------------------------------------------------
@@ -393,7 +391,7 @@ namespace UIScriptingForEWP.Ui
             }
             var count = cf.Report.Scripts.Count;
             GUI.enabled = !NoAdmin;
-            if (GUILayout.Button(Loc.T("window.ctx_remove_section", "Remove section..."), LB.Btn))
+            if (GUILayout.Button(Loc.T("window.ctx_remove_section", "Remove section..."), UisLook.Btn))
             {
                 _rmFile = cf;
                 _rmSec = sc;
@@ -402,20 +400,20 @@ namespace UIScriptingForEWP.Ui
                 _confirmDelete = true;
                 _confirmRect = default(Rect);
             }
-            if (GUILayout.Button(Loc.T("window.ctx_duplicate_section", "Duplicate"), LB.Btn))
+            if (GUILayout.Button(Loc.T("window.ctx_duplicate_section", "Duplicate"), UisLook.Btn))
             {
                 _ctxSec = null;
                 EditSections(cf, sc, "dup");
             }
             // Move up is off for the first section, Move down for the last.
             GUI.enabled = !NoAdmin && sc.Index > 0;
-            if (GUILayout.Button(Loc.T("window.ctx_move_up", "Move up"), LB.Btn))
+            if (GUILayout.Button(Loc.T("window.ctx_move_up", "Move up"), UisLook.Btn))
             {
                 _ctxSec = null;
                 EditSections(cf, sc, "up");
             }
             GUI.enabled = !NoAdmin && sc.Index < count - 1;
-            if (GUILayout.Button(Loc.T("window.ctx_move_down", "Move down"), LB.Btn))
+            if (GUILayout.Button(Loc.T("window.ctx_move_down", "Move down"), UisLook.Btn))
             {
                 _ctxSec = null;
                 EditSections(cf, sc, "down");
@@ -458,12 +456,12 @@ namespace UIScriptingForEWP.Ui
         }
         void DrawConfirmSection()
         {
-            GUILayout.Label(Loc.T("window.confirm_remove_section_title", "Remove this section?"), TK.Title);
+            GUILayout.Label(Loc.T("window.confirm_remove_section_title", "Remove this section?"), UisSkin.Title);
             GUILayout.Label(Loc.F("window.confirm_remove_section_text", "'{0}' is removed from {1} on the server. The rest of the script stays. This can't be undone.",
-                new object[] { _rmSec != null ? SectionLabel(_rmSec) : "", _rmFile != null ? ShortFile(_rmFile.File.Name) : "" }), TK.Desc);
+                new object[] { _rmSec != null ? SectionLabel(_rmSec) : "", _rmFile != null ? ShortFile(_rmFile.File.Name) : "" }), UisSkin.Desc);
             GUILayout.FlexibleSpace();
             GUILayout.BeginHorizontal();
-            if (GUILayout.Button("<color=#E8A0A0>" + Loc.T("window.btn_remove", "Remove") + "</color>", TK.Button, GUILayout.Height(S(30f))))
+            if (GUILayout.Button("<color=#E8A0A0>" + Loc.T("window.btn_remove", "Remove") + "</color>", UisSkin.Button, GUILayout.Height(S(30f))))
             {
                 _confirmDelete = false;
                 // The dialog goes back to its script-delete kind when closed either way.
@@ -474,7 +472,7 @@ namespace UIScriptingForEWP.Ui
                 _rmFile = null;
                 _rmSec = null;
             }
-            if (GUILayout.Button(Loc.T("window.btn_keep_it", "Keep it"), TK.Button, GUILayout.Height(S(30f))))
+            if (GUILayout.Button(Loc.T("window.btn_keep_it", "Keep it"), UisSkin.Button, GUILayout.Height(S(30f))))
             {
                 _confirmDelete = false;
                 _confirmKind = "script";

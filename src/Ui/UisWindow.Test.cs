@@ -5,6 +5,7 @@ using System.Linq;
 using Splatform;
 using UIScriptingForEWP.Model;
 using UIScriptingForEWP.Net;
+using UIScriptingForEWP.Skin;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -117,20 +118,20 @@ namespace UIScriptingForEWP.Ui
             if (Event.current.type == EventType.Layout && Time.realtimeSinceStartup > _dockUntil)
             { Undock(); return; }
             GUILayout.BeginVertical(Pad(10, 10, 6, 6));
-            GUILayout.Label(Loc.F("window.dock_testing", "Testing {0}...", _dockWhat), UIScriptingForEWP.Skin.UisSkin.Title);
-            GUILayout.Label(Loc.F("window.dock_back_in", "Spawned next to you. Back in {0} s.", Mathf.CeilToInt(_dockUntil - Time.realtimeSinceStartup)), UIScriptingForEWP.Skin.UisLook.HintLine);
-            if (GUILayout.Button(Loc.T("window.btn_back_now", "Back now"), UIScriptingForEWP.Skin.UisLook.Btn, GUILayout.ExpandWidth(false))) Undock();
+            GUILayout.Label(Loc.F("window.dock_testing", "Testing {0}...", _dockWhat), UisSkin.Title);
+            GUILayout.Label(Loc.F("window.dock_back_in", "Spawned next to you. Back in {0} s.", Mathf.CeilToInt(_dockUntil - Time.realtimeSinceStartup)), UisLook.HintLine);
+            if (GUILayout.Button(Loc.T("window.btn_back_now", "Back now"), UisLook.Btn, GUILayout.ExpandWidth(false))) Undock();
             GUILayout.Space(S(6));
             List<string> lines;
             // Only the last 40 trace lines are copied, under the same lock that guards
             // Rpc.TraceLines, so the draw loop below never walks a list that another thread is
             // changing.
             lock (Rpc.TraceLines) lines = Rpc.TraceLines.Skip(Math.Max(0, Rpc.TraceLines.Count - 40)).ToList();
-            if (lines.Count == 0) GUILayout.Label(Loc.T("window.dock_waiting", "Waiting for the script... If nothing shows in a few seconds, a condition stopped it."), UIScriptingForEWP.Skin.UisSkin.Desc);
-            _scrollPrev = UIScriptingForEWP.Skin.UisScroll.Begin("main/dock", _scrollPrev, GUILayout.Height(Mathf.Max(S(80), h - S(110))));
+            if (lines.Count == 0) GUILayout.Label(Loc.T("window.dock_waiting", "Waiting for the script... If nothing shows in a few seconds, a condition stopped it."), UisSkin.Desc);
+            _scrollPrev = UisScroll.Begin("main/dock", _scrollPrev, GUILayout.Height(Mathf.Max(S(80), h - S(110))));
             foreach (string ln in lines)
-                GUILayout.Label(_testKey != null && ln.Contains(_testKey) ? "<color=#9CD08A>" + ln + "</color>" : ln, UIScriptingForEWP.Skin.UisSkin.Desc);
-            UIScriptingForEWP.Skin.UisScroll.End("main/dock");
+                GUILayout.Label(_testKey != null && ln.Contains(_testKey) ? "<color=#9CD08A>" + ln + "</color>" : ln, UisSkin.Desc);
+            UisScroll.End("main/dock");
             GUILayout.EndVertical();
         }
 
@@ -140,14 +141,14 @@ namespace UIScriptingForEWP.Ui
             // never erases anything.
             if (_confirmKind == "section") { DrawConfirmSection(); return; }
             if (_confirmKind != "script") { DrawConfirmOther(); return; }
-            GUILayout.Label(Loc.T("window.confirm_delete_title", "Delete this script?"), UIScriptingForEWP.Skin.UisSkin.Title);
+            GUILayout.Label(Loc.T("window.confirm_delete_title", "Delete this script?"), UisSkin.Title);
             string cf;
             GUILayout.Label(Loc.F("window.confirm_delete_text_file", "'{0}' is removed from {1} on the server. This can't be undone.", _model?.Name,
-                    Path.GetFileName(_model != null && Rpc.BlockFile.TryGetValue(_model.Id, out cf) ? cf : OwnRel(false))), UIScriptingForEWP.Skin.UisSkin.Desc);
+                    Path.GetFileName(_model != null && Rpc.BlockFile.TryGetValue(_model.Id, out cf) ? cf : OwnRel(false))), UisSkin.Desc);
             GUILayout.FlexibleSpace();
             GUILayout.BeginHorizontal();
-            if (GUILayout.Button("<color=#E8A0A0>" + Loc.T("window.btn_delete", "Delete") + "</color>", UIScriptingForEWP.Skin.UisSkin.Button, GUILayout.Height(S(30)))) DoDelete();
-            if (GUILayout.Button(Loc.T("window.btn_keep_it", "Keep it"), UIScriptingForEWP.Skin.UisSkin.Button, GUILayout.Height(S(30)))) _confirmDelete = false;
+            if (GUILayout.Button("<color=#E8A0A0>" + Loc.T("window.btn_delete", "Delete") + "</color>", UisSkin.Button, GUILayout.Height(S(30)))) DoDelete();
+            if (GUILayout.Button(Loc.T("window.btn_keep_it", "Keep it"), UisSkin.Button, GUILayout.Height(S(30)))) _confirmDelete = false;
             GUILayout.EndHorizontal();
             GUI.DragWindow(new Rect(0, 0, 10000, S(30)));
         }
@@ -155,14 +156,14 @@ namespace UIScriptingForEWP.Ui
         private void DrawTemplates(int id)
         {
             GUILayout.BeginHorizontal();
-            GUILayout.Label(Loc.T("window.templates_title", "New script: pick a starting point"), UIScriptingForEWP.Skin.UisSkin.Title);
+            GUILayout.Label(Loc.T("window.templates_title", "New script: pick a starting point"), UisSkin.Title);
             GUILayout.FlexibleSpace();
-            if (GUILayout.Button("x", UIScriptingForEWP.Skin.UisSkin.ButtonSmall, GUILayout.Width(S(28))))
+            if (GUILayout.Button("x", UisSkin.ButtonSmall, GUILayout.Width(S(28))))
                 _showTemplates = false;
             GUILayout.EndHorizontal();
             foreach (Template t in EwpSchema.Templates)
             {
-                if (GUILayout.Button((string)t.Title, UIScriptingForEWP.Skin.UisLook.Nav, GUILayout.Height(S(30))))
+                if (GUILayout.Button((string)t.Title, UisLook.Nav, GUILayout.Height(S(30))))
                 {
                     // A template result counts as unsaved (_dirty). Testing it is therefore
                     // refused until it is saved.
@@ -170,7 +171,7 @@ namespace UIScriptingForEWP.Ui
                     Recheck();
                     Status(Loc.T("window.status_template_loaded_section", "New section from a template: pick its script above, edit, then Save script."));
                 }
-                UIScriptingForEWP.Skin.UisSkin.MarkHint((string)t.Hint);
+                UisSkin.MarkHint((string)t.Hint);
             }
             PopupGrip(ref _templateRect);
             GUI.DragWindow(new Rect(0, 0, 10000, S(30)));
