@@ -6,9 +6,9 @@ using UnityEngine;
 
 namespace UIScriptingForEWP
 {
-    [global::BepInEx.BepInPlugin(Guid, DisplayName, Version)]
-    [global::BepInEx.BepInDependency(EwpGuid, BepInDependency.DependencyFlags.HardDependency)]
-    public sealed class Plugin : global::BepInEx.BaseUnityPlugin
+    [BepInPlugin(Guid, DisplayName, Version)]
+    [BepInDependency(EwpGuid, BepInDependency.DependencyFlags.HardDependency)]
+    public sealed class Plugin : BaseUnityPlugin
     {
         public const string Guid = "com.Brightwood.EWPForDummies";
         public const string DisplayName = "EWP for Dummies";
@@ -16,7 +16,7 @@ namespace UIScriptingForEWP
         public const string EwpGuid = "expand_world_prefabs";
         public const string TargetEwp = "1.65.0";
 
-        internal static global::BepInEx.Logging.ManualLogSource Log;
+        internal static ManualLogSource Log;
         internal static Plugin Instance;
 
         internal static ConfigEntry<KeyboardShortcut> Hotkey;
@@ -87,7 +87,7 @@ namespace UIScriptingForEWP
             Net.EwpLogTap.Install();
 
             // The window lives on the plugin's own GameObject, so it shares the plugin's lifetime.
-            gameObject.AddComponent<UIScriptingForEWP.Ui.UisWindow>();
+            gameObject.AddComponent<Ui.UisWindow>();
             Log.LogInfo(DisplayName + " " + Version + " loaded.");
         }
 
