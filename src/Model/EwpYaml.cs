@@ -46,13 +46,12 @@ namespace UIScriptingForEWP.Model
                 var convType = FindType("ExpandWorld.Prefab.FlexibleYamlConverter", "FlexibleYamlConverter");
                 // The YamlDotNet used must be the one Expand World Prefabs' converter was built
                 // against, otherwise WithTypeConverter rejects the converter's interface type.
-                Assembly ywAsm = convType?.GetInterfaces().FirstOrDefault(i => i.Name == "IYamlTypeConverter")?.Assembly;
+                Assembly yw = convType?.GetInterfaces().FirstOrDefault(i => i.Name == "IYamlTypeConverter")?.Assembly;
                 // Fallback order: a YamlDotNet merged into the EWP assembly first, then a
                 // separately loaded YamlDotNet.
-                if (ywAsm == null) ywAsm = s_asm.GetType("YamlDotNet.Serialization.DeserializerBuilder", false) != null ? s_asm :
+                if (yw == null) yw = s_asm.GetType("YamlDotNet.Serialization.DeserializerBuilder", false) != null ? s_asm :
                     AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a =>
                         { try { return a.GetName().Name == "YamlDotNet"; } catch { return false; } });
-                Assembly yw = ywAsm;
                 if (yw == null) { Plugin.Log.LogWarning("YamlDotNet not found: structure check only."); return; }
                 var dbType = yw.GetType("YamlDotNet.Serialization.DeserializerBuilder");
                 var cc = yw.GetType("YamlDotNet.Serialization.NamingConventions.CamelCaseNamingConvention");
