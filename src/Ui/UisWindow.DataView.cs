@@ -141,7 +141,7 @@ namespace UIScriptingForEWP.Ui
                     d.Rule.Remove("itemAmount");
                     // The contents block was opened by hand for this entry, so it is closed with
                     // the contents.
-                    if (_itemsFor == (object)d) _itemsFor = null;
+                    if (_itemsFor == d) _itemsFor = null;
                     GUI.changed = true;
                 }
                 // The same goes for keys this object can't have.
@@ -245,7 +245,7 @@ namespace UIScriptingForEWP.Ui
             if (!hasItems && fits != null && !fits.Contains("Container")) return;
             // Without contents the block stays collapsed behind a button until it is opened for
             // this entry.
-            if (!hasItems && _itemsFor != (object)d)
+            if (!hasItems && _itemsFor != d)
             {
                 if (GUILayout.Button(Loc.T("datawin.btn_container_contents", "+ chest / container contents"), UisLook.Btn, GUILayout.ExpandWidth(false))) _itemsFor = d;
                 UisSkin.MarkHint(Loc.T("datawin.tip_container_contents", "Only for chests and other containers (items, containerSize, itemAmount). Creatures, signs and the like ignore them."));
