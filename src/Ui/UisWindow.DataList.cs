@@ -73,7 +73,7 @@ internal sealed partial class UisWindow : MonoBehaviour
 		// twice.
 		if (!files.Any(f => f.Key.EndsWith(MyDataFile)) && Rpc.DataText.Length != 0)
 		{
-			files.Add(new KeyValuePair<string, string>("expand_world/expand_data_EWPForDummies.yaml", Rpc.DataText));
+			files.Add(new KeyValuePair<string, string>("expand_world/" + MyDataFile, Rpc.DataText));
 		}
 		_dataIndex = DataTools.Index(files, n => FileStore.IsOwnName(n) || Rpc.BlockFile.ContainsValue(n));
 		// Own entries are matched to the local list by name, ignoring case, and by group kind, so
